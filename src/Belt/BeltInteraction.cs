@@ -233,7 +233,7 @@ namespace UniversalCartHitch.Belt
         /// </summary>
         internal static bool IsTowable(HitchableKind kind)
         {
-            return kind == HitchableKind.Cart
+            return kind == HitchableKind.LargeCart
                 || kind == HitchableKind.PocketCart
                 || kind == HitchableKind.Scout
                 || kind == HitchableKind.Hauler;

@@ -152,7 +152,7 @@ internal static class CartCamModels
         {
             new(-0.083f, 0f), new(-0.083f, 0.009f),
             new(-0.102f, 0.007f), new(-0.102f, 0f),
-        }, 12, capEnds: false, offset: o);
+        }, 12, smooth: false, offset: o);
         // Screw heads at z 0.0805 to 0.0835, just in front of the front plate, which ends at
         // 0.081.
         foreach (var sx in new[] { -0.036f, 0.036f })
@@ -166,7 +166,7 @@ internal static class CartCamModels
             new(0.080f, 0f), new(0.080f, 0.035f),
             new(0.093f, 0.035f), new(0.093f, 0.030f),
             new(0.101f, 0.030f), new(0.101f, 0f),
-        }, 24, capEnds: false, offset: o);
+        }, 24, smooth: false, offset: o);
         _camLens = lens.ToMesh("UCA CartCam Lens Barrel");
         var glass = new Visual.MeshBuilder();
         glass.Sphere(0.099f, 0.025f, 24, 12, o);
@@ -272,7 +272,7 @@ internal static class CartCamModels
                 new(-0.084f, 0f), new(-0.084f, 0.008f),
                 new(-0.125f, 0.0055f), new(-0.142f, 0.0065f),
                 new(-0.148f, 0f),
-            }, 12, capEnds: true, offset: new Vector3(-0.085f, 0.004f, 0f));
+            }, 12, smooth: true, offset: new Vector3(-0.085f, 0.004f, 0f));
             _tabRubber = rubber.ToMesh("UCA Tablet Rubber");
             var bezel = new Visual.MeshBuilder();
             bezel.Box(new Vector3(-0.025f, 0.0125f, -0.002f), new Vector3(0.185f, 0.003f, 0.132f));
@@ -326,7 +326,7 @@ internal static class CartCamModels
         // Only vertices added by this call are moved, so geometry already in the builder stays
         // where it was.
         int before = builder.Vertices.Count;
-        builder.Lathe(points, 22, capEnds: true);
+        builder.Lathe(points, 22, smooth: true);
         for (int i = before; i < builder.Vertices.Count; i++)
         {
             builder.Vertices[i] = centre + rotation * builder.Vertices[i];

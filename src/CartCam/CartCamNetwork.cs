@@ -577,7 +577,7 @@ internal static class CartCamNetwork
                 }
                 else
                 {
-                    device.Unwear("taken off by " + name);
+                    device.Unwear("taken off by " + name, true);
                 }
 
                 return;

@@ -48,7 +48,7 @@ namespace UniversalCartHitch.CartCam
                 _hint.text = host ? "[SCROLL]  SWITCH CAMERA FOR EVERYONE        [E]  CLOSE"
                                    : "THE HOST CONTROLS THIS MONITOR        [E]  CLOSE";
             }
-            Logger.LogInfo("CartCam van monitor: enlarged view OPENED (" + (host ? "host - can switch" : "non-host - view only") + ").");
+            UniversalCartHitch.Logger.LogInfo("CartCam van monitor: enlarged view OPENED (" + (host ? "host - can switch" : "non-host - view only") + ").");
         }
 
         internal static void Close(string why)
@@ -57,7 +57,7 @@ namespace UniversalCartHitch.CartCam
             if (!IsOpen) return;
             IsOpen = false;
             if (_root != null) _root.SetActive(false);
-            Logger.LogInfo("CartCam van monitor: enlarged view CLOSED (" + why + ").");
+            UniversalCartHitch.Logger.LogInfo("CartCam van monitor: enlarged view CLOSED (" + why + ").");
         }
 
         /// <summary>

@@ -47,7 +47,7 @@ namespace UniversalCartHitch.CartCam
 
         internal static bool IsSupported(HitchableObject obj)
         {
-            return obj.Kind == HitchableKind.Cart || obj.Kind == HitchableKind.PocketCart || obj.Kind == HitchableKind.ExternalVehicle || obj.Kind == HitchableKind.DrivableVehicle;
+            return obj.Kind == HitchableKind.LargeCart || obj.Kind == HitchableKind.PocketCart || obj.Kind == HitchableKind.Scout || obj.Kind == HitchableKind.Hauler;
         }
 
         // The end nearer the clicked point: the forward half of its length is the front.
@@ -81,7 +81,7 @@ namespace UniversalCartHitch.CartCam
 
             float outward = end == HitchEnd.Front ? 1f : -1f;
             string label = InteractionPrompt.DisplayName(obj) + " " + (end == HitchEnd.Front ? "FRONT" : "REAR");
-            bool vehicle = obj.Kind == HitchableKind.ExternalVehicle || obj.Kind == HitchableKind.DrivableVehicle;
+            bool vehicle = obj.Kind == HitchableKind.Scout || obj.Kind == HitchableKind.Hauler;
             // Vehicles follow their mesh transform when one exists, so the camera moves with the
             // drawn body; everything else follows the root.
             Transform follow = vehicle && obj.Vehicle != null && obj.Vehicle.meshTransform != null ? obj.Vehicle.meshTransform : root;
@@ -277,7 +277,7 @@ namespace UniversalCartHitch.CartCam
             VisibleCache[obj] = chosen;
             if (!chosen.HasValue) return false;
             bounds = chosen.Value;
-            Logger.LogInfo("CartCam dashcam geometry: '" + obj.ObjectName + "' visible shell '" + bestName + "' x " + bounds.min.x.ToString("F3") + ".." + bounds.max.x.ToString("F3") + ", y " + bounds.min.y.ToString("F3") + ".." + bounds.max.y.ToString("F3") + ", z " + bounds.min.z.ToString("F3") + ".." + bounds.max.z.ToString("F3") + " (root space).");
+            UniversalCartHitch.Logger.LogInfo("CartCam dashcam geometry: '" + obj.ObjectName + "' visible shell '" + bestName + "' x " + bounds.min.x.ToString("F3") + ".." + bounds.max.x.ToString("F3") + ", y " + bounds.min.y.ToString("F3") + ".." + bounds.max.y.ToString("F3") + ", z " + bounds.min.z.ToString("F3") + ".." + bounds.max.z.ToString("F3") + " (root space).");
             return true;
         }
 

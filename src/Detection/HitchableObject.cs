@@ -65,7 +65,7 @@ namespace UniversalCartHitch.Detection
                 var item = Equippable;
                 return item != null
                        && (item.isEquipped || item.isEquipping || item.isUnequipping
-                           || item.currentState != ItemEquippable.ItemState.Idle);
+                           || item.currentState != ItemState.Idle);
             }
         }
 

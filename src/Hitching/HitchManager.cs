@@ -62,7 +62,7 @@ namespace UniversalCartHitch.Hitching
         /// <summary>All kinds of objects this mod can hitch.</summary>
         internal static bool IsSupportedKind(HitchableKind kind)
         {
-            return kind == HitchableKind.GenericCart
+            return kind == HitchableKind.LargeCart
                 || kind == HitchableKind.PocketCart
                 || kind == HitchableKind.Scout
                 || kind == HitchableKind.Hauler;

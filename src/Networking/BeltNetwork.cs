@@ -645,7 +645,7 @@ namespace UniversalCartHitch.Networking
                 return;
             }
 
-            BeltRope.Unhook(belt, "unhooked by its wearer");
+            BeltRope.Unhook(belt, "unhooked by its wearer", false);
         }
 
         private static void HandleLength(int sender, int requestId, PlayerAvatar player, object[] data)
@@ -965,7 +965,7 @@ namespace UniversalCartHitch.Networking
             }
 
             // An item that is worn again or already being stored is left alone.
-            if (BeltManager.IsWornItem(item) || equippable.IsEquipped() || equippable.isEquipping)
+            if (BeltManager.IsWornItem(item) || equippable.isEquipped || equippable.isEquipping)
             {
                 UniversalCartHitch.Logger.LogInfo($"Belt request {requestId}: returned item is worn or already stored again; left alone.");
                 yield break;

@@ -157,7 +157,7 @@ internal static class HangNetwork {
                     break;
             }
         } catch (Exception ex) {
-            Logger.LogError($"Error while handling a hanging-head message: {ex}");
+            UniversalCartHitch.Logger.LogError($"Error while handling a hanging-head message: {ex}");
         }
     }
 
@@ -182,7 +182,7 @@ internal static class HangNetwork {
         // Recorded only once the whole list has been read.
         _appliedRevision = revision;
         int waiting = HeadHanging.ApplyRemoteState(heads);
-        Logger.LogInfo($"Hanging heads: applied the host's list, revision {revision} ({count} hanging{(waiting > 0 ? $", {waiting} head(s) not here yet" : string.Empty)}).");
+        UniversalCartHitch.Logger.LogInfo($"Hanging heads: applied the host's list, revision {revision} ({count} hanging{(waiting > 0 ? $", {waiting} head(s) not here yet" : string.Empty)}).");
         if (waiting > 0) AskSoon(1.5f);
     }
 

@@ -18,7 +18,7 @@ internal static class HitchCommands {
     internal static bool Connect(HitchableObject a, HitchEnd endA, HitchableObject b, HitchEnd endB) {
         if (HitchNetwork.IsClient) {
             HitchNetwork.RequestConnect(a, endA, b, endB);
-            Logger.LogInfo($"Hitch request sent to the host: {a.Kind} [{endA}] <-> {b.Kind} [{endB}].");
+            UniversalCartHitch.Logger.LogInfo($"Hitch request sent to the host: {a.Kind} [{endA}] <-> {b.Kind} [{endB}].");
             // True only means the request went out, not that the hitch was made.
             return true; // the reply reports how it went
         }
@@ -28,7 +28,7 @@ internal static class HitchCommands {
     internal static void Disconnect(HitchLink link) {
         if (HitchNetwork.IsClient) {
             HitchNetwork.RequestDisconnect(link);
-            Logger.LogInfo($"Unhitch request sent to the host: {link.Describe()}.");
+            UniversalCartHitch.Logger.LogInfo($"Unhitch request sent to the host: {link.Describe()}.");
             return;
         }
         HitchManager.Disconnect(link, "hitch key, aimed at this hitch", false);

@@ -337,7 +337,7 @@ namespace UniversalCartHitch.Networking
             }
             catch (Exception e)
             {
-                Logger.LogError($"Error while handling a hitch network message: {e}");
+                UniversalCartHitch.Logger.LogError($"Error while handling a hitch network message: {e}");
             }
         }
 
@@ -360,7 +360,7 @@ namespace UniversalCartHitch.Networking
                     if (data.Length < 3 || TooSoon(sender)) break;
                     var link = HitchManager.FindById(ReadInt(data[2]));
                     if (link != null)
-                        HitchManager.Disconnect(link, $"requested by player {sender}", notify: false);
+                        HitchManager.Disconnect(link, $"requested by player {sender}", automatic: false);
                     break;
 
                 case Op.RequestSpacing:
@@ -386,7 +386,7 @@ namespace UniversalCartHitch.Networking
 
             if (!HitchManager.CanConnect(a, endA, b, endB, out string reason))
             {
-                Logger.LogInfo($"Hitch request from player {sender} refused: {reason}.");
+                UniversalCartHitch.Logger.LogInfo($"Hitch request from player {sender} refused: {reason}.");
                 Reject(sender, "Cannot hitch");
                 return;
             }
@@ -402,7 +402,7 @@ namespace UniversalCartHitch.Networking
                 float allowed = PluginConfig.ConnectRange.Value * 1.5f + 0.5f;
                 if (distance > allowed)
                 {
-                    Logger.LogInfo($"Hitch request from player {sender} refused: ends are {distance:F2} m apart (allowed {allowed:F2} m).");
+                    UniversalCartHitch.Logger.LogInfo($"Hitch request from player {sender} refused: ends are {distance:F2} m apart (allowed {allowed:F2} m).");
                     Reject(sender, "Too far apart");
                     return;
                 }
@@ -438,7 +438,7 @@ namespace UniversalCartHitch.Networking
                     Unresolved.RemoveAll(entry => entry.Id == removedId);
                     var link = HitchManager.FindById(removedId);
                     if (link != null)
-                        HitchManager.Disconnect(link, "removed by the host", notify: false);
+                        HitchManager.Disconnect(link, "removed by the host", automatic: false);
                     break;
 
                 case Op.Spacing:
@@ -477,7 +477,7 @@ namespace UniversalCartHitch.Networking
             // entries still to visit.
             for (int i = current.Count - 1; i >= 0; i--)
                 if (!wanted.ContainsKey(current[i].Id))
-                    HitchManager.Disconnect(current[i], "not in the host's list", notify: false);
+                    HitchManager.Disconnect(current[i], "not in the host's list", automatic: false);
 
             // Deferred entries are rebuilt from this list alone.
             Unresolved.Clear();
@@ -492,7 +492,7 @@ namespace UniversalCartHitch.Networking
                     AddOrDefer(entry);
             }
 
-            Logger.LogInfo($"Hitch sync: received the host's list ({wanted.Count} hitch(es), {Unresolved.Count} waiting for their objects to appear).");
+            UniversalCartHitch.Logger.LogInfo($"Hitch sync: received the host's list ({wanted.Count} hitch(es), {Unresolved.Count} waiting for their objects to appear).");
         }
 
         private static void AddOrDefer(LinkData data)
@@ -577,11 +577,11 @@ namespace UniversalCartHitch.Networking
             {
                 // A new client waits 1.5 s before asking for the full list.
                 _snapshotRequestAt = Time.unscaledTime + 1.5f;
-                Logger.LogInfo("Hitch sync: joined as a non-host player; hitches are controlled by the host.");
+                UniversalCartHitch.Logger.LogInfo("Hitch sync: joined as a non-host player; hitches are controlled by the host.");
             }
             else if (active)
             {
-                Logger.LogInfo("Hitch sync: hosting; this game controls all hitches.");
+                UniversalCartHitch.Logger.LogInfo("Hitch sync: hosting; this game controls all hitches.");
             }
         }
 

@@ -24,7 +24,7 @@ internal static class StackerGeometry
     private static readonly Dictionary<HitchableObject, CartProfile> Profiles = new();
 
     internal static bool IsStackableKind(HitchableKind kind) =>
-        kind == HitchableKind.Cart || kind == HitchableKind.PocketCart;
+        kind == HitchableKind.LargeCart || kind == HitchableKind.PocketCart;
 
     /// <summary>
     /// Dropping the entry makes the next query measure the cart again from its current colliders

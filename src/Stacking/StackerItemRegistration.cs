@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using REPOLib.Modules;
 using UnityEngine;
 using Object = UnityEngine.Object;

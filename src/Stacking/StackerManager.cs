@@ -297,7 +297,7 @@ namespace UniversalCartHitch.Stacking
             StackerMount mount = new StackerMount(_nextId++, cart, side, itemViewId, item, false);
             mount.LastCartPosition = cart.Transform.position;
             MountList.Add(mount);
-            Logger.LogInfo($"Stacker INSTALLED on {Describe(cart)} ({(mount.Side > 0 ? "right" : "left")} side) | "
+            UniversalCartHitch.Logger.LogInfo($"Stacker INSTALLED on {Describe(cart)} ({(mount.Side > 0 ? "right" : "left")} side) | "
                          + $"{MountList.Count} stacker(s) installed.");
             Changed?.Invoke();
             return mount;
@@ -383,7 +383,7 @@ namespace UniversalCartHitch.Stacking
             mount.Phase = StackPhase.Unloading;
             mount.Waypoint = 0;
             mount.PhaseStarted = Time.time;
-            Logger.LogInfo($"Stack RELEASING: {Describe(upper)} is being set down beside {Describe(mount.Cart)}.");
+            UniversalCartHitch.Logger.LogInfo($"Stack RELEASING: {Describe(upper)} is being set down beside {Describe(mount.Cart)}.");
             Changed?.Invoke();
             return true;
         }
@@ -485,7 +485,7 @@ namespace UniversalCartHitch.Stacking
             Pending.Clear();
             MountList.Clear();
             GrabbedLast.Clear();
-            Logger.LogInfo($"Stackers cleared: {reason}.");
+            UniversalCartHitch.Logger.LogInfo($"Stackers cleared: {reason}.");
             Changed?.Invoke();
         }
 
@@ -506,7 +506,7 @@ namespace UniversalCartHitch.Stacking
                     loaded++;
                 }
             }
-            Logger.LogInfo($"Cart Stacker persistence: LEVEL ENDING. {installed} stacker(s) installed "
+            UniversalCartHitch.Logger.LogInfo($"Cart Stacker persistence: LEVEL ENDING. {installed} stacker(s) installed "
                          + $"({loaded} holding a cart); team owns {StackerItemRegistration.OwnedCount()}. "
                          + "Installed stackers return as items in the truck next level.");
             // Clearing restores every stacked cart's body and collisions before the level is left.
@@ -712,7 +712,7 @@ namespace UniversalCartHitch.Stacking
             }
             catch (Exception ex)
             {
-                Logger.LogError($"Error in the Cart Stacker physics step: {ex}");
+                UniversalCartHitch.Logger.LogError($"Error in the Cart Stacker physics step: {ex}");
             }
         }
 
@@ -759,11 +759,11 @@ namespace UniversalCartHitch.Stacking
                 }
                 else if (playerInWay != null)
                 {
-                    Logger.LogInfo($"Stack refused for {Describe(released)}: {playerInWay} is in or on the lower cart.");
+                    UniversalCartHitch.Logger.LogInfo($"Stack refused for {Describe(released)}: {playerInWay} is in or on the lower cart.");
                 }
                 else if (blockedByCargo)
                 {
-                    Logger.LogInfo($"Stack refused for {Describe(released)}: something in the lower cart is in the way.");
+                    UniversalCartHitch.Logger.LogInfo($"Stack refused for {Describe(released)}: something in the lower cart is in the way.");
                 }
             }
             Scratch.Clear();
@@ -959,7 +959,7 @@ namespace UniversalCartHitch.Stacking
             body.useGravity = false;
             IgnoreCollisions(mount);
             HoldUpperBody(mount, body);
-            Logger.LogInfo($"Stack LOADING: {Describe(upper)} is being lifted onto {Describe(mount.Cart)}.");
+            UniversalCartHitch.Logger.LogInfo($"Stack LOADING: {Describe(upper)} is being lifted onto {Describe(mount.Cart)}.");
             Changed?.Invoke();
         }
 
@@ -1040,7 +1040,7 @@ namespace UniversalCartHitch.Stacking
             mount.OffSeatTime = 0f;
             mount.LastLowerVelocity = lowerBody.linearVelocity;
 
-            Logger.LogInfo($"Stack LOCKED: {Describe(upper)} on {Describe(mount.Cart)} (upper cart {body.mass:F1} kg, lower cart {lowerBody.mass:F1} kg).");
+            UniversalCartHitch.Logger.LogInfo($"Stack LOCKED: {Describe(upper)} on {Describe(mount.Cart)} (upper cart {body.mass:F1} kg, lower cart {lowerBody.mass:F1} kg).");
             Changed?.Invoke();
         }
 
@@ -1104,7 +1104,7 @@ namespace UniversalCartHitch.Stacking
             }
             catch (Exception ex)
             {
-                Logger.LogError($"Error while holding a stack together: {ex}");
+                UniversalCartHitch.Logger.LogError($"Error while holding a stack together: {ex}");
             }
         }
 
@@ -1225,7 +1225,7 @@ namespace UniversalCartHitch.Stacking
                 {
                     // At most one obstacle message per second across all stackers.
                     _nextObstacleLog = Time.time + 1f;
-                    Logger.LogDebug($"Stack on {Describe(mount.Cart)}: upper cart held {distance:F2} m off its seat by {blocker}; lower cart held back with it.");
+                    UniversalCartHitch.Logger.LogDebug($"Stack on {Describe(mount.Cart)}: upper cart held {distance:F2} m off its seat by {blocker}; lower cart held back with it.");
                 }
             }
 
@@ -1587,7 +1587,7 @@ namespace UniversalCartHitch.Stacking
             }
             // At most one strain warning per 0.5 s across all stackers.
             _nextStrainLog = Time.time + 0.5f;
-            Logger.LogWarning($"Stack strain on {Describe(mount.Cart)}: {what}.");
+            UniversalCartHitch.Logger.LogWarning($"Stack strain on {Describe(mount.Cart)}: {what}.");
         }
 
         private static void TickUnloading(StackerMount mount)
@@ -1610,7 +1610,7 @@ namespace UniversalCartHitch.Stacking
             // skipping the rise, and the stacker locks the cart again.
             if (timedOut)
             {
-                Logger.LogWarning($"Stack release of {Describe(upper)} did not finish in time; putting it back on {Describe(mount.Cart)}.");
+                UniversalCartHitch.Logger.LogWarning($"Stack release of {Describe(upper)} did not finish in time; putting it back on {Describe(mount.Cart)}.");
                 mount.Phase = StackPhase.Loading;
                 mount.Waypoint = 1;
                 mount.PhaseStarted = Time.time;
@@ -1633,7 +1633,7 @@ namespace UniversalCartHitch.Stacking
 
             if (Drive(mount, upper.Rigidbody, restPosition, currentRotation, false))
             {
-                Logger.LogInfo($"Stack RELEASED: {Describe(upper)} is back on the ground beside {Describe(mount.Cart)}.");
+                UniversalCartHitch.Logger.LogInfo($"Stack RELEASED: {Describe(upper)} is back on the ground beside {Describe(mount.Cart)}.");
                 // A null problem marks a normal finish, so DropUpper logs no warning.
                 DropUpper(mount, null);
             }
@@ -1717,7 +1717,7 @@ namespace UniversalCartHitch.Stacking
             HitchableObject upper = mount.Upper;
             if (problem != null && upper != null)
             {
-                Logger.LogWarning($"Stack on {Describe(mount.Cart)} let go of {Describe(upper)}: {problem}.");
+                UniversalCartHitch.Logger.LogWarning($"Stack on {Describe(mount.Cart)} let go of {Describe(upper)}: {problem}.");
             }
             FreeUpper(mount, restoreCollisionsNow: false);
             Changed?.Invoke();
@@ -1821,7 +1821,7 @@ namespace UniversalCartHitch.Stacking
                 FreeUpper(mount, restoreCollisionsNow: false);
             }
             MountList.Remove(mount);
-            Logger.LogInfo($"Stacker REMOVED from {Describe(mount.Cart)} | reason: {reason} | {MountList.Count} stacker(s) installed.");
+            UniversalCartHitch.Logger.LogInfo($"Stacker REMOVED from {Describe(mount.Cart)} | reason: {reason} | {MountList.Count} stacker(s) installed.");
             // Only the host hands the item back. A replica has no say over it.
             if (giveItemBack && !mount.IsReplica)
             {
@@ -1855,7 +1855,7 @@ namespace UniversalCartHitch.Stacking
             }
             catch (Exception ex)
             {
-                Logger.LogWarning($"Could not give a Cart Stacker item back: {ex.Message}");
+                UniversalCartHitch.Logger.LogWarning($"Could not give a Cart Stacker item back: {ex.Message}");
             }
         }
 

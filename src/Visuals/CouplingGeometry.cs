@@ -35,7 +35,7 @@ namespace UniversalCartHitch.Visuals
             // collar in HookSteel continues.
             builder.Lathe(
                 [new(0.014f, 0.045f), new(BallRadius, 0.026f)],
-                Round, capStart: false);
+                Round, smooth: false);
             return builder;
         }
 
@@ -59,7 +59,7 @@ namespace UniversalCartHitch.Visuals
             {
                 foreach (float cornerY in heights)
                 {
-                    builder.Lathe(bolt, 6, capStart: false, offset: new(cornerX, cornerY, 0f));
+                    builder.Lathe(bolt, 6, smooth: false, offset: new(cornerX, cornerY, 0f));
                 }
             }
 
@@ -73,7 +73,7 @@ namespace UniversalCartHitch.Visuals
                     new(0.048f, 0.018f),
                     new(0.062f, 0.018f),
                 ],
-                Round, capStart: false);
+                Round, smooth: false);
             // BallCenterZ is also where CreateHook places BarAttach, so the bar ends on the ball
             // centre.
             builder.Sphere(BallCenterZ, BallRadius, Round, 14);
@@ -95,7 +95,7 @@ namespace UniversalCartHitch.Visuals
                     new(0.060f, 0.028f),
                     new(0.060f, TubeRadius),
                 ],
-                Round, capStart: false);
+                Round, smooth: false);
             return builder;
         }
 
@@ -115,7 +115,7 @@ namespace UniversalCartHitch.Visuals
                     new(0.072f, 0.033f),
                     new(0.072f, TubeRadius),
                 ],
-                Round, capStart: false);
+                Round, smooth: false);
             return builder;
         }
 
@@ -124,7 +124,7 @@ namespace UniversalCartHitch.Visuals
         {
             MeshBuilder builder = new();
             // Unit length means a Z scale equals the bar length.
-            builder.Lathe([new(0f, TubeRadius), new(1f, TubeRadius)], Round, capStart: false);
+            builder.Lathe([new(0f, TubeRadius), new(1f, TubeRadius)], Round, smooth: false);
             return builder;
         }
     }

@@ -316,7 +316,7 @@ namespace UniversalCartHitch.Visuals
         {
             Quaternion up = mount.Space.rotation;
             // Back-end hooks are turned 180 degrees about Y to face the other way.
-            return end == HitchEnd.Back ? up * Quaternion.Euler(0f, 180f, 0f) : up;
+            return end == HitchEnd.Rear ? up * Quaternion.Euler(0f, 180f, 0f) : up;
         }
 
         private static Transform Adopt(GameObject part, Transform parent)

@@ -1,0 +1,196 @@
+// The start: does BepInEx's part (loads the plug-in onto a GameObject with its config file and
+// log) and the game's part (a run, levels, the local player, the frames), then reads commands.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using HarmonyLib;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace Example
+{
+    public static class Program
+    {
+        private static readonly Dictionary<string, GameObject> Labels = new(StringComparer.OrdinalIgnoreCase);
+
+        public static int Main(string[] args)
+        {
+            string configDir = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
+            string file = null;
+            int seed = 1;
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (args[i] == "--config") configDir = args[++i];
+                else if (args[i] == "--seed") seed = int.Parse(args[++i], CultureInfo.InvariantCulture);
+                else file = args[i];
+            }
+            UnityEngine.Random.InitState(seed);
+
+            // BepInEx's part: the config folder, a manager object that outlives scenes, the plug-in.
+            BepInEx.Paths.ConfigPath = configDir;
+            var manager = new GameObject("BepInEx_Manager");
+            Object.DontDestroyOnLoad(manager);
+            Console.WriteLine("[Info   :   BepInEx] Loading [Universal Cart Attachments 1.0.0]");
+            manager.AddComponent<UniversalCartHitch.UniversalCartHitch>();
+
+            // The game's part: a run starts on its first level.
+            GameWorld.StartRun();
+            EngineLoop.Frame();
+
+            TextReader input = file == null || file == "-" ? Console.In : new StreamReader(file);
+            string line;
+            int lineNo = 0;
+            while ((line = input.ReadLine()) != null)
+            {
+                lineNo++;
+                line = line.Trim();
+                if (line.Length == 0 || line.StartsWith("#")) continue;
+                Console.WriteLine("> " + line);
+                if (line == "quit") break;
+                try
+                {
+                    Run(line.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+                }
+                catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException || e is KeyNotFoundException)
+                {
+                    Console.WriteLine($"example: line {lineNo}: {e.Message}");
+                }
+            }
+            return 0;
+        }
+
+        private static void Run(string[] a)
+        {
+            switch (a[0])
+            {
+                case "level": GameWorld.LoadLevel(); break;
+                case "shop": GameWorld.LoadShop(); break;
+                case "changelevel": GameWorld.ChangeLevel(); break;
+                case "spawn": Spawn(a); break;
+                case "item":
+                    // item <label> x y z <name...>
+                    Label(a[1], GameWorld.SpawnItem(string.Join(" ", a.Skip(5)), Vec(a, 2)));
+                    break;
+                case "player": GameWorld.MovePlayer(Vec(a, 1)); break;
+                case "aim": GameWorld.Aim(a.Length == 2 ? Center(Find(a[1])) : Vec(a, 1)); break;
+                case "grab": GameWorld.Grab(Find(a[1])); break;
+                case "letgo": GameWorld.Release(); break;
+                case "press":
+                    Input.SimulateKey(Key(a[1]), true);
+                    EngineLoop.Frame();
+                    Input.SimulateKey(Key(a[1]), false);
+                    break;
+                case "hold":
+                    Input.SimulateKey(Key(a[1]), true);
+                    EngineLoop.Run(Num(a[2]));
+                    Input.SimulateKey(Key(a[1]), false);
+                    break;
+                case "keydown": Input.SimulateKey(Key(a[1]), true); break;
+                case "keyup": Input.SimulateKey(Key(a[1]), false); break;
+                case "scroll": Input.SimulateScroll(Num(a[1])); break;
+                case "move": GameWorld.Move(Find(a[1]), Vec(a, 2)); break;
+                case "push": GameWorld.Push(Find(a[1]), Vec(a, 2)); break;
+                case "drive": GameWorld.Drive(Find(a[1]).GetComponent<ItemVehicle>(), Num(a[2])); break;
+                case "buy": Console.WriteLine("buy: " + (GameWorld.Buy(string.Join(" ", a.Skip(1))) ? "bought" : "refused")); break;
+                case "stow": Console.WriteLine("stow: " + (GameWorld.Stow(Find(a[1])) ? "stowed" : "refused")); break;
+                case "kill": GameWorld.KillPlayer(a.Length > 1 ? Find(a[1]).GetComponentInParent<EnemyParent>() : null); break;
+                case "revive": GameWorld.Revive(); break;
+                case "wait": EngineLoop.Run(Num(a[1])); return;
+                case "dump": Dump(a.Length > 1 ? a[1] : null); return;
+                case "patches": Patches(); return;
+                default: throw new ArgumentException("unknown command " + a[0]);
+            }
+            EngineLoop.Frame();
+        }
+
+        private static void Spawn(string[] a)
+        {
+            // spawn <kind> <label> x y z [yaw]
+            Vector3 at = Vec(a, 3);
+            float yaw = a.Length > 6 ? Num(a[6]) : 0f;
+            Component made = a[1] switch
+            {
+                "cart" => GameWorld.SpawnCart(at, false, yaw),
+                "pocket" => GameWorld.SpawnCart(at, true, yaw),
+                "scout" => GameWorld.SpawnVehicle(at, VehicleKind.Scout, yaw),
+                "hauler" => GameWorld.SpawnVehicle(at, VehicleKind.Hauler, yaw),
+                "valuable" => GameWorld.SpawnValuable(at),
+                "huntsman" => GameWorld.SpawnHuntsman(at, yaw),
+                _ => throw new ArgumentException("unknown kind " + a[1]),
+            };
+            Label(a[2], made.gameObject);
+        }
+
+        private static void Label(string label, GameObject go)
+        {
+            if (go == null) throw new ArgumentException("nothing spawned for " + label);
+            Labels[label] = go;
+            Console.WriteLine($"spawned {label}: {go.name} at {go.transform.position}");
+        }
+
+        /// <summary>A label given at spawn, else the first live object with that name.</summary>
+        private static GameObject Find(string name)
+        {
+            if (Labels.TryGetValue(name, out GameObject go) && go != null) return go;
+            return Resources.FindObjectsOfTypeAll<GameObject>().FirstOrDefault(g => g.name == name)
+                   ?? throw new ArgumentException("no object " + name);
+        }
+
+        private static Vector3 Center(GameObject go)
+        {
+            Collider[] colliders = go.GetComponentsInChildren<Collider>();
+            if (colliders.Length == 0) return go.transform.position;
+            Bounds b = colliders[0].bounds;
+            foreach (Collider c in colliders) b.Encapsulate(c.bounds);
+            return b.center;
+        }
+
+        private static void Dump(string filter)
+        {
+            foreach (GameObject go in Resources.FindObjectsOfTypeAll<GameObject>())
+            {
+                string path = PathOf(go.transform);
+                if (filter != null && path.IndexOf(filter, StringComparison.OrdinalIgnoreCase) < 0) continue;
+                var sb = new StringBuilder($"{path} [{(go.activeInHierarchy ? "active" : "inactive")}] {go.transform.position}");
+                foreach (Component c in go.GetComponents<Component>())
+                {
+                    if (c is Transform) continue;
+                    sb.Append(' ').Append(c.GetType().Name);
+                    if (c is TMPro.TMP_Text t && !string.IsNullOrEmpty(t.text)) sb.Append($" \"{t.text}\"");
+                    if (c is UnityEngine.UI.Text u && !string.IsNullOrEmpty(u.text)) sb.Append($" \"{u.text}\"");
+                }
+                Console.WriteLine(sb.ToString());
+            }
+        }
+
+        private static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
+
+        /// <summary>Each [HarmonyPatch] class of the plug-in and whether its target carries its patch.</summary>
+        private static void Patches()
+        {
+            int applied = 0, missing = 0;
+            foreach (Type type in typeof(UniversalCartHitch.UniversalCartHitch).Assembly.GetTypes())
+            {
+                if (!type.GetCustomAttributes(typeof(HarmonyPatch), false).Any()) continue;
+                List<System.Reflection.MethodInfo> done = type.GetMethods(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)
+                    .Where(m => m.GetCustomAttributes(true).Any(x => x is HarmonyPrefix || x is HarmonyPostfix || x is HarmonyTranspiler || x is HarmonyFinalizer)
+                                || new[] { "Prefix", "Postfix", "Transpiler", "Finalizer" }.Contains(m.Name)).ToList();
+                bool ok = done.Count > 0 && done.All(m => Harmony.GetAllPatchedMethods().Any(p =>
+                    Harmony.GetPatchInfo(p) is Patches info
+                    && info.Prefixes.Concat(info.Postfixes).Concat(info.Transpilers).Concat(info.Finalizers).Any(x => x.PatchMethod == m)));
+                Console.WriteLine($"patch {type.FullName}: {(ok ? "applied" : "NOT applied")}");
+                if (ok) applied++; else missing++;
+            }
+            Console.WriteLine($"patches: {applied} applied, {missing} not applied");
+        }
+
+        private static Vector3 Vec(string[] a, int i) => new(Num(a[i]), Num(a[i + 1]), Num(a[i + 2]));
+
+        private static float Num(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+
+        private static KeyCode Key(string s) => (KeyCode)Enum.Parse(typeof(KeyCode), s, true);
+    }
+}

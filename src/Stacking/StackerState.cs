@@ -1,0 +1,19 @@
+namespace UniversalCartHitch.Stacking
+{
+    /// <summary>
+    /// One stacker as the host announces it: what <see cref="StackerManager.Snapshot"/> sends and
+    /// <see cref="StackerManager.ApplyRemoteState"/> applies. View ids are 0 for "none".
+    /// </summary>
+    internal sealed class StackerState
+    {
+        internal int Id { get; set; }
+        internal int CartView { get; set; }
+
+        /// <summary>+1 for the right-hand end, -1 for the left-hand end.</summary>
+        internal int Side { get; set; }
+
+        internal int ItemView { get; set; }
+        internal int UpperView { get; set; }
+        internal StackPhase Phase { get; set; }
+    }
+}

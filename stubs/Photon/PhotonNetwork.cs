@@ -1,0 +1,48 @@
+// Stand-in for Photon.Pun.PhotonNetwork: offline by default - one room holding only the local player, who is master.
+using ExitGames.Client.Photon;
+using Photon.Realtime;
+using System.Linq;
+
+namespace Photon.Pun
+{
+    public static class PhotonNetwork
+    {
+        // Declared first: static initialisers run in this order and the room needs the local player.
+        public static Player LocalPlayer { get; } = new Player("", 1, true);
+        public static LoadBalancingClient NetworkingClient { get; } = new LoadBalancingClient();
+
+        private static bool _offlineMode = true;
+        private static Room _offlineRoom = NewOfflineRoom();
+
+        /// <summary>True (the default): a one-player room exists; false: not connected, no room.</summary>
+        public static bool OfflineMode
+        {
+            get => _offlineMode;
+            set
+            {
+                _offlineMode = value;
+                _offlineRoom = value ? NewOfflineRoom() : null;
+            }
+        }
+
+        public static Room CurrentRoom => _offlineRoom;
+        public static bool InRoom => CurrentRoom != null;
+        public static Player MasterClient => CurrentRoom?.GetPlayer(CurrentRoom.MasterClientId);
+        public static bool IsMasterClient => OfflineMode || (MasterClient != null && MasterClient == LocalPlayer);
+        public static Player[] PlayerListOthers =>
+            CurrentRoom == null ? new Player[0] : CurrentRoom.Players.Values.Where(p => !p.IsLocal).OrderBy(p => p.ActorNumber).ToArray();
+
+        /// <summary>Sends an event to the room. Offline there is nobody else, so nothing is delivered.</summary>
+        public static bool RaiseEvent(byte eventCode, object eventContent, RaiseEventOptions raiseEventOptions, SendOptions sendOptions)
+        {
+            return InRoom;
+        }
+
+        private static Room NewOfflineRoom()
+        {
+            var room = new Room("OfflineRoom", LocalPlayer.ActorNumber);
+            room.Players[LocalPlayer.ActorNumber] = LocalPlayer;
+            return room;
+        }
+    }
+}

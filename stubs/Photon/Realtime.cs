@@ -1,0 +1,56 @@
+// Stand-in for Photon.Realtime's Player, Room, LoadBalancingClient and event options (offline: one local player).
+using System;
+using System.Collections.Generic;
+using ExitGames.Client.Photon;
+
+namespace Photon.Realtime
+{
+    public class Player
+    {
+        public Player(string nickName, int actorNumber, bool isLocal)
+        {
+            NickName = nickName;
+            ActorNumber = actorNumber;
+            IsLocal = isLocal;
+        }
+
+        public int ActorNumber { get; }
+        public string NickName { get; set; }
+        public bool IsLocal { get; }
+        public bool IsMasterClient => Photon.Pun.PhotonNetwork.MasterClient == this;
+    }
+
+    public class Room
+    {
+        public Room(string name, int masterClientId)
+        {
+            Name = name;
+            MasterClientId = masterClientId;
+        }
+
+        public string Name { get; }
+        public int MasterClientId { get; set; }
+        public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
+
+        public Player GetPlayer(int id) => Players.TryGetValue(id, out var player) ? player : null;
+    }
+
+    public class LoadBalancingClient
+    {
+        /// <summary>Raised for every event received from the room; nothing arrives while offline.</summary>
+        public event Action<EventData> EventReceived;
+    }
+
+    public enum ReceiverGroup : byte
+    {
+        Others = 0,
+        All = 1,
+        MasterClient = 2,
+    }
+
+    public class RaiseEventOptions
+    {
+        public ReceiverGroup Receivers;
+        public int[] TargetActors;
+    }
+}

@@ -1,0 +1,27 @@
+// Stand-in for Unity Input System's InputAction and InputBinding (the binding paths only).
+using System.Collections.Generic;
+
+namespace UnityEngine.InputSystem
+{
+    public struct InputBinding
+    {
+        public string path;
+        public string overridePath;
+
+        public string effectivePath => string.IsNullOrEmpty(overridePath) ? path : overridePath;
+    }
+
+    public sealed class InputAction
+    {
+        private readonly List<InputBinding> _bindings = new List<InputBinding>();
+
+        public string name { get; }
+        public IReadOnlyList<InputBinding> bindings => _bindings;
+
+        public InputAction(string name = null, string binding = null)
+        {
+            this.name = name;
+            if (!string.IsNullOrEmpty(binding)) _bindings.Add(new InputBinding { path = binding });
+        }
+    }
+}

@@ -1,0 +1,21 @@
+// Stand-in for UnityEngine's RenderSettings and QualitySettings (plain values).
+namespace UnityEngine
+{
+    public enum ShadowQuality
+    {
+        Disable = 0,
+        HardOnly = 1,
+        All = 2,
+    }
+
+    public static class RenderSettings
+    {
+        public static bool fog = true;
+    }
+
+    public static class QualitySettings
+    {
+        public static ShadowQuality shadows = ShadowQuality.All;
+        public static int pixelLightCount = 2;
+    }
+}

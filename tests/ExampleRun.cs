@@ -1,0 +1,34 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace UniversalCartHitch.Tests
+{
+    /// <summary>Starts the example (the plug-in loaded as BepInEx does) in its own process, so each
+    /// test gets fresh static state, and returns what it printed.</summary>
+    internal static class ExampleRun
+    {
+        internal static string NewConfigDir() => Directory.CreateTempSubdirectory("uch-cfg-").FullName;
+
+        internal static string Run(string commands, string configDir = null)
+        {
+            var start = new ProcessStartInfo("dotnet")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                WorkingDirectory = AppContext.BaseDirectory,
+            };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Example.dll"));
+            start.ArgumentList.Add("--config");
+            start.ArgumentList.Add(configDir ?? NewConfigDir());
+            using Process process = Process.Start(start);
+            process.StandardInput.Write(commands);
+            process.StandardInput.Close();
+            var error = process.StandardError.ReadToEndAsync();
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return output + error.Result;
+        }
+    }
+}
