@@ -24,8 +24,6 @@ namespace UnityEngine
             set => m_Distance = value;
         }
 
-        public float GetDistanceToPoint(Vector3 point) => Vector3.Dot(m_Normal, point) + m_Distance;
-
         // Distance along the ray to the plane; false when parallel or behind the origin (enter is then
         // 0 or the negative distance, as in Unity).
         public bool Raycast(Ray ray, out float enter)
