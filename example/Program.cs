@@ -90,7 +90,12 @@ namespace Example
                     break;
                 case "keydown": Input.SimulateKey(Key(a[1]), true); break;
                 case "keyup": Input.SimulateKey(Key(a[1]), false); break;
-                case "scroll": Input.SimulateScroll(Num(a[1])); break;
+                case "scroll":
+                    // Prints what the game's own input reads in that frame.
+                    Input.SimulateScroll(Num(a[1]));
+                    EngineLoop.Frame();
+                    Console.WriteLine(FormattableString.Invariant($"scroll: the game reads {InputManager.instance.GetScrollY():F2}, pull/push {InputManager.instance.KeyPullAndPush():F2}"));
+                    return;
                 case "move": GameWorld.Move(Find(a[1]), Vec(a, 2)); break;
                 case "push": GameWorld.Push(Find(a[1]), Vec(a, 2)); break;
                 case "drive": GameWorld.Drive(Find(a[1]).GetComponent<ItemVehicle>(), Num(a[2])); break;
@@ -99,7 +104,7 @@ namespace Example
                 case "kill": GameWorld.KillPlayer(a.Length > 1 ? Find(a[1]).GetComponentInParent<EnemyParent>() : null); break;
                 case "revive": GameWorld.Revive(); break;
                 case "wait": EngineLoop.Run(Num(a[1])); return;
-                case "dump": Dump(a.Length > 1 ? a[1] : null); return;
+                case "dump": Dump(a.Length > 1 ? string.Join(" ", a.Skip(1)) : null); return;
                 case "patches": Patches(); return;
                 default: throw new ArgumentException("unknown command " + a[0]);
             }
@@ -161,6 +166,7 @@ namespace Example
                     sb.Append(' ').Append(c.GetType().Name);
                     if (c is TMPro.TMP_Text t && !string.IsNullOrEmpty(t.text)) sb.Append($" \"{t.text}\"");
                     if (c is UnityEngine.UI.Text u && !string.IsNullOrEmpty(u.text)) sb.Append($" \"{u.text}\"");
+                    if (c is HurtCollider h) sb.Append($" (ignores: {string.Join(", ", h.ignoreObjects.Where(o => o != null).Select(o => o.name))})");
                 }
                 Console.WriteLine(sb.ToString());
             }

@@ -8,7 +8,21 @@ namespace UniversalCartHitch.Tests
     /// test gets fresh static state, and returns what it printed.</summary>
     internal static class ExampleRun
     {
-        internal static string NewConfigDir() => Directory.CreateTempSubdirectory("uch-cfg-").FullName;
+        /// <summary>A fresh config folder; settings, if given, are the start of the plug-in's .cfg
+        /// file (e.g. "[Debug]\nVerboseLogging = true").</summary>
+        internal static string NewConfigDir(string settings = null)
+        {
+            string dir = Directory.CreateTempSubdirectory("uch-cfg-").FullName;
+            if (settings != null)
+            {
+                File.WriteAllText(Path.Combine(dir, "Torvono.UniversalCartHitch.cfg"), settings + "\n");
+            }
+            return dir;
+        }
+
+        /// <summary>Runs the commands with info lines shown (VerboseLogging) and the dev keys on.</summary>
+        internal static string RunVerbose(string commands) =>
+            Run(commands, NewConfigDir("[Debug]\nVerboseLogging = true\nDeveloperMode = true"));
 
         internal static string Run(string commands, string configDir = null)
         {

@@ -118,20 +118,23 @@ internal static class GameContent
         cart.isSmallCart = small;
         var t = root.transform;
         float w = size.x, h = size.y, l = size.z, wheel = h * 0.12f, floor = wheel * 2f, wall = 0.04f;
+        // The origin sits halfway up the body, as the game's carts have it (the hook heights are
+        // measured from it), so every part is placed y0 below its height above the ground.
+        float y0 = -h * 0.5f;
 
-        cart.cartMesh = Visual("Cart Mesh", t, new Vector3(0f, floor + (h - floor) * 0.5f, 0f), new Vector3(w, h - floor, l), root.layer)
+        cart.cartMesh = Visual("Cart Mesh", t, new Vector3(0f, y0 + floor + (h - floor) * 0.5f, 0f), new Vector3(w, h - floor, l), root.layer)
             .GetComponent<MeshRenderer>();
-        Solid("Cart Bottom", t, new Vector3(0f, floor + wall * 0.5f, 0f), new Vector3(w, wall, l), root.layer);
-        Solid("Cart Side Left", t, new Vector3(-w * 0.5f + wall * 0.5f, floor + (h - floor) * 0.5f, 0f), new Vector3(wall, h - floor, l), root.layer);
-        Solid("Cart Side Right", t, new Vector3(w * 0.5f - wall * 0.5f, floor + (h - floor) * 0.5f, 0f), new Vector3(wall, h - floor, l), root.layer);
-        Solid("Cart Front", t, new Vector3(0f, floor + (h - floor) * 0.5f, l * 0.5f - wall * 0.5f), new Vector3(w, h - floor, wall), root.layer);
-        Solid("Cart Back", t, new Vector3(0f, floor + (h - floor) * 0.5f, -l * 0.5f + wall * 0.5f), new Vector3(w, h - floor, wall), root.layer);
-        Solid("Cart Handle Bar", t, new Vector3(0f, h, -l * 0.5f - 0.08f), new Vector3(w * 0.8f, 0.04f, 0.04f), root.layer);
+        Solid("Cart Bottom", t, new Vector3(0f, y0 + floor + wall * 0.5f, 0f), new Vector3(w, wall, l), root.layer);
+        Solid("Cart Side Left", t, new Vector3(-w * 0.5f + wall * 0.5f, y0 + floor + (h - floor) * 0.5f, 0f), new Vector3(wall, h - floor, l), root.layer);
+        Solid("Cart Side Right", t, new Vector3(w * 0.5f - wall * 0.5f, y0 + floor + (h - floor) * 0.5f, 0f), new Vector3(wall, h - floor, l), root.layer);
+        Solid("Cart Front", t, new Vector3(0f, y0 + floor + (h - floor) * 0.5f, l * 0.5f - wall * 0.5f), new Vector3(w, h - floor, wall), root.layer);
+        Solid("Cart Back", t, new Vector3(0f, y0 + floor + (h - floor) * 0.5f, -l * 0.5f + wall * 0.5f), new Vector3(w, h - floor, wall), root.layer);
+        Solid("Cart Handle Bar", t, new Vector3(0f, y0 + h, -l * 0.5f - 0.08f), new Vector3(w * 0.8f, 0.04f, 0.04f), root.layer);
 
-        cart.inCart = Empty("In Cart", t, new Vector3(0f, floor + (h - floor) * 0.5f, 0f));
+        cart.inCart = Empty("In Cart", t, new Vector3(0f, y0 + floor + (h - floor) * 0.5f, 0f));
         cart.inCart.localScale = new Vector3(w - 2f * wall, h - floor, l - 2f * wall);
-        cart.handlePoint = Empty("Handle Point", t, new Vector3(0f, h, -l * 0.5f - 0.08f));
-        cart.cartGrabPoint = Empty("Cart Grab Point", t, new Vector3(0f, h, -l * 0.5f - 0.1f));
+        cart.handlePoint = Empty("Handle Point", t, new Vector3(0f, y0 + h, -l * 0.5f - 0.08f));
+        cart.cartGrabPoint = Empty("Cart Grab Point", t, new Vector3(0f, y0 + h, -l * 0.5f - 0.1f));
 
         int wheels = LayerMask.NameToLayer("CartWheels");
         foreach (var corner in new[] { new Vector2(-1f, 1f), new Vector2(1f, 1f), new Vector2(-1f, -1f), new Vector2(1f, -1f) })
@@ -139,7 +142,7 @@ internal static class GameContent
             var wheelObject = new GameObject("Capsule Wheel");
             wheelObject.layer = wheels;
             wheelObject.transform.SetParent(t, false);
-            wheelObject.transform.localPosition = new Vector3(corner.x * (w * 0.5f - wheel), wheel, corner.y * (l * 0.5f - wheel));
+            wheelObject.transform.localPosition = new Vector3(corner.x * (w * 0.5f - wheel), y0 + wheel, corner.y * (l * 0.5f - wheel));
             var capsule = wheelObject.AddComponent<CapsuleCollider>();
             capsule.radius = wheel;
             capsule.height = wheel * 2f;

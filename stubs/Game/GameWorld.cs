@@ -99,7 +99,15 @@ public static class GameWorld
     /// <summary>A large C.A.R.T. ("Item Cart Medium") or a pocket C.A.R.T. ("Item Cart Small"), standing on the floor at a point.</summary>
     public static PhysGrabCart SpawnCart(Vector3 position, bool pocket, float yaw = 0f)
     {
-        return SpawnItem(pocket ? GameContent.PocketCart : GameContent.LargeCart, position, yaw).GetComponent<PhysGrabCart>();
+        var cart = SpawnItem(pocket ? GameContent.PocketCart : GameContent.LargeCart, position, yaw).GetComponent<PhysGrabCart>();
+        // The cart's origin is halfway up its body: lift it until its wheels touch the point.
+        float bottom = float.MaxValue;
+        foreach (var collider in cart.GetComponentsInChildren<Collider>())
+        {
+            bottom = Mathf.Min(bottom, collider.bounds.min.y);
+        }
+        cart.transform.position += Vector3.up * (position.y - bottom);
+        return cart;
     }
 
     /// <summary>A Semiscooter: the Scout ("Semiscooter Scout") or the Hauler ("Semiscooter Small Hauler").</summary>
