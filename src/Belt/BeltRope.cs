@@ -677,9 +677,7 @@ namespace UniversalCartHitch.Belt
                 return true;
             }
             float span = Vector3.Distance(waist, clamp);
-            // Sag uses a parabola approximation, sqrt(3·span·slack/8), capped at 1.5 m. For
-            // example, a span of 2 m with a 2.5 m rope gives sqrt(0.375) ≈ 0.61 m.
-            float sag = Mathf.Min(1.5f, Mathf.Sqrt(3f * Mathf.Max(span, 0.05f) * Mathf.Max(0f, belt.Length - span) / 8f));
+            float sag = Sag(belt, span);
             Vector3 previous = waist;
             for (int i = 1; i <= 10; i++)
             {
@@ -696,6 +694,16 @@ namespace UniversalCartHitch.Belt
                 previous = point;
             }
             return false;
+        }
+
+        /// <summary>
+        /// How far a slack rope hangs below the straight line at its middle. Sag uses a parabola
+        /// approximation, sqrt(3·span·slack/8), capped at 1.5 m. For example, a span of 2 m with a
+        /// 2.5 m rope gives sqrt(0.375) ≈ 0.61 m.
+        /// </summary>
+        internal static float Sag(WornBelt belt, float span)
+        {
+            return Mathf.Min(1.5f, Mathf.Sqrt(3f * Mathf.Max(span, 0.05f) * Mathf.Max(0f, belt.Length - span) / 8f));
         }
 
         private static bool PointNear(Ray ray, Vector3 point, float limit, float radius)

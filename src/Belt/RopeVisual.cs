@@ -16,8 +16,6 @@ namespace UniversalCartHitch.Belt
         private const int Sides = 6;
         /// <summary>Matches the knot of rope on the clamp (BeltModel.BuildClamp).</summary>
         private const float Radius = 0.009f;
-        /// <summary>The deepest sag drawn, as in BeltRope.IsAimedAt.</summary>
-        private const float MaxSag = 1.5f;
 
         private WornBelt _belt;
         private Mesh _mesh;
@@ -60,8 +58,7 @@ namespace UniversalCartHitch.Belt
 
             Vector3 along = clamp - waist;
             float span = along.magnitude;
-            // Parabola approximation: a 2 m span with a 2.5 m rope sags about 0.61 m.
-            float sag = Mathf.Min(MaxSag, Mathf.Sqrt(3f * Mathf.Max(span, 0.05f) * Mathf.Max(0f, _belt.Length - span) / 8f));
+            float sag = BeltRope.Sag(_belt, span);
 
             // The rope hangs in the vertical plane through both ends, so one side axis, square to
             // that plane, serves every ring and the tube never twists. A vertical rope takes
