@@ -178,15 +178,18 @@ namespace Example
         private static void Patches()
         {
             int applied = 0, missing = 0;
+            // Every patch method Harmony has applied, gathered once.
+            var appliedMethods = new HashSet<System.Reflection.MethodInfo>(Harmony.GetAllPatchedMethods()
+                .Select(Harmony.GetPatchInfo)
+                .SelectMany(info => info.Prefixes.Concat(info.Postfixes).Concat(info.Transpilers).Concat(info.Finalizers))
+                .Select(patch => patch.PatchMethod));
             foreach (Type type in typeof(UniversalCartHitch.UniversalCartHitch).Assembly.GetTypes())
             {
                 if (!type.GetCustomAttributes(typeof(HarmonyPatch), false).Any()) continue;
                 List<System.Reflection.MethodInfo> done = type.GetMethods(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)
                     .Where(m => m.GetCustomAttributes(true).Any(x => x is HarmonyPrefix || x is HarmonyPostfix || x is HarmonyTranspiler || x is HarmonyFinalizer)
                                 || new[] { "Prefix", "Postfix", "Transpiler", "Finalizer" }.Contains(m.Name)).ToList();
-                bool ok = done.Count > 0 && done.All(m => Harmony.GetAllPatchedMethods().Any(p =>
-                    Harmony.GetPatchInfo(p) is Patches info
-                    && info.Prefixes.Concat(info.Postfixes).Concat(info.Transpilers).Concat(info.Finalizers).Any(x => x.PatchMethod == m)));
+                bool ok = done.Count > 0 && done.All(appliedMethods.Contains);
                 Console.WriteLine($"patch {type.FullName}: {(ok ? "applied" : "NOT applied")}");
                 if (ok) applied++; else missing++;
             }
