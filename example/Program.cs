@@ -6,6 +6,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using HarmonyLib;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -31,6 +32,7 @@ namespace Example
 
             // BepInEx's part: the config folder, a manager object that outlives scenes, the plug-in.
             BepInEx.Paths.ConfigPath = configDir;
+            Application.persistentDataPath = Path.GetFullPath(Path.Combine(configDir, "..", "persistent"));
             var manager = new GameObject("BepInEx_Manager");
             Object.DontDestroyOnLoad(manager);
             Console.WriteLine("[Info   :   BepInEx] Loading [Universal Cart Attachments 1.0.0]");
@@ -52,7 +54,8 @@ namespace Example
                 if (line == "quit") break;
                 try
                 {
-                    Run(line.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+                    // A "quoted name" is one argument.
+                    Run(Regex.Matches(line, "\"([^\"]*)\"|[^ ]+").Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Value).ToArray());
                 }
                 catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException || e is KeyNotFoundException)
                 {
@@ -100,9 +103,15 @@ namespace Example
                 case "push": GameWorld.Push(Find(a[1]), Vec(a, 2)); break;
                 case "drive": GameWorld.Drive(Find(a[1]).GetComponent<ItemVehicle>(), Num(a[2])); break;
                 case "buy": Console.WriteLine("buy: " + (GameWorld.Buy(string.Join(" ", a.Skip(1))) ? "bought" : "refused")); break;
-                case "stow": Console.WriteLine("stow: " + (GameWorld.Stow(Find(a[1])) ? "stowed" : "refused")); break;
+                case "stow":
+                    // The game stores the item in a frame after the request: print what came of it.
+                    ItemEquippable stowing = GameWorld.Stow(Find(a[1]));
+                    EngineLoop.Frame();
+                    Console.WriteLine("stow: " + (GameWorld.IsStowed(stowing) ? "stowed" : "refused"));
+                    return;
                 case "kill": GameWorld.KillPlayer(a.Length > 1 ? Find(a[1]).GetComponentInParent<EnemyParent>() : null); break;
                 case "revive": GameWorld.Revive(); break;
+                case "menu": GameWorld.Menu(a[1] switch { "open" => true, "close" => false, _ => throw new ArgumentException("menu open|close") }); break;
                 case "wait": EngineLoop.Run(Num(a[1])); return;
                 case "dump": Dump(a.Length > 1 ? string.Join(" ", a.Skip(1)) : null); return;
                 case "patches": Patches(); return;
@@ -136,11 +145,11 @@ namespace Example
             Console.WriteLine($"spawned {label}: {go.name} at {go.transform.position}");
         }
 
-        /// <summary>A label given at spawn, else the first live object with that name.</summary>
+        /// <summary>A label given at spawn, else the first live object with that name, active ones (not prefab copies) first.</summary>
         private static GameObject Find(string name)
         {
             if (Labels.TryGetValue(name, out GameObject go) && go != null) return go;
-            return Resources.FindObjectsOfTypeAll<GameObject>().FirstOrDefault(g => g.name == name)
+            return Resources.FindObjectsOfTypeAll<GameObject>().Where(g => g.name == name).OrderBy(g => !g.activeInHierarchy).FirstOrDefault()
                    ?? throw new ArgumentException("no object " + name);
         }
 

@@ -1,6 +1,7 @@
 // Stand-in for the game's part of a session: what the example calls to start a run, load levels, spawn content and act as the player.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -196,18 +197,32 @@ public static class GameWorld
         RequirePlayer().physGrabber.ReleaseObject();
     }
 
-    /// <summary>Puts an item into the first free inventory spot (ItemEquippable.RequestEquip); false when it cannot be stowed.</summary>
-    public static bool Stow(GameObject item)
+    /// <summary>Asks to put an item into the first free inventory spot (ItemEquippable.RequestEquip); the item asked for, or null when there is none or no free spot.</summary>
+    public static ItemEquippable Stow(GameObject item)
     {
         var player = RequirePlayer();
         var equippable = item != null ? item.GetComponentInParent<ItemEquippable>() : null;
         int spot = Inventory.instance.GetFirstFreeInventorySpotIndex();
         if (equippable == null || spot < 0)
         {
-            return false;
+            return null;
         }
         equippable.RequestEquip(spot, player.photonView.ViewID);
-        return true;
+        return equippable;
+    }
+
+    /// <summary>True when the item is stored (ItemState.Equipped) in an inventory spot.</summary>
+    public static bool IsStowed(ItemEquippable item) => item != null && item.isEquipped && InventoryItems().Contains(item);
+
+    /// <summary>Opens a game menu page (MenuManager.currentMenuPage) or closes the open one.</summary>
+    public static void Menu(bool open)
+    {
+        var menus = MenuManager.instance;
+        if (menus.currentMenuPage != null)
+        {
+            Object.Destroy(menus.currentMenuPage.gameObject);
+        }
+        menus.currentMenuPage = open ? new GameObject("Menu Page").AddComponent<MenuPage>() : null;
     }
 
     /// <summary>Buys an item on a shop shelf (StatsManager.ItemPurchase) and takes it off the shelf; false when none is on sale.</summary>

@@ -1,4 +1,4 @@
-// Stand-in for the game's managers: StatsManager, ShopManager, PunManager, ItemManager, RunManager, LevelGenerator, GameDirector, GameManager, InputManager, MenuManager, AudioManager, Inventory, TruckSafetySpawnPoint, ArenaRace.
+// Stand-in for the game's managers: StatsManager, ShopManager, PunManager, ItemManager, RunManager, LevelGenerator, GameDirector, GameManager, InputManager, MenuManager, MenuPage, AudioManager, Inventory, TruckSafetySpawnPoint, ArenaRace.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -347,7 +347,7 @@ public class MenuManager : MonoBehaviour
     public static MenuManager instance;
 
     /// <summary>The open menu page; null while playing.</summary>
-    public MonoBehaviour currentMenuPage;
+    public MenuPage currentMenuPage;
 
     private void Awake()
     {
@@ -357,6 +357,11 @@ public class MenuManager : MonoBehaviour
     public void MenuEffectClick(MenuClickEffectType type, MonoBehaviour page, float pitch, float volume, bool soundOnly, bool _ignore)
     {
     }
+}
+
+/// <summary>A page of the game's menus (pause, settings...).</summary>
+public class MenuPage : MonoBehaviour
+{
 }
 
 /// <summary>The game's mixer groups (none are built here).</summary>

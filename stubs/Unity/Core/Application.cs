@@ -1,33 +1,18 @@
 // Stand-in for UnityEngine's Application, Debug, Resources and LayerMask (fixed layer table; logs go to stdout as BepInEx prints them).
 using System;
-using System.IO;
 using System.Linq;
 
 namespace UnityEngine
 {
     public static class Application
     {
-        private static string _persistentDataPath;
-
         /// <summary>Raised once per frame by EngineLoop.Frame after LateUpdate.</summary>
         public static event Action onBeforeRender;
 
         public static bool isPlaying => true;
 
-        /// <summary>A temporary folder for this process unless the host sets one.</summary>
-        public static string persistentDataPath
-        {
-            get
-            {
-                if (_persistentDataPath == null)
-                {
-                    _persistentDataPath = Path.Combine(Path.GetTempPath(), "unity-persistent-" + System.Diagnostics.Process.GetCurrentProcess().Id);
-                    Directory.CreateDirectory(_persistentDataPath);
-                }
-                return _persistentDataPath;
-            }
-            set => _persistentDataPath = value;
-        }
+        /// <summary>The folder the host (the example) gives.</summary>
+        public static string persistentDataPath { get; set; }
 
         internal static void RaiseBeforeRender()
         {
