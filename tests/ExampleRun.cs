@@ -12,7 +12,8 @@ namespace UniversalCartHitch.Tests
         /// file (e.g. "[Debug]\nVerboseLogging = true").</summary>
         internal static string NewConfigDir(string settings = null)
         {
-            string dir = Directory.CreateTempSubdirectory("uch-cfg-").FullName;
+            // BepInEx/config in a fresh folder, so the game's data folder beside it is this run's own.
+            string dir = Directory.CreateDirectory(Path.Combine(Directory.CreateTempSubdirectory("uch-").FullName, "config")).FullName;
             if (settings != null)
             {
                 File.WriteAllText(Path.Combine(dir, "Torvono.UniversalCartHitch.cfg"), settings + "\n");
