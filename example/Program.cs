@@ -166,6 +166,8 @@ namespace Example
                     sb.Append(' ').Append(c.GetType().Name);
                     if (c is TMPro.TMP_Text t && !string.IsNullOrEmpty(t.text)) sb.Append($" \"{t.text}\"");
                     if (c is UnityEngine.UI.Text u && !string.IsNullOrEmpty(u.text)) sb.Append($" \"{u.text}\"");
+                    if (c is PhysGrabCart cart) sb.Append($" (cargo: {cart.itemsInCartCount}{string.Concat(cart.itemsInCart.Where(o => o != null).Select(o => ", " + o.name))})");
+                    if (c is PhysGrabObjectImpactDetector d && d.currentCart != null) sb.Append($" (cart: {d.currentCart.name})");
                     if (c is HurtCollider h) sb.Append($" (ignores: {string.Join(", ", h.ignoreObjects.Where(o => o != null).Select(o => o.name))})");
                 }
                 Console.WriteLine(sb.ToString());

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-/// <summary>A cart: counts the grab objects inside its basket and sets its own mass each step.</summary>
+/// <summary>A cart: counts the grab objects in its basket, as their current cart, and sets its own mass each step.</summary>
 public class PhysGrabCart : MonoBehaviour
 {
     public enum State
@@ -13,8 +13,6 @@ public class PhysGrabCart : MonoBehaviour
         Dragged,
         Locked,
     }
-
-    internal static readonly List<PhysGrabCart> carts = new List<PhysGrabCart>();
 
     public bool isSmallCart;
     public State currentState = State.Idle;
@@ -37,12 +35,6 @@ public class PhysGrabCart : MonoBehaviour
     private void Awake()
     {
         itemsInCart = new List<PhysGrabObject>();
-        carts.Add(this);
-    }
-
-    private void OnDestroy()
-    {
-        carts.Remove(this);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -66,23 +58,33 @@ public class PhysGrabCart : MonoBehaviour
         CartMassOverride(physGrabObject.massOriginal);
     }
 
-    /// <summary>Lists the grab objects whose centre lies in the basket.</summary>
+    /// <summary>Lists the grab objects touching the basket and makes this cart their current cart.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ObjectsInCart()
     {
+        foreach (var grab in itemsInCart)
+        {
+            var left = grab != null ? grab.GetComponent<PhysGrabObjectImpactDetector>() : null;
+            if (left != null && left.currentCart == this)
+            {
+                left.currentCart = null;
+            }
+        }
         itemsInCart.Clear();
         if (inCart != null)
         {
-            foreach (var grab in Object.FindObjectsByType<PhysGrabObject>(FindObjectsSortMode.None))
+            foreach (var collider in Physics.OverlapBox(inCart.position, inCart.lossyScale * 0.5f, inCart.rotation, Physics.AllLayers, QueryTriggerInteraction.Ignore))
             {
-                if (grab == physGrabObject)
+                var grab = collider.GetComponentInParent<PhysGrabObject>();
+                if (grab == null || grab == physGrabObject || itemsInCart.Contains(grab))
                 {
                     continue;
                 }
-                var local = inCart.InverseTransformPoint(grab.transform.position);
-                if (Mathf.Abs(local.x) <= 0.5f && Mathf.Abs(local.y) <= 0.5f && Mathf.Abs(local.z) <= 0.5f)
+                itemsInCart.Add(grab);
+                var detector = grab.GetComponent<PhysGrabObjectImpactDetector>();
+                if (detector != null)
                 {
-                    itemsInCart.Add(grab);
+                    detector.currentCart = this;
                 }
             }
         }

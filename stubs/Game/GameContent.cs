@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Photon.Pun;
 using TMPro;
 using UnityEngine;
+using UnityEngine.Rendering.PostProcessing;
 
 internal static class GameContent
 {
@@ -19,6 +20,7 @@ internal static class GameContent
     private static GameObject _valuable;
     private static GameObject _hunter;
     private static int _teammates;
+    private static PostProcessResources _postResources;
 
     /// <summary>The game's own item kinds (the "item folder").</summary>
     internal static List<Item> Items()
@@ -505,6 +507,8 @@ internal static class GameContent
             cameraObject.transform.SetParent(player.transform, false);
             cameraObject.transform.localPosition = new Vector3(0f, 1.6f, 0f);
             cameraObject.AddComponent<Camera>();
+            // The game's camera has a post-processing layer holding the stack's resources.
+            cameraObject.AddComponent<PostProcessLayer>().Init(_postResources ??= ScriptableObject.CreateInstance<PostProcessResources>());
             cameraObject.AddComponent<AudioListener>();
         }
 
@@ -517,11 +521,12 @@ internal static class GameContent
         var botScale = Empty("ANIM BODY BOT SCALE", bot, Vector3.zero);
         var spring = Empty("Player Spring Impulse - Body Bottom", botScale, Vector3.zero);
         Visual("mesh_body_bot", spring, new Vector3(0f, 0.2f, 0f), new Vector3(0.5f, 0.4f, 0.35f), visuals.gameObject.layer);
-        var top = Empty("ANIM BODY TOP", spring, new Vector3(0f, 0.4f, 0f));
+        // The upper-body transform sits in the chest (its middle), where the plug-in wears a BodyCam by default.
+        var top = Empty("ANIM BODY TOP", spring, new Vector3(0f, 0.65f, 0f));
         avatarVisuals.bodyTopUpTransform = top;
         var topScale = Empty("ANIM BODY TOP SCALE", top, Vector3.zero);
-        Visual("mesh_body_top", topScale, new Vector3(0f, 0.25f, 0f), new Vector3(0.5f, 0.5f, 0.35f), visuals.gameObject.layer);
-        var head = Empty("ANIM HEAD TOP", topScale, new Vector3(0f, 0.5f, 0f));
+        Visual("mesh_body_top", topScale, Vector3.zero, new Vector3(0.5f, 0.5f, 0.35f), visuals.gameObject.layer);
+        var head = Empty("ANIM HEAD TOP", topScale, new Vector3(0f, 0.25f, 0f));
         Visual("mesh_head_top", head, new Vector3(0f, 0.15f, 0f), new Vector3(0.45f, 0.3f, 0.4f), visuals.gameObject.layer);
         Empty("Tumble", player.transform, new Vector3(0f, 0.9f, 0f)).gameObject.AddComponent<PlayerTumble>();
 

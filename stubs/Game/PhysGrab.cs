@@ -313,7 +313,7 @@ public class PhysGrabber : MonoBehaviour
     }
 }
 
-/// <summary>Impact handling of a grab object; tracks the cart it is carried in.</summary>
+/// <summary>Impact handling of a grab object; currentCart is set by the cart carrying it (PhysGrabCart.ObjectsInCart).</summary>
 public class PhysGrabObjectImpactDetector : MonoBehaviour
 {
     public PhysGrabObject physGrabObject;
@@ -326,18 +326,10 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour
         physGrabObject = GetComponent<PhysGrabObject>();
     }
 
+    /// <summary>The impact step; impacts and breaking are not rebuilt.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void FixedUpdate()
     {
-        currentCart = null;
-        foreach (var cart in PhysGrabCart.carts)
-        {
-            if (cart != null && cart.physGrabObject != physGrabObject && cart.itemsInCart.Contains(physGrabObject))
-            {
-                currentCart = cart;
-                break;
-            }
-        }
     }
 }
 

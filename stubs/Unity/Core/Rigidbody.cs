@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Rigidbody (velocity, forces and impulses are integrated each fixed step; no gravity, no collision response).
+// Stand-in for UnityEngine.Rigidbody (velocity, forces and impulses are integrated each fixed step; a kinematic body has none and is moved only by script; no gravity, no collision response).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,12 +22,21 @@ namespace UnityEngine
     {
         private Vector3 _velocity, _angularVelocity, _dv, _dw;
         private Vector3? _centerOfMass, _inertiaTensor;
-        private bool _sleeping;
+        private bool _sleeping, _kinematic;
 
         public float mass { get; set; } = 1f;
         public float linearDamping { get; set; }
         public float angularDamping { get; set; } = 0.05f;
-        public bool isKinematic { get; set; }
+        /// <summary>A kinematic body is moved only by script: it keeps no velocity and forces do not act on it.</summary>
+        public bool isKinematic
+        {
+            get => _kinematic;
+            set
+            {
+                _kinematic = value;
+                if (value) _velocity = _angularVelocity = _dv = _dw = Vector3.zero;
+            }
+        }
         public bool useGravity { get; set; } = true;
         public RigidbodyConstraints constraints { get; set; }
         public RigidbodyInterpolation interpolation { get; set; }
@@ -35,8 +44,8 @@ namespace UnityEngine
         public float maxDepenetrationVelocity { get; set; } = 1e32f;
         public Quaternion inertiaTensorRotation { get; set; } = Quaternion.identity;
 
-        public Vector3 linearVelocity { get => _velocity; set { _velocity = value; _sleeping = false; } }
-        public Vector3 angularVelocity { get => _angularVelocity; set { _angularVelocity = value; _sleeping = false; } }
+        public Vector3 linearVelocity { get => _velocity; set { if (_kinematic) return; _velocity = value; _sleeping = false; } }
+        public Vector3 angularVelocity { get => _angularVelocity; set { if (_kinematic) return; _angularVelocity = value; _sleeping = false; } }
 
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
@@ -90,6 +99,7 @@ namespace UnityEngine
 
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
+            if (_kinematic) return;
             _sleeping = false;
             var dt = Time.fixedDeltaTime;
             var m = Math.Max(mass, 1e-7f);
@@ -104,6 +114,7 @@ namespace UnityEngine
 
         public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
         {
+            if (_kinematic) return;
             _sleeping = false;
             var dt = Time.fixedDeltaTime;
             switch (mode)
