@@ -13,7 +13,8 @@ namespace UniversalCartHitch.Tests
         [Fact]
         public void KitOnSaleBoughtAndPlacedInTheTruck()
         {
-            string output = ExampleRun.Run("shop\ndump Item CartCam/CartCam\nbuy Item CartCam\nchangelevel\ndump Item CartCam\n"
+            string output = ExampleRun.Run("shop\ndump Item CartCam/CartCam\nbuy Item CartCam\nchangelevel\ndump Item CartCam/CartCam\n"
+                + "grab \"Item CartCam\"\npress F\nletgo\ngrab \"Item CartCam Tablet\"\nwait 0.5\npress E\n"
                 + "changelevel\nbuy Item CartCam\nchangelevel\n",
                 ExampleRun.NewConfigDir(Verbose + "[CartCam Kit]\nShopChance = 100"));
 
@@ -24,9 +25,12 @@ namespace UniversalCartHitch.Tests
             Assert.Contains("PURCHASED a kit. The team now owns 1 camera(s) and 1 tablet(s).", output);
             Assert.Contains("1 camera(s) due in the truck; the game placed 1.", output);
             Assert.Contains("1 tablet(s) due in the truck; the game placed 1.", output);
-            Assert.Matches(@"\nItem CartCam \[active\] [^\n]* CartCamDevice", output);
-            Assert.Matches(@"\nItem CartCam Tablet \[active\] .* CartCamTablet", output);
-            Assert.DoesNotContain("\nItem CartCam/CartCam Kit Package", output.Substring(output.IndexOf("> changelevel")));
+            string level = output.Substring(output.IndexOf("> changelevel"));
+            Assert.Contains("\nItem CartCam/CartCam Camera Model [active]", level);
+            Assert.DoesNotContain("CartCam Kit Package", level);
+            // The placed camera and tablet are a numbered pair.
+            Assert.Contains("CartCam: camera CAM 1 ('Item CartCam/1') switched ON (F while holding it).", output);
+            Assert.Contains("CartCam: tablet viewer OPENED (1 camera(s) on; showing CAM 1 ('Item CartCam/1')).", output);
             // A second kit overflows the truck's small shelves: the plug-in puts the tablet on the floor.
             Assert.Contains("no free truck shelf for 1 tablet(s); placed on the truck floor instead.", output);
         }
@@ -36,13 +40,13 @@ namespace UniversalCartHitch.Tests
         {
             string output = ExampleRun.RunVerbose("spawn cart A 17.5 0 -6\nitem C 18 1 -3 Item CartCam\nitem D 18 1 -4 Item CartCam\n"
                 + "player 18.5 0 -3.5\nwait 0.3\ngrab C\naim 17.5 0.7 -5.2\nwait 0.2\npress E\nletgo\n"
-                + "grab D\nwait 0.5\npress E\naim 20 1.6 -3.5\nwait 0.2\npress E\nletgo\nstow D\ndump Item Info Text\n"
+                + "grab D\nwait 0.5\npress E\naim 20 1.6 -3.5\nwait 0.2\npress E\nletgo\nstow D\n"
                 + "aim D\nwait 0.5\npress E\naim C\nwait 0.5\npress E\n");
 
             Assert.Contains("CartCam: camera 'Item CartCam' MOUNTED as a dashcam on 'Item Cart Medium' (C.A.R.T. FRONT).", output);
             Assert.Contains("E pressed: C.A.R.T. FRONT dashcam not allowed (the C.A.R.T. FRONT spot already has a camera)", output);
             Assert.Matches(@"CartCam: camera 'Item CartCam' MOUNTED on a wall at \(19\.9\d, 1\.60, -3\.50\)\.", output);
-            Assert.Contains("\"Take the CartCam down before storing it\"", output);
+            Assert.Contains("stow: refused", output);
             Assert.Contains("TAKEN DOWN from on a wall (taken down by the player). It is the same item; power stays on.", output);
             Assert.Contains("TAKEN DOWN from C.A.R.T. FRONT (taken down by the player).", output);
         }
@@ -64,12 +68,12 @@ namespace UniversalCartHitch.Tests
         }
 
         [Fact]
-        public void TabletViewerSwitchesAndClosesWithEDropAndDeath()
+        public void TabletViewerSwitchesAndClosesWithEMenuDropAndDeath()
         {
             string output = ExampleRun.RunVerbose("player 18.5 0 0\nitem C 18.5 1 1 Item CartCam\nitem D 18.5 1 -1 Item CartCam\n"
                 + "item T 18 1 0.5 Item CartCam Tablet\nwait 0.2\ngrab C\naim 20 1.6 0\npress E\nletgo\ngrab D\naim 20 1.6 -1\nwait 0.5\npress E\nletgo\n"
                 + "grab T\nwait 0.5\npress E\nwait 0.2\ndump Camera Sub\nscroll -1\nwait 0.2\ndump Camera Sub\npress E\nwait 0.3\n"
-                + "press E\nwait 0.3\nletgo\ngrab T\nwait 0.3\npress E\nwait 0.3\nkill\n");
+                + "press E\nwait 0.3\nmenu open\nmenu close\npress E\nwait 0.3\nletgo\ngrab T\nwait 0.3\npress E\nwait 0.3\nkill\n");
 
             Assert.Contains("CartCam: tablet viewer OPENED (2 camera(s) on; showing 'Item CartCam').", output);
             Assert.Contains("UCA CartCam Viewer/Tablet/Screen/Camera Sub [active] (0.00, 0.00, 0.00) Text \"1/2\"", output);
@@ -78,6 +82,7 @@ namespace UniversalCartHitch.Tests
             Assert.Contains("UCA CartCam Viewer/Tablet/Screen/Camera Sub [active] (0.00, 0.00, 0.00) Text \"2/2\"", output);
             Assert.Contains("scroll: the game reads -1.00, pull/push 0.00", output);
             Assert.Contains("CartCam: tablet viewer CLOSED (closed with E).", output);
+            Assert.Contains("CartCam: tablet viewer CLOSED (a game menu was opened).", output);
             Assert.Contains("CartCam: tablet viewer CLOSED (the tablet is no longer in your hands or inventory).", output);
             Assert.Contains("CartCam: tablet viewer CLOSED (you died).", output);
         }

@@ -6,7 +6,7 @@ namespace UniversalCartHitch.Tests
     public class DevKeyTests
     {
         private const string Keys = "aim 0 1 -8\npress F7\npress F11\npress F2\npress F9\npress F10\npress F8\npress F5\n"
-            + "press F4\npress F3\npress F12\npress F6\ndump (Clone)\n";
+            + "press F4\npress F3\npress F12\npress F6\ndump (Clone)\nkill \"Enemy - Hunter(Clone)\"\n";
 
         [Fact]
         public void EachKeySpawnsWhatItSays()
@@ -20,6 +20,7 @@ namespace UniversalCartHitch.Tests
             Assert.Contains("Test cart: spawned a Pocket C.A.R.T. in front of the player.", output);
             Assert.Contains("Test cube: spawned (built from 'Valuable Small Vase'", output);
             Assert.Contains("Test Huntsman: spawned 6.0 m in front of the player.", output);
+            Assert.Contains("Huntsman kill: Player (enemy 0)", output);
             Assert.Contains("CartCam test: camera placed ", output);
             Assert.Contains("CartCam test: viewer opened.", output);
             Assert.Contains("CartCam audio TEST: isolation mode = voices only", output);
