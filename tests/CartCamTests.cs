@@ -33,6 +33,7 @@ namespace UniversalCartHitch.Tests
             Assert.Contains("CartCam: tablet viewer OPENED (1 camera(s) on; showing CAM 1 ('Item CartCam/1')).", output);
             // A second kit overflows the truck's small shelves: the plug-in puts the tablet on the floor.
             Assert.Contains("no free truck shelf for 1 tablet(s); placed on the truck floor instead.", output);
+            Assert.Equal(3, Regex.Matches(output, "CartCam: tablet APPEARED at").Count);
         }
 
         [Fact]
@@ -60,6 +61,7 @@ namespace UniversalCartHitch.Tests
             int worn = output.IndexOf("> hold LeftAlt 1.1");
             // A short hold does nothing.
             Assert.DoesNotContain("WORN", output.Substring(0, worn));
+            Assert.Contains("CartCam: BodyCam fitted to Player: chest 'mesh_body_top'", output);
             Assert.Contains("CartCam: camera 'Item CartCam' WORN as a BodyCam by Player.", output);
             Assert.Contains("switched OFF (F on the worn BodyCam)", output);
             Assert.Contains("switched ON (F on the worn BodyCam)", output);

@@ -21,7 +21,7 @@ namespace UniversalCartHitch.Tests
             Assert.Contains("Test cube: spawned (built from 'Valuable Small Vase'", output);
             Assert.Contains("Test Huntsman: spawned 6.0 m in front of the player.", output);
             Assert.Contains("Huntsman kill: Player (enemy 0)", output);
-            Assert.Contains("CartCam test: camera placed ", output);
+            Assert.Matches(@"CartCam test: camera placed [^\n]* effects ON\.", output);
             Assert.Contains("CartCam test: viewer opened.", output);
             Assert.Contains("CartCam audio TEST: isolation mode = voices only", output);
             Assert.Contains("detection report: 2 object(s)", output);
