@@ -21,10 +21,13 @@ namespace Example
             string configDir = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
             string file = null;
             int seed = 1;
+            int host = 0, join = 0;
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i] == "--config") configDir = args[++i];
                 else if (args[i] == "--seed") seed = int.Parse(args[++i], CultureInfo.InvariantCulture);
+                else if (args[i] == "--host") host = int.Parse(args[++i], CultureInfo.InvariantCulture);
+                else if (args[i] == "--join") join = int.Parse(args[++i], CultureInfo.InvariantCulture);
                 else file = args[i];
             }
             UnityEngine.Random.InitState(seed);
@@ -35,6 +38,10 @@ namespace Example
             Object.DontDestroyOnLoad(manager);
             Console.WriteLine("[Info   :   BepInEx] Loading [Universal Cart Attachments 1.0.0]");
             manager.AddComponent<UniversalCartHitch.UniversalCartHitch>();
+
+            // Two players: the room on this machine is open (host) or entered (join) before the run.
+            if (host > 0) Photon.Pun.Loopback.Host(host);
+            if (join > 0) Photon.Pun.Loopback.Join(join);
 
             // The game's part: a run starts on its first level.
             GameWorld.StartRun();
@@ -104,6 +111,7 @@ namespace Example
                 case "kill": GameWorld.KillPlayer(a.Length > 1 ? Find(a[1]).GetComponentInParent<EnemyParent>() : null); break;
                 case "revive": GameWorld.Revive(); break;
                 case "wait": EngineLoop.Run(Num(a[1])); return;
+                case "sync": Photon.Pun.Loopback.Sync(a[1]); break;
                 case "dump": Dump(a.Length > 1 ? string.Join(" ", a.Skip(1)) : null); return;
                 case "patches": Patches(); return;
                 default: throw new ArgumentException("unknown command " + a[0]);

@@ -341,6 +341,10 @@ internal static class GameContent
             BuildLevel();
         }
         SpawnPlayer(SpawnPoint);
+        foreach (var other in PhotonNetwork.PlayerListOthers)
+        {
+            SpawnPlayer(SpawnPoint, false, other.NickName, other.ActorNumber);
+        }
         var spawns = new List<PunManager.ItemSpawn>();
         if (level == RunManager.ShopName)
         {
@@ -431,6 +435,14 @@ internal static class GameContent
         {
             return;
         }
+        // A player who enters the room later stands at the spawn point of the level being played.
+        PhotonNetwork.PlayerEntered = other =>
+        {
+            if (PlayerAvatar.instance != null)
+            {
+                SpawnPlayer(SpawnPoint, false, other.NickName, other.ActorNumber);
+            }
+        };
         var managers = new GameObject("Game Managers");
         Object.DontDestroyOnLoad(managers);
         managers.AddComponent<GameManager>();
@@ -475,9 +487,10 @@ internal static class GameContent
 
     /// <summary>
     /// The local player at a point (moved there if it exists): body, bones, hand, camera, voice and
-    /// death head. A teammate (not local) has no camera and no controller.
+    /// death head. A teammate (not local) has no camera and no controller. In a room, the actor
+    /// number gives the name, steam id and view ids (actor x 1000 + 1 to 3), so every game agrees.
     /// </summary>
-    internal static PlayerAvatar SpawnPlayer(Vector3 position, bool local = true, string playerName = "Player")
+    internal static PlayerAvatar SpawnPlayer(Vector3 position, bool local = true, string playerName = "Player", int actor = 0)
     {
         if (local && PlayerAvatar.instance != null)
         {
@@ -496,7 +509,17 @@ internal static class GameContent
         capsule.center = new Vector3(0f, 0.9f, 0f);
         capsule.height = 1.8f;
         capsule.radius = 0.3f;
-        player.AddComponent<PhotonView>();
+        bool online = SemiFunc.IsMultiplayer();
+        if (online)
+        {
+            actor = local ? PhotonNetwork.LocalPlayer.ActorNumber : actor;
+            playerName = local ? PhotonNetwork.LocalPlayer.NickName : playerName;
+            player.AddComponent<PhotonView>().ViewID = actor * 1000 + 1;
+        }
+        else
+        {
+            player.AddComponent<PhotonView>();
+        }
 
         if (local)
         {
@@ -528,7 +551,11 @@ internal static class GameContent
         var voice = Empty("Voice", player.transform, new Vector3(0f, 1.5f, 0f)).gameObject;
         voice.AddComponent<AudioSource>();
         voice.AddComponent<AudioLowPassLogic>();
-        voice.AddComponent<PhotonView>();
+        var voiceView = voice.AddComponent<PhotonView>();
+        if (online)
+        {
+            voiceView.ViewID = actor * 1000 + 2;
+        }
         voice.AddComponent<PlayerVoiceChat>();
 
         var added = player.AddComponent<PlayerAvatar>();
@@ -545,6 +572,11 @@ internal static class GameContent
 
         var avatar = player.GetComponent<PlayerAvatar>();
         avatar.playerDeathHead = DeathHead(avatar);
+        if (online)
+        {
+            avatar.steamID = "765611900000" + actor.ToString("D5");
+            avatar.playerDeathHead.GetComponent<PhotonView>().ViewID = actor * 1000 + 3;
+        }
         return avatar;
     }
 

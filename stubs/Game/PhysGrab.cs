@@ -244,7 +244,7 @@ public class PhysGrabber : MonoBehaviour
     private void FixedUpdate()
     {
         var held = grabbedPhysGrabObject;
-        if (!grabbed || held == null || held.rb == null || held.rb.isKinematic)
+        if (!Local || !grabbed || held == null || held.rb == null || held.rb.isKinematic)
         {
             return;
         }
@@ -273,7 +273,28 @@ public class PhysGrabber : MonoBehaviour
         }
         target.grabbed = true;
         target.heldByLocalPlayer = target.playerGrabbing.Contains(instance);
+        if (Local && SemiFunc.IsMultiplayer() && target.photonView != null)
+        {
+            photonView.RPC(nameof(GrabRPC), RpcTarget.Others, target.photonView.ViewID);
+        }
     }
+
+    /// <summary>Another game's player took hold of an object: their avatar here holds it too.</summary>
+    [PunRPC]
+    public void GrabRPC(int viewId)
+    {
+        var view = PhotonView.Find(viewId);
+        GrabObject(view != null ? view.GetComponent<PhysGrabObject>() : null);
+    }
+
+    [PunRPC]
+    public void ReleaseRPC()
+    {
+        ReleaseObject();
+    }
+
+    /// <summary>This game's own player's hand (another player's hand follows their game).</summary>
+    private bool Local => playerAvatar == null || playerAvatar.isLocal;
 
     internal void ReleaseObject()
     {
@@ -288,6 +309,10 @@ public class PhysGrabber : MonoBehaviour
             if (held.rb != null && !held.rb.isKinematic)
             {
                 held.rb.linearVelocity = Vector3.zero;
+            }
+            if (Local && SemiFunc.IsMultiplayer())
+            {
+                photonView.RPC(nameof(ReleaseRPC), RpcTarget.Others);
             }
         }
     }

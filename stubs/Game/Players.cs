@@ -23,6 +23,9 @@ public class PlayerAvatar : MonoBehaviour
     public PlayerPhysObjectStander physObjectStander;
     public Vector3 rbVelocityRaw;
 
+    private Vector3 sentPosition;
+    private float sentYaw;
+
     private void Awake()
     {
         photonView = GetComponent<PhotonView>();
@@ -62,6 +65,24 @@ public class PlayerAvatar : MonoBehaviour
         rbVelocityRaw = body != null ? body.linearVelocity : Vector3.zero;
     }
 
+    /// <summary>In a room the local player's game sends where it stands when that changes.</summary>
+    private void LateUpdate()
+    {
+        float yaw = transform.eulerAngles.y;
+        if (isLocal && SemiFunc.IsMultiplayer() && (transform.position != sentPosition || yaw != sentYaw))
+        {
+            sentPosition = transform.position;
+            sentYaw = yaw;
+            photonView.RPC(nameof(PositionRPC), RpcTarget.Others, sentPosition.x, sentPosition.y, sentPosition.z, yaw);
+        }
+    }
+
+    [PunRPC]
+    public void PositionRPC(float x, float y, float z, float yaw)
+    {
+        transform.SetPositionAndRotation(new Vector3(x, y, z), Quaternion.Euler(0f, yaw, 0f));
+    }
+
     /// <summary>Kills this player; enemyIndex is the killer's index, -1 for none.</summary>
     public void PlayerDeath(int enemyIndex)
     {
@@ -92,8 +113,14 @@ public class PlayerAvatar : MonoBehaviour
         }
     }
 
-    /// <summary>Brings a dead player back where the head is.</summary>
+    /// <summary>Brings a dead player back where the head is, in every game.</summary>
     public void Revive()
+    {
+        photonView.RPC(nameof(ReviveRPC), RpcTarget.All);
+    }
+
+    [PunRPC]
+    public void ReviveRPC()
     {
         if (!deadSet)
         {

@@ -1,6 +1,8 @@
-// Stand-in for Photon.Pun.PhotonNetwork: offline by default - one room holding only the local player, who is master.
+// Stand-in for Photon.Pun.PhotonNetwork: offline by default - one room holding only the local player, who is master;
+// online through Loopback (a room shared by example processes on this machine).
 using ExitGames.Client.Photon;
 using Photon.Realtime;
+using System;
 using System.Linq;
 
 namespace Photon.Pun
@@ -8,11 +10,14 @@ namespace Photon.Pun
     public static class PhotonNetwork
     {
         // Declared first: static initialisers run in this order and the room needs the local player.
-        public static Player LocalPlayer { get; } = new Player("", 1, true);
+        public static Player LocalPlayer { get; internal set; } = new Player("", 1, true);
         public static LoadBalancingClient NetworkingClient { get; } = new LoadBalancingClient();
 
         private static bool _offlineMode = true;
-        private static Room _offlineRoom = NewOfflineRoom();
+        internal static Room Room = NewOfflineRoom();
+
+        /// <summary>Called on the game's frame when another player enters the room.</summary>
+        internal static Action<Player> PlayerEntered;
 
         /// <summary>True (the default): a one-player room exists; false: not connected, no room.</summary>
         public static bool OfflineMode
@@ -21,11 +26,11 @@ namespace Photon.Pun
             set
             {
                 _offlineMode = value;
-                _offlineRoom = value ? NewOfflineRoom() : null;
+                Room = value ? NewOfflineRoom() : null;
             }
         }
 
-        public static Room CurrentRoom => _offlineRoom;
+        public static Room CurrentRoom => Room;
         public static bool InRoom => CurrentRoom != null;
         public static Player MasterClient => CurrentRoom?.GetPlayer(CurrentRoom.MasterClientId);
         public static bool IsMasterClient => OfflineMode || (MasterClient != null && MasterClient == LocalPlayer);
@@ -35,6 +40,10 @@ namespace Photon.Pun
         /// <summary>Sends an event to the room. Offline there is nobody else, so nothing is delivered.</summary>
         public static bool RaiseEvent(byte eventCode, object eventContent, RaiseEventOptions raiseEventOptions, SendOptions sendOptions)
         {
+            if (InRoom && !OfflineMode)
+            {
+                Loopback.RaiseEvent(eventCode, eventContent, raiseEventOptions);
+            }
             return InRoom;
         }
 

@@ -1,4 +1,5 @@
-// Stand-in for Photon.Pun.PhotonView: unique view ids with a static look-up; offline every view is the local player's and RPCs run locally.
+// Stand-in for Photon.Pun.PhotonView: unique view ids with a static look-up; a view id of 1000 or more belongs to
+// actor id / 1000, a smaller one (a scene object) to the master client; RPCs run here and/or go out through Loopback.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -50,7 +51,9 @@ namespace Photon.Pun
             }
         }
 
-        public Player Owner => PhotonNetwork.LocalPlayer;
+        public Player Owner => ViewID >= 1000 && PhotonNetwork.CurrentRoom != null
+            ? PhotonNetwork.CurrentRoom.GetPlayer(ViewID / 1000)
+            : PhotonNetwork.MasterClient ?? PhotonNetwork.LocalPlayer;
         public int OwnerActorNr => Owner?.ActorNumber ?? 0;
         public bool IsMine => Owner == null || Owner.IsLocal;
 
@@ -58,16 +61,26 @@ namespace Photon.Pun
             Views.TryGetValue(viewID, out var view) && view != null ? view : null;
 
         /// <summary>
-        /// Calls the named method on this object's behaviours for every target that includes this
-        /// player (offline: all but Others). Missing trailing arguments take their defaults.
+        /// Calls the named method on this object's behaviours here when the target includes this
+        /// player (offline: all but Others) and sends it to the other players it includes.
         /// </summary>
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
-            if (target == RpcTarget.Others || target == RpcTarget.OthersBuffered)
-            {
-                return;
-            }
             parameters ??= new object[0];
+            bool toMaster = target == RpcTarget.MasterClient;
+            if (!PhotonNetwork.OfflineMode && PhotonNetwork.InRoom && !(toMaster && PhotonNetwork.IsMasterClient))
+            {
+                Loopback.Rpc(ViewID, methodName, parameters, toMaster);
+            }
+            if (toMaster ? PhotonNetwork.IsMasterClient : target != RpcTarget.Others && target != RpcTarget.OthersBuffered)
+            {
+                RunRpc(methodName, parameters);
+            }
+        }
+
+        /// <summary>Missing trailing arguments take their defaults.</summary>
+        internal void RunRpc(string methodName, object[] parameters)
+        {
             foreach (var behaviour in GetComponents<MonoBehaviour>())
             {
                 var method = behaviour.GetType()
@@ -114,7 +127,6 @@ namespace Photon.Pun
                 }
             }
             Views[viewIdField] = this;
-            _lastId = Math.Max(_lastId, viewIdField);
         }
     }
 }

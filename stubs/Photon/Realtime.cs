@@ -1,4 +1,4 @@
-// Stand-in for Photon.Realtime's Player, Room, LoadBalancingClient and event options (offline: one local player).
+// Stand-in for Photon.Realtime's Player, Room, LoadBalancingClient and event options.
 using System;
 using System.Collections.Generic;
 using ExitGames.Client.Photon;
@@ -39,6 +39,8 @@ namespace Photon.Realtime
     {
         /// <summary>Raised for every event received from the room; nothing arrives while offline.</summary>
         public event Action<EventData> EventReceived;
+
+        internal void Receive(EventData photonEvent) => EventReceived?.Invoke(photonEvent);
     }
 
     public enum ReceiverGroup : byte
