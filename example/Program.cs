@@ -144,11 +144,11 @@ namespace Example
             Console.WriteLine($"spawned {label}: {go.name} at {go.transform.position}");
         }
 
-        /// <summary>A label given at spawn, else the first live object with that name.</summary>
+        /// <summary>A label given at spawn, else the first live object with that name, active ones first.</summary>
         private static GameObject Find(string name)
         {
             if (Labels.TryGetValue(name, out GameObject go) && go != null) return go;
-            return Resources.FindObjectsOfTypeAll<GameObject>().FirstOrDefault(g => g.name == name)
+            return Resources.FindObjectsOfTypeAll<GameObject>().OrderBy(g => !g.activeInHierarchy).FirstOrDefault(g => g.name == name)
                    ?? throw new ArgumentException("no object " + name);
         }
 

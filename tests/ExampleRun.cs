@@ -1,6 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 
 namespace UniversalCartHitch.Tests
 {
@@ -8,6 +13,8 @@ namespace UniversalCartHitch.Tests
     /// test gets fresh static state, and returns what it printed.</summary>
     internal static class ExampleRun
     {
+        private const string Verbose = "[Debug]\nVerboseLogging = true\nDeveloperMode = true";
+
         /// <summary>A fresh config folder; settings, if given, are the start of the plug-in's .cfg
         /// file (e.g. "[Debug]\nVerboseLogging = true").</summary>
         internal static string NewConfigDir(string settings = null)
@@ -22,9 +29,56 @@ namespace UniversalCartHitch.Tests
 
         /// <summary>Runs the commands with info lines shown (VerboseLogging) and the dev keys on.</summary>
         internal static string RunVerbose(string commands) =>
-            Run(commands, NewConfigDir("[Debug]\nVerboseLogging = true\nDeveloperMode = true"));
+            Run(commands, NewConfigDir(Verbose));
 
         internal static string Run(string commands, string configDir = null)
+        {
+            var output = new StringBuilder();
+            using Process process = Start(commands, configDir ?? NewConfigDir(), output);
+            process.WaitForExit();
+            return output.ToString();
+        }
+
+        /// <summary>
+        /// Two or more players on one free port, verbose: the first commands host, the others join
+        /// once the host has printed joinAfter. Returns each one's output, in the same order.
+        /// </summary>
+        internal static string[] RunTogether(string[] commands, string joinAfter = "> ")
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            string port = ((IPEndPoint)probe.LocalEndpoint).Port.ToString();
+            probe.Stop();
+            var outputs = commands.Select(_ => new StringBuilder()).ToArray();
+            var processes = commands.Select((c, i) =>
+            {
+                while (i > 0 && !Printed(outputs[0], joinAfter))
+                {
+                    Thread.Sleep(10);
+                }
+                return Start(c, NewConfigDir(Verbose), outputs[i], i == 0 ? "--host" : "--join", port);
+            }).ToArray();
+            foreach (Process process in processes)
+            {
+                if (!process.WaitForExit(120_000))
+                {
+                    process.Kill();
+                }
+                process.WaitForExit();
+                process.Dispose();
+            }
+            return outputs.Select(o => o.ToString()).ToArray();
+
+            static bool Printed(StringBuilder output, string text)
+            {
+                lock (output)
+                {
+                    return output.ToString().Contains(text);
+                }
+            }
+        }
+
+        private static Process Start(string commands, string configDir, StringBuilder output, params string[] args)
         {
             var start = new ProcessStartInfo("dotnet")
             {
@@ -35,14 +89,30 @@ namespace UniversalCartHitch.Tests
             };
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Example.dll"));
             start.ArgumentList.Add("--config");
-            start.ArgumentList.Add(configDir ?? NewConfigDir());
-            using Process process = Process.Start(start);
+            start.ArgumentList.Add(configDir);
+            foreach (string arg in args)
+            {
+                start.ArgumentList.Add(arg);
+            }
+            var process = new Process { StartInfo = start };
+            DataReceivedEventHandler collect = (_, e) =>
+            {
+                if (e.Data != null)
+                {
+                    lock (output)
+                    {
+                        output.Append(e.Data).Append('\n');
+                    }
+                }
+            };
+            process.OutputDataReceived += collect;
+            process.ErrorDataReceived += collect;
+            process.Start();
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
             process.StandardInput.Write(commands);
             process.StandardInput.Close();
-            var error = process.StandardError.ReadToEndAsync();
-            string output = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            return output + error.Result;
+            return process;
         }
     }
 }

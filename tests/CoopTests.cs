@@ -1,0 +1,132 @@
+using Xunit;
+
+namespace UniversalCartHitch.Tests
+{
+    /// <summary>Job 25: two players' games joined over loopback; the joiner's actions go to the host
+    /// as requests, the host decides and announces, each side seen in its own log.</summary>
+    public class CoopTests
+    {
+        /// <summary>Past the networks' first state requests (1.5 to 2 s), then the answers are in.</summary>
+        private const string Meet = "wait 2.1\nsync meet\nsync met\n";
+
+        /// <summary>The host handles what the joiner sent before the step; the joiner then has the answer.</summary>
+        private static string HostAnswers(string step) => $"sync {step}\nwait 0.5\nsync {step}-answered\n";
+
+        private static string JoinerHears(string step) => $"sync {step}\nsync {step}-answered\nwait 0.2\n";
+
+        private const string ThreeCarts = "spawn cart A 0 0 -6\nspawn cart B 0 0 -3\nspawn cart F 0 0 0\nwait 0.3\n" + Meet;
+
+        private const string HitchAB = "player 2.5 0 -4.5\naim A\nwait 0.2\npress H\naim B\nwait 0.2\npress H\nwait 0.2\n";
+
+        [Fact]
+        public void JoinerHitchGoesThroughTheHostWhichRefusesTooFar()
+        {
+            string[] run = ExampleRun.RunTogether(new[]
+            {
+                // In the host's game F has rolled away.
+                ThreeCarts + "move F 0 0.45 6\n" + HostAnswers("hitch") + HostAnswers("far"),
+                ThreeCarts + HitchAB + JoinerHears("hitch") + "player 2.5 0 -1.5\naim B\nwait 0.2\npress H\naim F\nwait 0.2\npress H\nwait 0.2\n"
+                    + JoinerHears("far") + "dump Item Info Text\n",
+            });
+
+            Assert.Contains("Hitch sync: hosting; this game controls all hitches.", run[0]);
+            Assert.Contains("Hitch CONNECTED: LargeCart 'Item Cart Medium' [Front] <-> LargeCart 'Item Cart Medium' [Rear]", run[0]);
+            Assert.Contains("Hitch sync: joined as a non-host player; hitches are controlled by the host.", run[1]);
+            Assert.Contains("Hitch request sent to the host: LargeCart [Front] <-> LargeCart [Rear].", run[1]);
+            Assert.Contains("Hitch CONNECTED (by host): LargeCart 'Item Cart Medium' [Front] <-> LargeCart 'Item Cart Medium' [Rear]", run[1]);
+            Assert.Matches(@"Hitch request from player 2 refused: ends are 7\.\d\d m apart \(allowed [\d.]+ m\)", run[0]);
+            Assert.Contains("TextMeshProUGUI \"Too far apart\"", run[1]);
+            Assert.Contains("1 hitch(es) active.", run[1].Substring(run[1].LastIndexOf("Hitch CONNECTED")));
+        }
+
+        [Fact]
+        public void JoinerInstallsAStackerThroughTheHost()
+        {
+            const string start = "spawn cart C 0 0 -6\nitem S 1.5 0 -4.5 Item Cart Stacker\nwait 0.3\n" + Meet;
+            string[] run = ExampleRun.RunTogether(new[]
+            {
+                start + HostAnswers("install"),
+                start + "player 2.5 0 -4.5\ngrab S\naim C\nwait 0.3\npress E\nwait 0.2\n" + JoinerHears("install"),
+            });
+
+            Assert.Contains("Stacker sync: player 2 ('Player 2') has Universal Cart Attachments with a matching stacker protocol (2).", run[0]);
+            Assert.Contains("Stacker install request sent to the host for LargeCart 'Item Cart Medium'.", run[1]);
+            Assert.Contains("Stacker request from player 2: RequestInstall.", run[0]);
+            Assert.Contains("Stacker INSTALLED on LargeCart 'Item Cart Medium' (right side) | 1 stacker(s) installed.", run[0]);
+            Assert.Contains("Stacker sync: received the host's list (1 stacker(s), 0 object(s) not on this game yet).", run[1]);
+        }
+
+        [Fact]
+        public void JoinerWearsAndHooksABeltThroughTheHost()
+        {
+            const string start = "spawn cart C 0 0 -6\nitem B 1.5 0 -4.5 Item Belt Connector\nwait 0.3\n" + Meet;
+            string[] run = ExampleRun.RunTogether(new[]
+            {
+                start + HostAnswers("wear"),
+                start + "player 2.5 0 -4.5\ngrab B\naim C\nwait 0.3\npress E\nwait 0.2\n" + JoinerHears("wear"),
+            });
+
+            Assert.Contains("Belt request 1 sent to the host: put on the belt (item view", run[1]);
+            Assert.Contains("Belt request 1 from player 2 ('Player 2'): RequestWear.", run[0]);
+            Assert.Contains("Belt Connector: WORN by Player 2 (item 'Item Belt Connector') | 1 belt(s) worn.", run[0]);
+            Assert.Contains("Belt rope HOOKED: Player 2 -> LargeCart 'Item Cart Medium' [Front]", run[0]);
+            Assert.Contains("Belt request 1: the host accepted: Belt worn and rope hooked.", run[1]);
+            Assert.Contains("Belt rope (from the host): Player 2 -> LargeCart 'Item Cart Medium' [Front]", run[1]);
+            Assert.Contains("Belt sync: applied the host's list, revision 1 (1 belt(s) worn).", run[1]);
+        }
+
+        [Fact]
+        public void HostHangsTheKilledJoinersHeadUntilTheHostGrabsIt()
+        {
+            const string start = "spawn huntsman K 0 0 5 180\nwait 0.3\n" + Meet;
+            string[] run = ExampleRun.RunTogether(new[]
+            {
+                start + "player 3 0 -2\nsync killed\nwait 1.5\nsync hung\ngrab PlayerDeathHead\nwait 0.3\nsync grabbed\n",
+                start + "player 0 0 0\nkill K\nsync killed\nsync hung\nwait 0.3\nsync grabbed\nwait 0.3\n",
+            });
+
+            // The joiner's death reaches the host's game, whose living player keeps the head hanging.
+            Assert.Contains("Huntsman kill: Player 2 (enemy 0); their head will be hung if there is a ceiling.", run[0]);
+            Assert.Matches(@"Huntsman kill: Player 2's head HUNG from the ceiling \(rope [\d.]+ m", run[0]);
+            Assert.Matches(@"Hanging rope 1: state received from the host \(head view 2003,", run[1]);
+            Assert.Contains("Hanging rope 1: created on this game for Player 2", run[1]);
+            Assert.Contains("Hanging heads: applied the host's list, revision 1 (1 hanging).", run[1]);
+            Assert.Contains("Hanging head RELEASED (Player 2): a teammate grabbed the head.", run[0]);
+            Assert.Contains("Hanging rope 1: the host released it.", run[1]);
+            Assert.Contains("Hanging heads: applied the host's list, revision 2 (0 hanging).", run[1]);
+        }
+
+        [Fact]
+        public void JoinerPowersAndMountsACameraThroughTheHost()
+        {
+            const string start = "item CAM 1.5 0 -4.5 Item CartCam\nwait 0.3\n" + Meet;
+            string[] run = ExampleRun.RunTogether(new[]
+            {
+                start + HostAnswers("mount"),
+                start + "player 2 0 -2\ngrab CAM\nwait 0.3\npress F\nwait 0.3\naim 2 0 -1\nwait 0.3\npress E\nwait 0.3\n" + JoinerHears("mount"),
+            });
+
+            Assert.Contains("CartCam diag: client sent Power for camera view 1 (5 values) to the host", run[1]);
+            Assert.Contains("CartCam: camera 'Item CartCam' switched ON (Player 2 holding it).", run[0]);
+            Assert.Contains("CartCam diag: client sent Mount for camera view 1 (20 values) to the host", run[1]);
+            Assert.Contains("CartCam: camera 'Item CartCam' MOUNTED on the floor at (2.00, 0.08, -1.00).", run[0]);
+            Assert.Contains("CartCam van monitor: host's selection received - view 1 ('Item CartCam').", run[1]);
+            Assert.Contains("registered 1, on 1, van selection 1, host=False", run[1]);
+        }
+
+        [Fact]
+        public void LateJoinerReceivesTheHostsHitchList()
+        {
+            const string start = "spawn cart A 0 0 -6\nspawn cart B 0 0 -3\nwait 0.3\n";
+            string[] run = ExampleRun.RunTogether(new[]
+            {
+                start + "player 2.5 0 -4.5\naim A\nwait 0.2\npress H\naim B\nwait 0.2\npress H\nwait 0.2\n" + Meet,
+                start + Meet + "wait 0.2\n",
+            }, joinAfter: "Hitch CONNECTED");
+
+            Assert.Contains("Hitch CONNECTED: LargeCart 'Item Cart Medium' [Front] <-> LargeCart 'Item Cart Medium' [Rear]", run[0]);
+            Assert.Contains("Hitch sync: received the host's list (1 hitch(es), 0 waiting for their objects to appear).", run[1]);
+            Assert.Contains("Hitch CONNECTED (by host): LargeCart 'Item Cart Medium' [Front] <-> LargeCart 'Item Cart Medium' [Rear]", run[1]);
+        }
+    }
+}
