@@ -121,6 +121,11 @@ namespace Example
                 case "menu": GameWorld.Menu(a[1] switch { "open" => true, "close" => false, _ => throw new ArgumentException("menu open|close") }); break;
                 case "wait": EngineLoop.Run(Num(a[1])); return;
                 case "sync": Photon.Pun.Loopback.Sync(a[1]); break;
+                case "say":
+                    // The local player's microphone hears a tone for that long.
+                    GameWorld.Player.GetComponentInChildren<Photon.Voice.Unity.Recorder>().Speak(Num(a[1]));
+                    EngineLoop.Run(Num(a[1]));
+                    break;
                 case "dump": Dump(a.Length > 1 ? string.Join(" ", a.Skip(1)) : null); return;
                 case "patches": Patches(); return;
                 default: throw new ArgumentException("unknown command " + a[0]);
@@ -185,10 +190,19 @@ namespace Example
                     if (c is UnityEngine.UI.Text u && !string.IsNullOrEmpty(u.text)) sb.Append($" \"{u.text}\"");
                     if (c is PhysGrabCart cart) sb.Append($" (cargo: {cart.itemsInCartCount}{string.Concat(cart.itemsInCart.Where(o => o != null).Select(o => ", " + o.name))})");
                     if (c is PhysGrabObjectImpactDetector d && d.currentCart != null) sb.Append($" (cart: {d.currentCart.name})");
+                    if (c is AudioSource s && s.isPlaying) sb.Append($" (playing, level {Level(s):F3})");
                     if (c is HurtCollider h) sb.Append($" (ignores: {string.Join(", ", h.ignoreObjects.Where(o => o != null).Select(o => o.name))})");
                 }
                 Console.WriteLine(sb.ToString());
             }
+        }
+
+        /// <summary>The root mean square of what a source put out last (channel 0).</summary>
+        private static float Level(AudioSource source)
+        {
+            var samples = new float[512];
+            source.GetOutputData(samples, 0);
+            return Mathf.Sqrt(samples.Sum(x => x * x) / samples.Length);
         }
 
         private static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;

@@ -1,3 +1,6 @@
+using System.Globalization;
+using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace UniversalCartHitch.Tests
@@ -127,6 +130,36 @@ namespace UniversalCartHitch.Tests
             Assert.Contains("Hitch CONNECTED: LargeCart 'Item Cart Medium' [Front] <-> LargeCart 'Item Cart Medium' [Rear]", run[0]);
             Assert.Contains("Hitch sync: received the host's list (1 hitch(es), 0 waiting for their objects to appear).", run[1]);
             Assert.Contains("Hitch CONNECTED (by host): LargeCart 'Item Cart Medium' [Front] <-> LargeCart 'Item Cart Medium' [Rear]", run[1]);
+        }
+
+        /// <summary>Job 23: the joiner's voice, out of the host's hearing, reaches the camera the host watches
+        /// next to the joiner only while the viewer is open; the copy plays through the cheap-mic filter.</summary>
+        [Fact]
+        public void JoinersVoiceReachesTheCameraTheHostWatchesThroughTheCheapMic()
+        {
+            const string start = "item CAM 15 1 -3 Item CartCam\nitem T 15 1 -1 Item CartCam Tablet\nwait 0.3\n" + Meet;
+            string[] run = ExampleRun.RunTogether(new[]
+            {
+                start + "player 15 0 -1.5\ngrab CAM\npress F\nletgo\ngrab T\nplayer -18 0 15\nsync closed\nsync spoke\nwait 0.3\npress E\nwait 1\n"
+                    + "sync open\nsync spoke-open\nwait 0.6\nsync linked\nsync talked\nwait 0.1\ndump Heard Voice\n"
+                    + "press F12\npress F12\npress F12\nsync plain\nsync talked-plain\nwait 0.1\ndump Heard Voice\n",
+                start + "player 15 0 -5\nsync closed\nwait 0.6\nsay 0.6\nsync spoke\nsync open\nsay 0.6\nsync spoke-open\n"
+                    + "sync linked\nsay 1\nsync talked\nsync plain\nsay 1\nsync talked-plain\n",
+            });
+
+            // Nothing reached the host before it watched the camera.
+            int open = run[0].IndexOf("> sync open");
+            Assert.DoesNotContain("CartCam voice: linked", run[0].Substring(0, open));
+            Assert.Contains("CartCam voice routing: Player 1 watching 'Item CartCam' 2 m from you - ADDED to your voice targets.", run[1]);
+            Assert.Contains("CartCam voice: linked to Player 2's decoded voice stream ('Voice').", run[0].Substring(open));
+            Assert.Contains("CartCam voice: Player 2 is talking 2.5 m from the camera (volume 0.75).", run[0]);
+            float[] levels = Regex.Matches(run[0], @"UCA CartCam Heard Voice \[active\] .* AudioSource \(playing, level ([\d.]+)\)")
+                .Select(m => float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)).ToArray();
+            Assert.Equal(2, levels.Length);
+            // Without the effect the copy is the tone at the camera's volume; the effect compresses it.
+            Assert.Contains("audio test mode NoMicEffect", run[0]);
+            Assert.InRange(levels[1], 0.25f, 0.28f);
+            Assert.InRange(levels[0], 0.05f, levels[1] - 0.05f);
         }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the game's content (prefabs, level, truck, shop, player), built in code as blank boxes with the names, components, colliders and layers the game uses.
 using System.Collections.Generic;
 using Photon.Pun;
+using Photon.Voice.Unity;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Rendering.PostProcessing;
@@ -554,13 +555,16 @@ internal static class GameContent
         Empty("Tumble", player.transform, new Vector3(0f, 0.9f, 0f)).gameObject.AddComponent<PlayerTumble>();
 
         var voice = Empty("Voice", player.transform, new Vector3(0f, 1.5f, 0f)).gameObject;
-        voice.AddComponent<AudioSource>();
+        // The voice is heard in the world, fading with distance.
+        voice.AddComponent<AudioSource>().spatialBlend = 1f;
         voice.AddComponent<AudioLowPassLogic>();
         var voiceView = voice.AddComponent<PhotonView>();
         if (online)
         {
             voiceView.ViewID = actor * 1000 + 2;
         }
+        voice.AddComponent<Recorder>();
+        voice.AddComponent<Speaker>();
         voice.AddComponent<PlayerVoiceChat>();
 
         var added = player.AddComponent<PlayerAvatar>();

@@ -1,7 +1,9 @@
 // Stand-in for the game's HUD, truck screen, sound, voice and enemy classes: ItemInfoExtraUI, OverchargeRoundBarUI, TruckScreenText, Sound, AudioLowPassLogic, PlayerVoiceChat, TTSVoice, Enemy, EnemyParent, EnemyHunter, EnemySetup.
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using Photon.Pun;
+using Photon.Voice.Unity;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -184,14 +186,18 @@ public class PlayerVoiceChat : MonoBehaviour
         }
     }
 
+    /// <summary>Twice a second the own voice's targets are resolved afresh and given to the recorder; a player talks while their voice is sent or heard.</summary>
     private void Update()
     {
         resolveTimer -= Time.deltaTime;
         if (resolveTimer <= 0f && photonView != null && photonView.IsMine)
         {
             resolveTimer = 0.5f;
+            voiceTargetPunActors.Clear();
             VoiceTargetPlayersResolve();
+            GetComponent<Recorder>().TargetPlayers = voiceTargetPunActors.ToArray();
         }
+        isTalking = GetComponent<Recorder>().IsCurrentlyTransmitting || GetComponent<Speaker>().IsPlaying;
     }
 
     /// <summary>Adds the other players within voice range to the voice targets.</summary>

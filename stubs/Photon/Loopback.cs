@@ -1,6 +1,6 @@
 // Stand-in for the Photon game server: example processes on this machine meet in one room over TCP on
 // 127.0.0.1. The host (actor 1, master client) listens and relays; each joiner connects and gets the next
-// actor number. Events and RPCs are queued as they arrive and handed to the game on its frame.
+// actor number. Events, RPCs and voice frames are queued as they arrive and handed to the game on its frame.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -24,6 +24,7 @@ namespace Photon.Pun
             Sync,
             Welcome,
             Entered,
+            Voice,
         }
 
         private sealed class Message
@@ -128,6 +129,10 @@ namespace Photon.Pun
             Send(new Message { Kind = Kind.Rpc, Targets = targets, Number = viewId, Name = method, Data = parameters });
         }
 
+        /// <summary>A voice frame from the local recorder to the target actors only.</summary>
+        internal static void Voice(int[] targets, int frequency, int channels, float[] frame) =>
+            Send(new Message { Kind = Kind.Voice, Targets = targets, Number = frequency, Data = new object[] { channels, frame } });
+
         private static void Send(Message message)
         {
             int me = PhotonNetwork.LocalPlayer.ActorNumber;
@@ -157,6 +162,11 @@ namespace Photon.Pun
                 else if (message.Kind == Kind.Rpc)
                 {
                     PhotonView.Find(message.Number)?.RunRpc(message.Name, (object[])message.Data);
+                }
+                else if (message.Kind == Kind.Voice)
+                {
+                    var voice = (object[])message.Data;
+                    Photon.Voice.Unity.Speaker.Receive(message.Sender, message.Number, (int)voice[0], (float[])voice[1]);
                 }
                 else if (message.Kind == Kind.Entered)
                 {
@@ -273,7 +283,7 @@ namespace Photon.Pun
             return message;
         }
 
-        /// <summary>The types Photon carries here, each kept exactly: null, int, byte, float, bool, string, object[].</summary>
+        /// <summary>The types Photon carries here, each kept exactly: null, int, byte, float, bool, string, object[], float[].</summary>
         private static void WriteValue(BinaryWriter writer, object value)
         {
             switch (value)
@@ -290,6 +300,14 @@ namespace Photon.Pun
                     foreach (var item in array)
                     {
                         WriteValue(writer, item);
+                    }
+                    break;
+                case float[] samples:
+                    writer.Write((byte)7);
+                    writer.Write(samples.Length);
+                    foreach (float sample in samples)
+                    {
+                        writer.Write(sample);
                     }
                     break;
                 default: throw new ArgumentException("Photon cannot send a " + value.GetType().Name);
@@ -312,6 +330,13 @@ namespace Photon.Pun
                         array[i] = ReadValue(reader);
                     }
                     return array;
+                case 7:
+                    var samples = new float[reader.ReadInt32()];
+                    for (int i = 0; i < samples.Length; i++)
+                    {
+                        samples[i] = reader.ReadSingle();
+                    }
+                    return samples;
                 default: return null;
             }
         }

@@ -1,6 +1,9 @@
-// Stand-in for UnityEngine's AudioSource, AudioListener and audio filters (settings only; the play
-// cursor advances with game time, nothing is heard).
+// Stand-in for UnityEngine's AudioSource, AudioListener and audio filters (the built-in filters hold settings
+// only; the play cursor advances with game time; each frame a playing source's clip goes through the
+// OnAudioFilterRead of its object's components, nothing is heard).
+using System;
 using System.Collections.Generic;
+using System.Reflection;
 using UnityEngine.Audio;
 
 namespace UnityEngine
@@ -39,6 +42,8 @@ namespace UnityEngine
         public int priority = 128;
         public AudioRolloffMode rolloffMode = AudioRolloffMode.Logarithmic;
 
+        private static readonly Dictionary<Type, MethodInfo> Filters = new Dictionary<Type, MethodInfo>();
+        private float[] _output = new float[0];
         private readonly Dictionary<AudioSourceCurveType, AnimationCurve> _curves = new Dictionary<AudioSourceCurveType, AnimationCurve>();
         private bool _playing;
         private float _startTime;
@@ -90,6 +95,56 @@ namespace UnityEngine
         {
             _playing = false;
             _startSample = 0;
+        }
+
+        /// <summary>The last samples of one channel that this source put out (after its filters and volume).</summary>
+        public void GetOutputData(float[] samples, int channel)
+        {
+            int frames = _output.Length / 2;
+            for (int i = 0; i < samples.Length; i++)
+            {
+                int frame = frames - samples.Length + i;
+                samples[i] = frame >= 0 && isPlaying && !mute ? _output[frame * 2 + channel] * volume : 0f;
+            }
+        }
+
+        /// <summary>
+        /// The engine's audio for one frame, in stereo at the output rate: each playing source's clip from its
+        /// cursor goes through OnAudioFilterRead(data, channels) of its object's components, in their order.
+        /// </summary>
+        internal static void Mix(float seconds)
+        {
+            int frames = (int)(AudioSettings.outputSampleRate * seconds);
+            foreach (var source in FindObjectsByType<AudioSource>(FindObjectsSortMode.None))
+            {
+                if (!source.isActiveAndEnabled || !source.isPlaying)
+                {
+                    continue;
+                }
+                var clip = source.clip;
+                var read = new float[(int)(frames * (long)clip.frequency / AudioSettings.outputSampleRate + 1) * clip.channels];
+                clip.GetData(read, source.timeSamples);
+                var data = new float[frames * 2];
+                for (int i = 0; i < frames; i++)
+                {
+                    int at = (int)(i * (long)clip.frequency / AudioSettings.outputSampleRate) * clip.channels;
+                    data[i * 2] = read[at];
+                    data[i * 2 + 1] = read[at + clip.channels - 1];
+                }
+                foreach (var component in source.GetComponents<Behaviour>())
+                {
+                    if (!Filters.TryGetValue(component.GetType(), out var filter))
+                    {
+                        Filters[component.GetType()] = filter = component.GetType().GetMethod("OnAudioFilterRead",
+                            BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(float[]), typeof(int) }, null);
+                    }
+                    if (filter != null && component.enabled)
+                    {
+                        filter.Invoke(component, new object[] { data, 2 });
+                    }
+                }
+                source._output = data;
+            }
         }
 
         public AnimationCurve GetCustomCurve(AudioSourceCurveType type)

@@ -263,7 +263,7 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Runs one frame: fixed steps that fall due, Start, Update, coroutines, LateUpdate,
+        /// <summary>Runs one frame: fixed steps that fall due, Start, Update, coroutines, LateUpdate, the audio,
         /// Application.onBeforeRender, end-of-frame coroutines and the destroys that are due.</summary>
         public static void Frame()
         {
@@ -292,6 +292,7 @@ namespace UnityEngine
             Tick(m => m.Update);
             Resume(0);
             Tick(m => m.LateUpdate);
+            AudioSource.Mix(FrameSeconds);
             Application.RaiseBeforeRender();
             Resume(2);
             foreach (var d in Doomed.Where(d => d.due <= Time._time + 1e-9).ToList())
