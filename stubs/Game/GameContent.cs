@@ -152,7 +152,7 @@ internal static class GameContent
             cart.capsuleColliders.Add(capsule);
         }
         cart.physMaterialNormal = new PhysicsMaterial("Cart Normal");
-        cart.physMaterialSlippery = new PhysicsMaterial("Cart Slippery") { dynamicFriction = 0f, staticFriction = 0f };
+        cart.physMaterialSlippery = new PhysicsMaterial("Cart Slippery");
         cart.soundHandled = NewSound("Cart Handled", 880f);
         cart.soundLocked = NewSound("Cart Locked", 440f);
         return NewItem(root, itemName, SemiFunc.itemType.cart, small ? SemiFunc.itemVolume.small : SemiFunc.itemVolume.large, small ? 3f : 8f);

@@ -82,7 +82,7 @@ public static class SemiFunc
     {
         if (_slippery == null)
         {
-            _slippery = new PhysicsMaterial("Slippery") { dynamicFriction = 0f, staticFriction = 0f };
+            _slippery = new PhysicsMaterial("Slippery");
         }
         return _slippery;
     }

@@ -9,8 +9,6 @@ namespace UnityEngine
         /// <summary>Raised once per frame by EngineLoop.Frame after LateUpdate.</summary>
         public static event Action onBeforeRender;
 
-        public static bool isPlaying => true;
-
         /// <summary>The folder the host (the example) gives.</summary>
         public static string persistentDataPath { get; set; }
 
@@ -33,8 +31,6 @@ namespace UnityEngine
     public static class Debug
     {
         private static void Write(string level, object message) => Console.WriteLine($"[{level,-7}: Unity Log] {message}");
-        public static void Log(object message) => Write("Info", message);
-        public static void LogWarning(object message) => Write("Warning", message);
         public static void LogError(object message) => Write("Error", message);
         public static void LogException(Exception exception) => Write("Error", exception);
     }
@@ -60,7 +56,6 @@ namespace UnityEngine
 
         public int value { get; set; }
 
-        public static implicit operator int(LayerMask mask) => mask.value;
         public static implicit operator LayerMask(int intVal) => new LayerMask { value = intVal };
 
         public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(Names, layerName);

@@ -5,9 +5,6 @@ namespace UnityEngine
 {
     public class PhysicsMaterial : Object
     {
-        public float dynamicFriction = 0.6f, staticFriction = 0.6f, bounciness;
-
-        public PhysicsMaterial() { }
         public PhysicsMaterial(string name) => this.name = name;
     }
 
@@ -141,7 +138,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
 
         // The mesh's bounds box stands for the mesh.
         internal override Obb Shape() => sharedMesh == null ? base.Shape() : Obb.Of(transform, sharedMesh.bounds.center, sharedMesh.bounds.size);

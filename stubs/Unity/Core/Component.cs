@@ -12,11 +12,8 @@ namespace UnityEngine
         public GameObject gameObject => m_GameObject;
         public Transform transform => m_GameObject?.transform;
         public override string name { get => m_GameObject?.name ?? ""; set { if (m_GameObject != null) m_GameObject.name = value; } }
-        public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
-        public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
 
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>(false);
@@ -25,8 +22,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => m_GameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>() => m_GameObject.GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive) => m_GameObject.GetComponentsInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component
@@ -59,10 +54,6 @@ namespace UnityEngine
             }
             return EngineLoop.StartRoutine(this, routine);
         }
-
-        public void StopCoroutine(Coroutine routine) => EngineLoop.StopRoutines(this, routine, null);
-        public void StopCoroutine(IEnumerator routine) => EngineLoop.StopRoutines(this, null, routine);
-        public void StopAllCoroutines() => EngineLoop.StopRoutines(this, null, null);
     }
 
     public class YieldInstruction { }
@@ -70,7 +61,6 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour Owner;
-        internal IEnumerator Routine;
         internal readonly System.Collections.Generic.Stack<IEnumerator> Stack = new System.Collections.Generic.Stack<IEnumerator>();
         internal object Waiting;
         internal double WakeAt;
@@ -82,8 +72,4 @@ namespace UnityEngine
         internal readonly float Seconds;
         public WaitForSeconds(float seconds) => Seconds = seconds;
     }
-
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
 }

@@ -16,7 +16,6 @@ namespace UnityEngine
         public static float time => (float)(_inFixed ? _fixedTime : _time);
         public static float deltaTime => _inFixed ? fixedDeltaTime : _delta;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => (float)_fixedTime;
         public static float unscaledTime => (float)_unscaledTime;
         public static float unscaledDeltaTime => frameCount == 0 ? 0f : EngineLoop.FrameSeconds;
         public static float smoothDeltaTime => _delta;
@@ -109,7 +108,7 @@ namespace UnityEngine
             if (live == c.m_Live) return;
             c.m_Live = live;
             Call(c, live ? m.OnEnable : m.OnDisable);
-            if (!active && c is MonoBehaviour mb) StopRoutines(mb, null, null);
+            if (!active && c is MonoBehaviour mb) StopRoutines(mb);
         }
 
         internal static void SyncTree(Transform root)
@@ -156,7 +155,7 @@ namespace UnityEngine
         private static void Disable(Component c)
         {
             if (c.m_Destroyed) return;
-            if (c is MonoBehaviour mb) StopRoutines(mb, null, null);
+            if (c is MonoBehaviour mb) StopRoutines(mb);
             if (!c.m_Live) return;
             c.m_Live = false;
             Call(c, For(c.GetType()).OnDisable);
@@ -174,18 +173,18 @@ namespace UnityEngine
 
         internal static Coroutine StartRoutine(MonoBehaviour owner, IEnumerator routine)
         {
-            var co = new Coroutine { Owner = owner, Routine = routine };
+            var co = new Coroutine { Owner = owner };
             co.Stack.Push(routine);
             Routines.Add(co);
             Step(co);
             return co;
         }
 
-        internal static void StopRoutines(MonoBehaviour owner, Coroutine co, IEnumerator routine)
+        internal static void StopRoutines(MonoBehaviour owner)
         {
             foreach (var r in Routines)
             {
-                if (r.Owner == (object)owner && (co == null || r == co) && (routine == null || r.Routine == routine)) r.Done = true;
+                if (r.Owner == (object)owner) r.Done = true;
             }
         }
 
@@ -224,8 +223,8 @@ namespace UnityEngine
             }
         }
 
-        // Resumes the coroutines whose wait belongs to this phase: 0 update, 1 fixed, 2 end of frame.
-        private static void Resume(int phase)
+        // Resumes the coroutines whose wait is over.
+        private static void Resume()
         {
             foreach (var co in Routines.ToArray())
             {
@@ -236,8 +235,6 @@ namespace UnityEngine
                     continue;
                 }
                 var y = co.Waiting;
-                var p = y is WaitForFixedUpdate ? 1 : y is WaitForEndOfFrame ? 2 : 0;
-                if (p != phase) continue;
                 if (y is WaitForSeconds && Time._time + 1e-9 < co.WakeAt) continue;
                 if (y is Coroutine other && !other.Done) continue;
                 Step(co);
@@ -264,7 +261,7 @@ namespace UnityEngine
         }
 
         /// <summary>Runs one frame: fixed steps that fall due, Start, Update, coroutines, LateUpdate,
-        /// Application.onBeforeRender, end-of-frame coroutines and the destroys that are due.</summary>
+        /// Application.onBeforeRender and the destroys that are due.</summary>
         public static void Frame()
         {
             Input.BeginFrame();
@@ -281,7 +278,6 @@ namespace UnityEngine
                 {
                     Tick(m => m.FixedUpdate);
                     foreach (var rb in Bodies.ToArray()) rb.Integrate(Time.fixedDeltaTime);
-                    Resume(1);
                 }
                 finally
                 {
@@ -290,10 +286,9 @@ namespace UnityEngine
             }
             RunStarts();
             Tick(m => m.Update);
-            Resume(0);
+            Resume();
             Tick(m => m.LateUpdate);
             Application.RaiseBeforeRender();
-            Resume(2);
             foreach (var d in Doomed.Where(d => d.due <= Time._time + 1e-9).ToList())
             {
                 Doomed.Remove(d);

@@ -46,7 +46,6 @@ namespace UnityEngine
         public Transform transform => _transform;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool CompareTag(string tag) => this.tag == tag;
         public bool activeSelf => _activeSelf;
 
         public bool activeInHierarchy
@@ -102,7 +101,6 @@ namespace UnityEngine
         public Component GetComponent(Type type) => _components.FirstOrDefault(c => !c.m_Destroyed && type.IsInstanceOfType(c));
         public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
         public T[] GetComponents<T>() => _components.Where(c => !c.m_Destroyed).OfType<T>().ToArray();
-        public Component[] GetComponents(Type type) => _components.Where(c => !c.m_Destroyed && type.IsInstanceOfType(c)).ToArray();
 
         // Self and descendants, parent first; inactive objects only when asked.
         internal IEnumerable<Component> Below(Type type, bool includeInactive)
@@ -130,16 +128,11 @@ namespace UnityEngine
             }
         }
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)Below(typeof(T), includeInactive).FirstOrDefault();
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => Below(type, includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Below(typeof(T), includeInactive).Cast<T>().ToArray();
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => (T)(object)Above(typeof(T), includeInactive).FirstOrDefault();
-        public Component GetComponentInParent(Type type, bool includeInactive = false) => Above(type, includeInactive).FirstOrDefault();
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive) => Above(typeof(T), includeInactive).Cast<T>().ToArray();
 
         /// <summary>A primitive with RENDER's built-in mesh and default material, and the matching collider.</summary>
         public static GameObject CreatePrimitive(PrimitiveType type)

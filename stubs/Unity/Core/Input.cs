@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Input and KeyCode (key and scroll state come from the host's Simulate* calls; "down"/"up" and scroll last one frame).
+// Stand-in for UnityEngine.Input and KeyCode (key and scroll state come from the host's Simulate* calls; "down" and scroll last one frame).
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -8,14 +8,12 @@ namespace UnityEngine
         private static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> Previous = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> Up = new HashSet<KeyCode>();
         private static float _pendingScroll;
 
         public static Vector2 mouseScrollDelta { get; private set; }
         public static bool anyKeyDown => Down.Count > 0;
         public static bool GetKey(KeyCode key) => Previous.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
 
         /// <summary>Presses (held = true) or releases a key; takes effect from the next frame.</summary>
         public static void SimulateKey(KeyCode key, bool held)
@@ -27,20 +25,12 @@ namespace UnityEngine
         /// <summary>Scrolls the wheel by y notches (positive = up) during the next frame.</summary>
         public static void SimulateScroll(float y) => _pendingScroll += y;
 
-        /// <summary>Releases every simulated key.</summary>
-        public static void ReleaseAll() => Held.Clear();
-
         internal static void BeginFrame()
         {
             Down.Clear();
-            Up.Clear();
             foreach (var k in Held)
             {
                 if (!Previous.Contains(k)) Down.Add(k);
-            }
-            foreach (var k in Previous)
-            {
-                if (!Held.Contains(k)) Up.Add(k);
             }
             Previous.Clear();
             Previous.UnionWith(Held);
@@ -51,23 +41,23 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0, Backspace = 8, Tab = 9, Clear = 12, Return = 13, Pause = 19, Escape = 27, Space = 32,
-        Exclaim = 33, DoubleQuote = 34, Hash = 35, Dollar = 36, Percent = 37, Ampersand = 38, Quote = 39,
-        LeftParen = 40, RightParen = 41, Asterisk = 42, Plus = 43, Comma = 44, Minus = 45, Period = 46, Slash = 47,
-        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        Colon = 58, Semicolon = 59, Less = 60, Equals = 61, Greater = 62, Question = 63, At = 64,
-        LeftBracket = 91, Backslash = 92, RightBracket = 93, Caret = 94, Underscore = 95, BackQuote = 96,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        LeftCurlyBracket = 123, Pipe = 124, RightCurlyBracket = 125, Tilde = 126, Delete = 127,
-        Keypad0 = 256, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9,
-        KeypadPeriod = 266, KeypadDivide = 267, KeypadMultiply = 268, KeypadMinus = 269, KeypadPlus = 270,
-        KeypadEnter = 271, KeypadEquals = 272,
-        UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276, Insert = 277, Home = 278, End = 279,
-        PageUp = 280, PageDown = 281,
-        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, F13, F14, F15,
-        Numlock = 300, CapsLock = 301, ScrollLock = 302, RightShift = 303, LeftShift = 304, RightControl = 305,
-        LeftControl = 306, RightAlt = 307, LeftAlt = 308, RightCommand = 309, LeftCommand = 310, LeftWindows = 311,
-        RightWindows = 312, AltGr = 313, Help = 315, Print = 316, SysReq = 317, Break = 318, Menu = 319,
-        Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6,
+        None, Backspace, Tab, Clear, Return, Pause, Escape, Space,
+        Exclaim, DoubleQuote, Hash, Dollar, Percent, Ampersand, Quote,
+        LeftParen, RightParen, Asterisk, Plus, Comma, Minus, Period, Slash,
+        Alpha0, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        Colon, Semicolon, Less, Equals, Greater, Question, At,
+        LeftBracket, Backslash, RightBracket, Caret, Underscore, BackQuote,
+        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        LeftCurlyBracket, Pipe, RightCurlyBracket, Tilde, Delete,
+        Keypad0, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9,
+        KeypadPeriod, KeypadDivide, KeypadMultiply, KeypadMinus, KeypadPlus,
+        KeypadEnter, KeypadEquals,
+        UpArrow, DownArrow, RightArrow, LeftArrow, Insert, Home, End,
+        PageUp, PageDown,
+        F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, F13, F14, F15,
+        Numlock, CapsLock, ScrollLock, RightShift, LeftShift, RightControl,
+        LeftControl, RightAlt, LeftAlt, RightCommand, LeftCommand, LeftWindows,
+        RightWindows, AltGr, Help, Print, SysReq, Break, Menu,
+        Mouse0, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6,
     }
 }

@@ -1,26 +1,17 @@
-// Stand-in for UnityEngine's Joint, ConfigurableJoint, FixedJoint, SpringJoint and their limit/drive structs (settings are kept; joints are not solved).
+// Stand-in for UnityEngine's Joint, ConfigurableJoint and their limit structs (settings are kept; joints are not solved).
 namespace UnityEngine
 {
-    public enum ConfigurableJointMotion { Locked, Limited, Free }
+    public enum ConfigurableJointMotion { Limited, Free }
 
     public struct SoftJointLimit
     {
         public float limit { get; set; }
-        public float bounciness { get; set; }
-        public float contactDistance { get; set; }
     }
 
     public struct SoftJointLimitSpring
     {
         public float spring { get; set; }
         public float damper { get; set; }
-    }
-
-    public struct JointDrive
-    {
-        public float positionSpring { get; set; }
-        public float positionDamper { get; set; }
-        public float maximumForce { get; set; }
     }
 
     public class Joint : Component
@@ -36,7 +27,6 @@ namespace UnityEngine
 
         /// <summary>Always zero: the joint is not solved.</summary>
         public Vector3 currentForce => Vector3.zero;
-        public Vector3 currentTorque => Vector3.zero;
     }
 
     public class ConfigurableJoint : Joint
@@ -50,22 +40,5 @@ namespace UnityEngine
         public ConfigurableJointMotion angularZMotion { get; set; } = ConfigurableJointMotion.Free;
         public SoftJointLimit linearLimit { get; set; }
         public SoftJointLimitSpring linearLimitSpring { get; set; }
-        public JointDrive xDrive { get; set; }
-        public JointDrive yDrive { get; set; }
-        public JointDrive zDrive { get; set; }
-        public JointDrive slerpDrive { get; set; }
-        public Vector3 targetPosition { get; set; }
-        public Vector3 targetVelocity { get; set; }
-        public Quaternion targetRotation { get; set; } = Quaternion.identity;
-    }
-
-    public class FixedJoint : Joint { }
-
-    public class SpringJoint : Joint
-    {
-        public float spring { get; set; } = 10f;
-        public float damper { get; set; } = 0.2f;
-        public float minDistance { get; set; }
-        public float maxDistance { get; set; }
     }
 }

@@ -5,13 +5,9 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum HideFlags
-    {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
-    }
+    public enum HideFlags { None, HideAndDontSave }
 
-    public enum FindObjectsInactive { Exclude, Include }
+    public enum FindObjectsInactive { Include }
 
     public enum FindObjectsSortMode { None, InstanceID }
 
@@ -51,7 +47,6 @@ namespace UnityEngine
 
         public virtual string name { get => _name; set => _name = value ?? ""; }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => m_InstanceID;
         public override int GetHashCode() => m_InstanceID;
         public override bool Equals(object other) => other is Object o ? ReferenceEquals(this, o) : other == null && m_Destroyed;
         public override string ToString() => $"{name} ({GetType().FullName})";
@@ -72,7 +67,6 @@ namespace UnityEngine
             return ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object exists) => !IsNull(exists);
 
         public static void Destroy(Object obj) => Destroy(obj, 0f);
         public static void Destroy(Object obj, float t)
@@ -80,7 +74,6 @@ namespace UnityEngine
             if (!IsNull(obj)) EngineLoop.QueueDestroy(obj, t);
         }
         public static void DestroyImmediate(Object obj) => EngineLoop.DestroyNow(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => EngineLoop.DestroyNow(obj);
 
         public static void DontDestroyOnLoad(Object target)
         {
@@ -91,12 +84,8 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => Cloning.Instantiate(original, null, false, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Cloning.Instantiate(original, parent, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
-            => Cloning.Instantiate(original, parent, worldPositionStays, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
             => Cloning.Instantiate(original, null, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-            => Cloning.Instantiate(original, parent, true, position, rotation);
 
         // Every live object of type T: components of (optionally inactive) GameObjects, GameObjects, then other objects.
         internal static IEnumerable<T> All<T>(bool includeInactive, bool includeAssets) where T : class
@@ -118,17 +107,11 @@ namespace UnityEngine
         }
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => All<T>(false, false).ToArray();
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
-            => All<T>(findObjectsInactive == FindObjectsInactive.Include, false).ToArray();
         public static T FindFirstObjectByType<T>() where T : Object => All<T>(false, false).FirstOrDefault();
         public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object
             => All<T>(findObjectsInactive == FindObjectsInactive.Include, false).FirstOrDefault();
         public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
         public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindFirstObjectByType<T>(findObjectsInactive);
-        public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => All<T>(includeInactive, false).FirstOrDefault();
-        public static T[] FindObjectsOfType<T>() where T : Object => All<T>(false, false).ToArray();
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => All<T>(includeInactive, false).ToArray();
     }
 
     public class ScriptableObject : Object

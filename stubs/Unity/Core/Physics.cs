@@ -13,16 +13,12 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; set; }
-        public Transform transform => collider?.transform;
-        public Rigidbody rigidbody => collider?.attachedRigidbody;
     }
 
     public static class Physics
     {
         public const int DefaultRaycastLayers = ~(1 << 2);
         public const int AllLayers = ~0;
-        public const int IgnoreRaycastLayer = 1 << 2;
-        private static readonly HashSet<(int, int)> Ignored = new HashSet<(int, int)>();
 
         /// <summary>Read by code that simulates its own falling; rigidbodies get no gravity here.</summary>
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
@@ -53,10 +49,6 @@ namespace UnityEngine
             return hits.OrderBy(h => h.distance).ToArray();
         }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction).Length > 0;
-
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
@@ -64,10 +56,6 @@ namespace UnityEngine
             hitInfo = hits.FirstOrDefault();
             return hits.Length > 0;
         }
-
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
 
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -77,10 +65,6 @@ namespace UnityEngine
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Cast(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
 
         public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -113,13 +97,9 @@ namespace UnityEngine
             return Candidates(layerMask, q).Where(c => c.OverlapsBox(box)).ToArray();
         }
 
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents) => OverlapBox(center, halfExtents, Quaternion.identity);
-
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Overlap(center, halfExtents, orientation, layerMask, queryTriggerInteraction);
-
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results) => OverlapBoxNonAlloc(center, halfExtents, results, Quaternion.identity);
 
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation,
             int mask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -134,17 +114,7 @@ namespace UnityEngine
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Candidates(layerMask, queryTriggerInteraction).Any(c => (c.ClosestPoint(position) - position).magnitude <= radius);
 
-        /// <summary>Recorded only: there is no collision response for it to change.</summary>
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
-        {
-            if (collider1 is null || collider2 is null) return;
-            var key = collider1.m_InstanceID < collider2.m_InstanceID ? (collider1.m_InstanceID, collider2.m_InstanceID) : (collider2.m_InstanceID, collider1.m_InstanceID);
-            if (ignore) Ignored.Add(key);
-            else Ignored.Remove(key);
-        }
-
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2)
-            => !(collider1 is null || collider2 is null)
-               && Ignored.Contains(collider1.m_InstanceID < collider2.m_InstanceID ? (collider1.m_InstanceID, collider2.m_InstanceID) : (collider2.m_InstanceID, collider1.m_InstanceID));
+        /// <summary>Does nothing: there is no collision response for it to change.</summary>
+        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true) { }
     }
 }

@@ -5,24 +5,24 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
+    public enum ForceMode { Force, Impulse, VelocityChange, Acceleration }
 
     [Flags]
     public enum RigidbodyConstraints
     {
-        None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezePosition = 14,
-        FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezeRotation = 112, FreezeAll = 126
+        None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8,
+        FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezeRotation = 112
     }
 
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
+    public enum RigidbodyInterpolation { None }
 
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
+    public enum CollisionDetectionMode { Discrete }
 
     public class Rigidbody : Component
     {
         private Vector3 _velocity, _angularVelocity, _dv, _dw;
         private Vector3? _centerOfMass, _inertiaTensor;
-        private bool _sleeping, _kinematic;
+        private bool _kinematic;
 
         public float mass { get; set; } = 1f;
         public float linearDamping { get; set; }
@@ -44,8 +44,8 @@ namespace UnityEngine
         public float maxDepenetrationVelocity { get; set; } = 1e32f;
         public Quaternion inertiaTensorRotation { get; set; } = Quaternion.identity;
 
-        public Vector3 linearVelocity { get => _velocity; set { if (_kinematic) return; _velocity = value; _sleeping = false; } }
-        public Vector3 angularVelocity { get => _angularVelocity; set { if (_kinematic) return; _angularVelocity = value; _sleeping = false; } }
+        public Vector3 linearVelocity { get => _velocity; set { if (_kinematic) return; _velocity = value; } }
+        public Vector3 angularVelocity { get => _angularVelocity; set { if (_kinematic) return; _angularVelocity = value; } }
 
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
@@ -100,7 +100,6 @@ namespace UnityEngine
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
             if (_kinematic) return;
-            _sleeping = false;
             var dt = Time.fixedDeltaTime;
             var m = Math.Max(mass, 1e-7f);
             _dv += mode switch
@@ -115,7 +114,6 @@ namespace UnityEngine
         public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
         {
             if (_kinematic) return;
-            _sleeping = false;
             var dt = Time.fixedDeltaTime;
             switch (mode)
             {
@@ -143,17 +141,15 @@ namespace UnityEngine
 
         public Vector3 GetPointVelocity(Vector3 worldPoint) => _velocity + Vector3.Cross(_angularVelocity, worldPoint - worldCenterOfMass);
 
-        public void MovePosition(Vector3 position) => this.position = position;
         public void MoveRotation(Quaternion rot) => rotation = rot;
-        public void Sleep() { _sleeping = true; _velocity = _angularVelocity = _dv = _dw = Vector3.zero; }
-        public void WakeUp() => _sleeping = false;
-        public bool IsSleeping() => _sleeping;
+        public void WakeUp() { }
+        public bool IsSleeping() => false;
 
         // One fixed step: pending forces into velocity, damping, constraints, then the pose (semi-implicit Euler).
         internal void Integrate(float dt)
         {
             if (m_Destroyed || !m_GameObject.activeInHierarchy) return;
-            if (isKinematic || _sleeping)
+            if (isKinematic)
             {
                 _dv = _dw = Vector3.zero;
                 return;

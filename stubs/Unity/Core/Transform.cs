@@ -42,8 +42,6 @@ namespace UnityEngine
             this.rotation = rotation;
         }
 
-        public void LookAt(Transform target) => LookAt(target.position);
-
         public void LookAt(Vector3 worldPosition)
         {
             var d = worldPosition - position;
@@ -73,8 +71,6 @@ namespace UnityEngine
         public int childCount => _children.Count;
         public Transform GetChild(int index) => _children[index];
         public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {

@@ -1,20 +1,5 @@
-// Stand-in for UnityEngine.Events' UnityAction and UnityEvent (listeners are really invoked).
-using System.Collections.Generic;
-
+// Stand-in for UnityEngine.Events: the plug-in imports the namespace and calls none of it; an assembly holds a namespace only through a type in it.
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
-
-    public class UnityEvent
-    {
-        private readonly List<UnityAction> _listeners = new List<UnityAction>();
-
-        public void AddListener(UnityAction call) => _listeners.Add(call);
-        public void RemoveListener(UnityAction call) => _listeners.Remove(call);
-
-        public void Invoke()
-        {
-            foreach (var call in _listeners.ToArray()) call();
-        }
-    }
 }

@@ -18,12 +18,6 @@ namespace UnityEngine
             set => m_Normal = value;
         }
 
-        public float distance
-        {
-            get => m_Distance;
-            set => m_Distance = value;
-        }
-
         // Distance along the ray to the plane; false when parallel or behind the origin (enter is then
         // 0 or the negative distance, as in Unity).
         public bool Raycast(Ray ray, out float enter)

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Post-processing Stack v2 (layers, volumes, profiles and effect settings only hold values).
+// Stand-in for Unity's Post-processing Stack v2 (layers, volumes and profiles only hold values; effect parameters keep only the value set).
 using System.Collections.Generic;
 
 namespace UnityEngine.Rendering.PostProcessing
@@ -6,13 +6,8 @@ namespace UnityEngine.Rendering.PostProcessing
     public class ParameterOverride<T>
     {
         public T value;
-        public bool overrideState;
 
-        public void Override(T x)
-        {
-            overrideState = true;
-            value = x;
-        }
+        public void Override(T x) => value = x;
     }
 
     public sealed class BoolParameter : ParameterOverride<bool>
@@ -29,9 +24,7 @@ namespace UnityEngine.Rendering.PostProcessing
 
     public enum GradingMode
     {
-        LowDefinitionRange = 0,
-        HighDefinitionRange = 1,
-        External = 2,
+        LowDefinitionRange,
     }
 
     public sealed class GradingModeParameter : ParameterOverride<GradingMode>
@@ -40,12 +33,12 @@ namespace UnityEngine.Rendering.PostProcessing
 
     public abstract class PostProcessEffectSettings : ScriptableObject
     {
-        public BoolParameter enabled = new BoolParameter { value = false };
+        public BoolParameter enabled = new BoolParameter();
     }
 
     public sealed class ColorGrading : PostProcessEffectSettings
     {
-        public GradingModeParameter gradingMode = new GradingModeParameter { value = GradingMode.HighDefinitionRange };
+        public GradingModeParameter gradingMode = new GradingModeParameter();
         public FloatParameter saturation = new FloatParameter();
         public FloatParameter contrast = new FloatParameter();
         public FloatParameter brightness = new FloatParameter();
@@ -54,21 +47,21 @@ namespace UnityEngine.Rendering.PostProcessing
     public sealed class LensDistortion : PostProcessEffectSettings
     {
         public FloatParameter intensity = new FloatParameter();
-        public FloatParameter scale = new FloatParameter { value = 1f };
+        public FloatParameter scale = new FloatParameter();
     }
 
     public sealed class Vignette : PostProcessEffectSettings
     {
         public FloatParameter intensity = new FloatParameter();
-        public FloatParameter smoothness = new FloatParameter { value = 0.2f };
-        public ColorParameter color = new ColorParameter { value = Color.black };
+        public FloatParameter smoothness = new FloatParameter();
+        public ColorParameter color = new ColorParameter();
     }
 
     public sealed class Grain : PostProcessEffectSettings
     {
         public FloatParameter intensity = new FloatParameter();
-        public FloatParameter size = new FloatParameter { value = 1f };
-        public BoolParameter colored = new BoolParameter { value = true };
+        public FloatParameter size = new FloatParameter();
+        public BoolParameter colored = new BoolParameter();
     }
 
     public sealed class PostProcessProfile : ScriptableObject
@@ -99,10 +92,7 @@ namespace UnityEngine.Rendering.PostProcessing
     {
         public enum Antialiasing
         {
-            None = 0,
-            FastApproximateAntialiasing = 1,
-            SubpixelMorphologicalAntialiasing = 2,
-            TemporalAntialiasing = 3,
+            None,
         }
 
         public LayerMask volumeLayer;

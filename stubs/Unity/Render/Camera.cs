@@ -5,18 +5,14 @@ namespace UnityEngine
 {
     public enum CameraClearFlags
     {
-        Skybox = 1,
-        SolidColor = 2,
-        Depth = 3,
-        Nothing = 4,
+        Skybox,
+        SolidColor,
     }
 
     public enum RenderingPath
     {
-        UsePlayerSettings = -1,
-        VertexLit = 0,
-        Forward = 1,
-        DeferredShading = 3,
+        UsePlayerSettings,
+        Forward,
     }
 
     public class Camera : Behaviour
@@ -89,23 +85,19 @@ namespace UnityEngine
 
     public enum LightType
     {
-        Spot = 0,
-        Directional = 1,
-        Point = 2,
+        Spot,
+        Point,
     }
 
     public enum LightShadows
     {
-        None = 0,
-        Hard = 1,
-        Soft = 2,
+        None,
     }
 
     public enum LightRenderMode
     {
-        Auto = 0,
-        ForcePixel = 1,
-        ForceVertex = 2,
+        Auto,
+        ForcePixel,
     }
 
     public class Light : Behaviour

@@ -44,20 +44,14 @@ namespace UnityEngine
     {
         internal readonly Dictionary<int, object> Values = new Dictionary<int, object>();
 
-        public bool isEmpty => Values.Count == 0;
         public void Clear() => Values.Clear();
         public void SetColor(int nameID, Color value) => Values[nameID] = value;
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-        public Color GetColor(int nameID) => Values.TryGetValue(nameID, out var v) && v is Color c ? c : default;
     }
 
-    [System.Flags]
     public enum MaterialGlobalIlluminationFlags
     {
-        None = 0,
-        RealtimeEmissive = 1,
-        BakedEmissive = 2,
-        EmissiveIsBlack = 4,
+        RealtimeEmissive,
+        EmissiveIsBlack,
     }
 
     public class Material : Object
@@ -101,7 +95,6 @@ namespace UnityEngine
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
 
         public void SetFloat(string name, float value) => _values[Shader.PropertyToID(name)] = value;
-        public float GetFloat(string name) => _values.TryGetValue(Shader.PropertyToID(name), out var v) && v is float f ? f : 0f;
 
         public void SetTexture(int nameID, Texture value) => _values[nameID] = value;
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
@@ -109,6 +102,5 @@ namespace UnityEngine
 
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's Mesh (real vertex, normal and triangle data; bounds computed from the vertices).
+// Stand-in for UnityEngine's Mesh (real vertex and triangle data; normals are not kept; bounds computed from the vertices).
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -6,7 +6,6 @@ namespace UnityEngine
     public sealed class Mesh : Object
     {
         private Vector3[] _vertices = new Vector3[0];
-        private Vector3[] _normals = new Vector3[0];
         private List<int[]> _subMeshes = new List<int[]> { new int[0] };
 
         public Bounds bounds { get; set; }
@@ -14,7 +13,7 @@ namespace UnityEngine
         public bool isDynamic { get; private set; }
 
         public void SetVertices(List<Vector3> inVertices) => _vertices = inVertices.ToArray();
-        public void SetNormals(List<Vector3> inNormals) => _normals = inNormals.ToArray();
+        public void SetNormals(List<Vector3> inNormals) { }
 
         public void SetTriangles(List<int> triangles, int submesh)
         {
@@ -25,7 +24,6 @@ namespace UnityEngine
         public void Clear()
         {
             _vertices = new Vector3[0];
-            _normals = new Vector3[0];
             _subMeshes = new List<int[]> { new int[0] };
             bounds = default;
         }

@@ -8,7 +8,6 @@ namespace UnityEngine
     {
         private bool _enabled = true;
         private Material[] _materials = new Material[0];
-        private bool _instanced;
         private MaterialPropertyBlock _block;
 
         public bool enabled { get => _enabled; set => _enabled = value; }
@@ -23,33 +22,7 @@ namespace UnityEngine
             {
                 if (_materials.Length == 0) _materials = new Material[1];
                 _materials[0] = value;
-                _instanced = false;
             }
-        }
-
-        public Material[] sharedMaterials
-        {
-            get => (Material[])_materials.Clone();
-            set
-            {
-                _materials = value == null ? new Material[0] : (Material[])value.Clone();
-                _instanced = false;
-            }
-        }
-
-        /// <summary>Unity's instancing: the first read copies the shared material for this renderer only.</summary>
-        public Material material
-        {
-            get
-            {
-                if (!_instanced && sharedMaterial != null)
-                {
-                    _materials[0] = new Material(sharedMaterial) { name = sharedMaterial.name + " (Instance)" };
-                    _instanced = true;
-                }
-                return sharedMaterial;
-            }
-            set => sharedMaterial = value;
         }
 
         /// <summary>The block's values are copied in; null removes the block.</summary>
@@ -62,15 +35,6 @@ namespace UnityEngine
             }
             _block = new MaterialPropertyBlock();
             foreach (var pair in properties.Values) _block.Values[pair.Key] = pair.Value;
-        }
-
-        public void GetPropertyBlock(MaterialPropertyBlock properties)
-        {
-            properties.Clear();
-            if (_block != null)
-            {
-                foreach (var pair in _block.Values) properties.Values[pair.Key] = pair.Value;
-            }
         }
 
         public bool HasPropertyBlock() => _block != null;
@@ -149,18 +113,13 @@ namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode
     {
-        Off = 0,
-        On = 1,
-        TwoSided = 2,
-        ShadowsOnly = 3,
+        Off,
+        On,
+        ShadowsOnly,
     }
 
     public enum RenderQueue
     {
-        Background = 1000,
-        Geometry = 2000,
-        AlphaTest = 2450,
         Transparent = 3000,
-        Overlay = 4000,
     }
 }

@@ -3,9 +3,8 @@ namespace UnityEngine
 {
     public enum ShadowQuality
     {
-        Disable = 0,
-        HardOnly = 1,
-        All = 2,
+        Disable,
+        All,
     }
 
     public static class RenderSettings

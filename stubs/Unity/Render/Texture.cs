@@ -3,25 +3,23 @@ namespace UnityEngine
 {
     public enum TextureFormat
     {
-        RGBA32 = 4,
+        RGBA32,
     }
 
     public enum RenderTextureFormat
     {
-        ARGB32 = 0,
+        ARGB32,
     }
 
     public enum FilterMode
     {
-        Point = 0,
-        Bilinear = 1,
-        Trilinear = 2,
+        Point,
+        Bilinear,
     }
 
     public enum TextureWrapMode
     {
-        Repeat = 0,
-        Clamp = 1,
+        Clamp,
     }
 
     public abstract class Texture : Object
@@ -61,15 +59,6 @@ namespace UnityEngine
             colors.CopyTo(_pixels, 0);
         }
 
-        public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
-
-        public Color GetPixel(int x, int y)
-        {
-            x = wrapMode == TextureWrapMode.Clamp ? Mathf.Clamp(x, 0, width - 1) : ((x % width) + width) % width;
-            y = wrapMode == TextureWrapMode.Clamp ? Mathf.Clamp(y, 0, height - 1) : ((y % height) + height) % height;
-            return _pixels[y * width + x];
-        }
-
         public void Apply(bool updateMipmaps = true) => appliedCount++;
     }
 
@@ -78,8 +67,6 @@ namespace UnityEngine
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
         public int antiAliasing { get; set; } = 1;
-        public bool IsCreated() => _created;
-        private bool _created;
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
@@ -89,8 +76,8 @@ namespace UnityEngine
             this.format = format;
         }
 
-        public bool Create() => _created = true;
-        public void Release() => _created = false;
+        public bool Create() => true;
+        public void Release() { }
     }
 
     public sealed class Sprite : Object

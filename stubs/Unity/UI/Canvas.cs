@@ -3,22 +3,19 @@ namespace UnityEngine
 {
     public enum RenderMode
     {
-        ScreenSpaceOverlay = 0,
-        ScreenSpaceCamera = 1,
-        WorldSpace = 2,
+        ScreenSpaceOverlay,
+        WorldSpace,
     }
 
     public enum TextAnchor
     {
-        UpperLeft = 0,
-        UpperCenter = 1,
-        UpperRight = 2,
-        MiddleLeft = 3,
-        MiddleCenter = 4,
-        MiddleRight = 5,
-        LowerLeft = 6,
-        LowerCenter = 7,
-        LowerRight = 8,
+        UpperLeft,
+        UpperCenter,
+        UpperRight,
+        MiddleCenter,
+        LowerLeft,
+        LowerCenter,
+        LowerRight,
     }
 
     public class Canvas : Behaviour

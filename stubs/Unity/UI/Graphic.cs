@@ -36,19 +36,13 @@ namespace UnityEngine.UI
     {
         public enum Type
         {
-            Simple = 0,
-            Sliced = 1,
-            Tiled = 2,
-            Filled = 3,
+            Simple,
+            Filled,
         }
 
         public enum FillMethod
         {
-            Horizontal = 0,
-            Vertical = 1,
-            Radial90 = 2,
-            Radial180 = 3,
-            Radial360 = 4,
+            Radial360,
         }
 
         public Sprite sprite;
@@ -81,9 +75,8 @@ namespace UnityEngine.UI
     {
         public enum ScaleMode
         {
-            ConstantPixelSize = 0,
-            ScaleWithScreenSize = 1,
-            ConstantPhysicalSize = 2,
+            ConstantPixelSize,
+            ScaleWithScreenSize,
         }
 
         public ScaleMode uiScaleMode = ScaleMode.ConstantPixelSize;
