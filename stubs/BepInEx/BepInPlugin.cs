@@ -1,4 +1,4 @@
-// Stand-in for BepInEx's plug-in attributes and PluginInfo (metadata read by BaseUnityPlugin).
+// Stand-in for BepInEx's plug-in attributes and PluginInfo (BepInPlugin's metadata is read by BaseUnityPlugin; a dependency is only declared).
 using System;
 
 namespace BepInEx
@@ -21,21 +21,14 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        [Flags]
         public enum DependencyFlags
         {
-            HardDependency = 1,
-            SoftDependency = 2,
+            HardDependency,
         }
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
     }
 
     public class PluginInfo

@@ -3,17 +3,12 @@ using System;
 
 namespace BepInEx.Logging
 {
-    [Flags]
     public enum LogLevel
     {
-        None = 0,
-        Fatal = 1,
-        Error = 2,
-        Warning = 4,
-        Message = 8,
-        Info = 16,
-        Debug = 32,
-        All = Fatal | Error | Warning | Message | Info | Debug,
+        Error,
+        Warning,
+        Info,
+        Debug,
     }
 
     public class ManualLogSource
@@ -37,10 +32,8 @@ namespace BepInEx.Logging
             }
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }

@@ -6,28 +6,25 @@ namespace TMPro
 {
     public enum TextAlignmentOptions
     {
-        TopLeft = 257,
-        Top = 258,
-        TopRight = 260,
-        Left = 513,
-        Center = 514,
-        Right = 516,
-        BottomLeft = 1025,
-        Bottom = 1026,
-        BottomRight = 1028,
+        TopLeft,
+        Top,
+        TopRight,
+        Left,
+        Center,
+        BottomLeft,
+        Bottom,
+        BottomRight,
     }
 
     public enum TextOverflowModes
     {
-        Overflow = 0,
-        Ellipsis = 1,
-        Truncate = 3,
+        Overflow,
     }
 
     public enum TextWrappingModes
     {
-        NoWrap = 0,
-        Normal = 1,
+        NoWrap,
+        Normal,
     }
 
     public class TMP_FontAsset : Object
@@ -52,10 +49,6 @@ namespace TMPro
     }
 
     public class TextMeshProUGUI : TMP_Text
-    {
-    }
-
-    public class TextMeshPro : TMP_Text
     {
     }
 }

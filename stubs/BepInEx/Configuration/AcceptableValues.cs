@@ -14,7 +14,6 @@ namespace BepInEx.Configuration
 
         public Type ValueType { get; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
 
         internal static string Text(object value) => Convert.ToString(value, CultureInfo.InvariantCulture);
@@ -44,7 +43,6 @@ namespace BepInEx.Configuration
             return MaxValue.CompareTo(value) < 0 ? MaxValue : value;
         }
 
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
         public override string ToDescriptionString() => $"# Acceptable value range: From {Text(MinValue)} to {Text(MaxValue)}";
     }
 
@@ -63,7 +61,7 @@ namespace BepInEx.Configuration
 
         /// <summary>A value not in the list (compared exactly) becomes the first entry.</summary>
         public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
-        public override bool IsValid(object value) => value is T v && AcceptableValues.Any(x => x.Equals(v));
+        public bool IsValid(object value) => value is T v && AcceptableValues.Any(x => x.Equals(v));
         public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(x => Text(x)));
     }
 }

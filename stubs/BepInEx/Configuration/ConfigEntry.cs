@@ -1,7 +1,6 @@
 // Stand-in for BepInEx's ConfigEntry: a typed setting whose setter clamps to its acceptable values and saves the file.
 using System;
 using System.IO;
-using System.Linq;
 
 namespace BepInEx.Configuration
 {
@@ -60,10 +59,6 @@ namespace BepInEx.Configuration
             else if (SettingType.IsEnum)
             {
                 writer.WriteLine("# Acceptable values: " + string.Join(", ", Enum.GetNames(SettingType)));
-                if (SettingType.GetCustomAttributes(typeof(FlagsAttribute), true).Any())
-                {
-                    writer.WriteLine("# Multiple values can be set at the same time by separating them with , (e.g. Debug, Warning)");
-                }
             }
         }
     }
