@@ -10,8 +10,6 @@ public class PhysGrabCart : MonoBehaviour
     {
         Idle,
         Handled,
-        Dragged,
-        Locked,
     }
 
     public bool isSmallCart;
@@ -112,7 +110,6 @@ public class ItemVehicle : MonoBehaviour
     [System.Serializable]
     public class VehicleSeat
     {
-        public Transform seatTransform;
         public PlayerAvatar seatedPlayer;
     }
 

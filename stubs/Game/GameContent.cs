@@ -19,6 +19,8 @@ internal static class GameContent
     private static readonly List<Item> _items = new List<Item>();
     private static GameObject _valuable;
     private static GameObject _hunter;
+    private static readonly List<PrefabRef> _valuables = new List<PrefabRef>();
+    private static readonly List<EnemySetup> _enemies = new List<EnemySetup>();
     private static int _teammates;
     private static PostProcessResources _postResources;
 
@@ -27,6 +29,20 @@ internal static class GameContent
     {
         Build();
         return _items;
+    }
+
+    /// <summary>The game's valuables, as the level's valuable presets list them.</summary>
+    internal static List<PrefabRef> Valuables()
+    {
+        Build();
+        return _valuables;
+    }
+
+    /// <summary>The game's enemy setups.</summary>
+    internal static List<EnemySetup> Enemies()
+    {
+        Build();
+        return _enemies;
     }
 
     internal static GameObject ValuablePrefab
@@ -66,13 +82,13 @@ internal static class GameContent
         _items.Add(VehicleItem(Hauler, "Semiscooter Small Hauler", new Vector3(0.9f, 0.8f, 1.8f), 10f, true));
 
         _valuable = ValuablePrefabBuild();
-        REPOLib.Modules.Valuables.RegisterValuable(_valuable);
+        _valuables.Add(new PrefabRef(_valuable, "Valuables/" + _valuable.name));
 
         _hunter = HunterPrefabBuild();
         var setup = ScriptableObject.CreateInstance<EnemySetup>();
         setup.name = "Enemy - Huntsman";
         setup.spawnObjects.Add(new PrefabRef(_hunter, "Enemies/" + Huntsman));
-        REPOLib.Modules.Enemies.RegisterEnemy(setup);
+        _enemies.Add(setup);
     }
 
     private static Item NewItem(GameObject prefab, string itemName, SemiFunc.itemType type, SemiFunc.itemVolume volume, float price)
@@ -200,8 +216,7 @@ internal static class GameContent
             capsule.height = w;
             capsule.direction = 0;
         }
-        var seat = Empty("Seat", t, new Vector3(0f, h, -l * 0.2f));
-        vehicle.seats = new[] { new ItemVehicle.VehicleSeat { seatTransform = seat } };
+        vehicle.seats = new[] { new ItemVehicle.VehicleSeat() };
         var hurt = Empty("Hurt Collider", t, new Vector3(0f, h * 0.5f, l * 0.5f + 0.1f));
         hurt.gameObject.AddComponent<HurtCollider>();
         var trigger = hurt.gameObject.AddComponent<BoxCollider>();
@@ -226,7 +241,7 @@ internal static class GameContent
     {
         var root = new GameObject(Huntsman);
         root.transform.SetParent(_holder.transform, false);
-        root.AddComponent<EnemyParent>().enemyName = "Huntsman";
+        root.AddComponent<EnemyParent>();
         var body = Empty("Enable", root.transform, Vector3.zero).gameObject;
         body.AddComponent<Rigidbody>().isKinematic = true;
         body.AddComponent<Enemy>();

@@ -51,28 +51,6 @@ public static class GameWorld
         RunManager.instance.ChangeLevel(level == RunManager.ShopName, false);
     }
 
-    /// <summary>"Level", "Shop" or "Menu".</summary>
-    public static string CurrentLevel => RunManager.instance != null ? RunManager.instance.levelCurrent : RunManager.MenuName;
-
-    /// <summary>The local player (spawned with every level).</summary>
-    public static PlayerAvatar Player => PlayerAvatar.instance;
-
-    /// <summary>Where the player starts in the current level (inside the truck, facing out, in a level).</summary>
-    public static Vector3 SpawnPoint => GameContent.SpawnPoint;
-
-    public static PlayerAvatar SpawnPlayer(Vector3 position)
-    {
-        RequireRun();
-        return GameContent.SpawnPlayer(position);
-    }
-
-    /// <summary>Another player standing at a point (no camera or controller), e.g. to be alive while the local player is dead.</summary>
-    public static PlayerAvatar SpawnTeammate(Vector3 position, string playerName = "Teammate")
-    {
-        RequireRun();
-        return GameContent.SpawnPlayer(position, false, playerName);
-    }
-
     /// <summary>Puts the player's feet at a point.</summary>
     public static void MovePlayer(Vector3 position)
     {

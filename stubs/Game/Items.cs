@@ -17,10 +17,6 @@ public class PrefabRef<T> where T : Object
 /// <summary>The plain form the game's data uses; it is a PrefabRef&lt;GameObject&gt;, so both spellings serve.</summary>
 public class PrefabRef : PrefabRef<GameObject>
 {
-    public PrefabRef()
-    {
-    }
-
     public PrefabRef(GameObject prefab, string resourcePath)
     {
         Prefab = prefab;
@@ -103,7 +99,6 @@ public class ItemEquippable : MonoBehaviour
     public bool isEquipping;
     public bool isUnequipping;
     public ItemState currentState = ItemState.Idle;
-    public int inventorySpot = -1;
     private PhotonView photonView;
 
     private void Awake()
@@ -138,7 +133,6 @@ public class ItemEquippable : MonoBehaviour
             return;
         }
         inventory.spots[_spot].CurrentItem = this;
-        inventorySpot = _spot;
         RPC_UpdateItemState((int)ItemState.Equipping);
     }
 
@@ -219,24 +213,9 @@ public class ValuableObject : MonoBehaviour
 {
     public enum Volume
     {
-        Tiny,
-        Small,
-        Medium,
-        Big,
-        Wide,
-        Tall,
-        VeryTall,
+        Small = 1,
     }
 
     public Volume volumeType;
     public int dollarValueOverride;
-    public float dollarValueCurrent = 100f;
-
-    private void Start()
-    {
-        if (dollarValueOverride > 0f)
-        {
-            dollarValueCurrent = dollarValueOverride;
-        }
-    }
 }

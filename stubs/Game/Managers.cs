@@ -31,11 +31,6 @@ public class StatsManager : MonoBehaviour
         {
             itemDictionary[entry.name] = entry;
         }
-        // Items a mod registered earlier in this process (REPOLib re-adds them on every load).
-        foreach (var entry in REPOLib.Modules.Items.RegisteredItems)
-        {
-            itemDictionary[entry.name] = entry;
-        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -338,10 +333,7 @@ public class MenuManager : MonoBehaviour
 {
     public enum MenuClickEffectType
     {
-        Action,
-        Confirm,
         Deny,
-        Tick,
     }
 
     public static MenuManager instance;

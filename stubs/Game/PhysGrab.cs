@@ -25,7 +25,6 @@ public class PhysGrabObject : MonoBehaviour
     private float deactivateTimer;
     private bool deactivated;
     private float indestructibleTimer;
-    private PhysicsMaterial materialValue;
     private float materialTimer;
     private readonly Dictionary<Collider, PhysicsMaterial> materialOriginal = new Dictionary<Collider, PhysicsMaterial>();
 
@@ -141,7 +140,6 @@ public class PhysGrabObject : MonoBehaviour
 
     public void OverrideMaterial(PhysicsMaterial material, float time)
     {
-        materialValue = material;
         materialTimer = time;
         foreach (var collider in GetComponentsInChildren<Collider>())
         {

@@ -236,7 +236,6 @@ public class Enemy : MonoBehaviour
 /// <summary>The root of a spawned enemy.</summary>
 public class EnemyParent : MonoBehaviour
 {
-    public string enemyName;
 }
 
 /// <summary>The Huntsman's behaviour (it does not hunt here).</summary>

@@ -1,4 +1,4 @@
-// Stand-in for REPOLib.Modules.Enemies: the list of known enemy setups and spawning one (host only).
+// Stand-in for REPOLib.Modules.Enemies: the game's enemy setups and spawning one (host only).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -6,19 +6,8 @@ namespace REPOLib.Modules
 {
     public static class Enemies
     {
-        private static readonly List<EnemySetup> All = new List<EnemySetup>();
-
-        /// <summary>Every enemy setup the game content registered, in registration order.</summary>
-        public static IReadOnlyList<EnemySetup> AllEnemies => All;
-
-        /// <summary>Adds an enemy setup; the game content calls this for its own enemies.</summary>
-        public static void RegisterEnemy(EnemySetup enemySetup)
-        {
-            if (enemySetup != null && !All.Contains(enemySetup))
-            {
-                All.Add(enemySetup);
-            }
-        }
+        /// <summary>Every enemy setup the game has.</summary>
+        public static IReadOnlyList<EnemySetup> AllEnemies => GameContent.Enemies();
 
         /// <summary>Instantiates each of the setup's spawn objects; returns the EnemyParent found on each copy's root.</summary>
         public static List<EnemyParent> SpawnEnemy(EnemySetup enemySetup, Vector3 position, Quaternion rotation, bool spawnDespawned = true)

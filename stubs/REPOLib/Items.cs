@@ -10,9 +10,6 @@ namespace REPOLib.Modules
         internal static readonly ManualLogSource Log = new ManualLogSource("REPOLib");
         private static readonly List<Item> Registered = new List<Item>();
 
-        /// <summary>Every item registered so far; the game's StatsManager adds these whenever it (re)loads its items.</summary>
-        public static IReadOnlyList<Item> RegisteredItems => Registered;
-
         /// <summary>
         /// Gives the attributes' Item a PrefabRef to the attributes' object ("Items/name") and puts it
         /// in StatsManager's itemDictionary under the Item's name. Null (with a logged reason) when refused.

@@ -1,4 +1,4 @@
-// Stand-in for REPOLib.Modules.Valuables: the list of known valuables and spawning one (host only).
+// Stand-in for REPOLib.Modules.Valuables: the game's valuables and spawning one (host only).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -6,18 +6,8 @@ namespace REPOLib.Modules
 {
     public static class Valuables
     {
-        private static readonly List<PrefabRef> All = new List<PrefabRef>();
-
-        /// <summary>Every valuable the game content registered, in registration order.</summary>
-        public static IReadOnlyList<PrefabRef> AllValuables => All;
-
-        /// <summary>Adds a valuable prefab ("Valuables/name"); the game content calls this for its own valuables.</summary>
-        public static PrefabRef RegisterValuable(GameObject prefab)
-        {
-            var prefabRef = new PrefabRef(prefab, "Valuables/" + prefab.name);
-            All.Add(prefabRef);
-            return prefabRef;
-        }
+        /// <summary>Every valuable the game has.</summary>
+        public static IReadOnlyList<PrefabRef> AllValuables => GameContent.Valuables();
 
         public static GameObject SpawnValuable(PrefabRef valuable, Vector3 position, Quaternion rotation)
         {

@@ -16,8 +16,6 @@ namespace UnityEngine
         internal bool _dontDestroy;
         private Transform _transform;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name) : this(name, Array.Empty<Type>()) { }
 
         public GameObject(string name, params Type[] components)
