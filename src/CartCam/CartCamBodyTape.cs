@@ -4,16 +4,13 @@ using Visual = UniversalCartHitch.Visuals;
 namespace UniversalCartHitch.CartCam
 {
     /// <summary>
-    /// The grey tape that holds a BodyCam on a chest: two strips crossed over the base plate and
-    /// running past its edges onto the body, and a wrap round the ball joint that locks the
-    /// camera body at its tilt. Built in the camera item's space.
+    /// The grey tape pads that hold a worn BodyCam: four pads wrapped round the ball joint, which
+    /// lock the camera body at its tilt. Built in the camera item's space.
     /// </summary>
     internal static class CartCamBodyTape
     {
         private const float Thickness = 0.0015f;
         private const float Width = 0.022f;
-        /// <summary>Long enough to reach past the 0.075 m plate's corners (0.106 m apart).</summary>
-        private const float StripLength = 0.15f;
         /// <summary>Side of the square wrap round the 0.026 m knuckle ball.</summary>
         private const float WrapSize = 0.03f;
 
@@ -28,12 +25,6 @@ namespace UniversalCartHitch.CartCam
         internal static GameObject Build(Transform parent, float tiltDegrees, CartCamBodyFit fit)
         {
             var builder = new Visual.MeshBuilder();
-
-            // The strips lie on the plate's top face (y -0.065), crossed at 45 degrees.
-            float onPlate = CartCamModels.BaseBottom + 0.008f + Thickness * 0.5f;
-            var strip = new Vector3(Width, Thickness, StripLength);
-            AddBox(builder, new Vector3(0f, onPlate, 0f), strip, Quaternion.Euler(0f, 45f, 0f));
-            AddBox(builder, new Vector3(0f, onPlate, 0f), strip, Quaternion.Euler(0f, -45f, 0f));
 
             // The body turns from looking along the item's forward to looking out of the chest
             // (item up): -90 degrees about x, then back by the plate's lean and down by the tilt.
@@ -72,7 +63,7 @@ namespace UniversalCartHitch.CartCam
             }
         }
 
-        /// <summary>Made once, with the shader of the camera's own model, or Standard.</summary>
+        /// <summary>Made once by CartCamModels, with the shader of the camera's own model, or Standard.</summary>
         private static Material EnsureMaterial(Transform parent)
         {
             if (_material != null)
@@ -93,9 +84,7 @@ namespace UniversalCartHitch.CartCam
             {
                 return null;
             }
-            _material = new Material(shader) { name = "UCA BodyCam Tape", hideFlags = HideFlags.HideAndDontSave };
-            if (_material.HasProperty("_Color")) _material.SetColor("_Color", TapeColor);
-            if (_material.HasProperty("_Glossiness")) _material.SetFloat("_Glossiness", 0.2f);
+            _material = CartCamModels.Create(shader, "UCA BodyCam Tape", TapeColor, 0f, 0.2f);
             return _material;
         }
     }

@@ -377,7 +377,7 @@ internal static class CartCamModels
         }
     }
 
-    private static Material Create(Shader shader, string name, Color color, float metallic, float smoothness)
+    internal static Material Create(Shader shader, string name, Color color, float metallic, float smoothness)
     {
         // HideAndDontSave keeps the material out of the hierarchy and from being unloaded with a
         // scene, because the static cache outlives scenes.

@@ -6,14 +6,14 @@ namespace UniversalCartHitch.Stacking
     /// </summary>
     internal sealed class StackerState
     {
-        internal int Id { get; set; }
-        internal int CartView { get; set; }
+        internal int Id;
+        internal int CartView;
 
         /// <summary>+1 for the right-hand end, -1 for the left-hand end.</summary>
-        internal int Side { get; set; }
+        internal int Side;
 
-        internal int ItemView { get; set; }
-        internal int UpperView { get; set; }
-        internal StackPhase Phase { get; set; }
+        internal int ItemView;
+        internal int UpperView;
+        internal StackPhase Phase;
     }
 }
