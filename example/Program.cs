@@ -123,7 +123,7 @@ namespace Example
                 case "sync": Photon.Pun.Loopback.Sync(a[1]); break;
                 case "say":
                     // The local player's microphone hears a tone for that long.
-                    GameWorld.Player.GetComponentInChildren<Photon.Voice.Unity.Recorder>().Speak(Num(a[1]));
+                    PlayerAvatar.instance.GetComponentInChildren<Photon.Voice.Unity.Recorder>().Speak(Num(a[1]));
                     EngineLoop.Run(Num(a[1]));
                     break;
                 case "dump": Dump(a.Length > 1 ? string.Join(" ", a.Skip(1)) : null); return;
