@@ -41,12 +41,10 @@ namespace UniversalCartHitch.CartCam
             tape.transform.SetParent(parent, false);
             tape.layer = parent.gameObject.layer;
             tape.AddComponent<MeshFilter>().sharedMesh = builder.ToMesh("UCA BodyCam Tape");
-            var renderer = tape.AddComponent<MeshRenderer>();
-            Material material = EnsureMaterial(parent);
-            if (material != null)
-            {
-                renderer.sharedMaterial = material;
-            }
+            // The tape's material is made once, with the shader of the camera's own model.
+            _material ??= CartCamModels.Create(parent.GetComponentInChildren<Renderer>(true).sharedMaterial.shader,
+                "UCA BodyCam Tape", TapeColor, 0f, 0.2f);
+            tape.AddComponent<MeshRenderer>().sharedMaterial = _material;
             return tape;
         }
 
@@ -61,31 +59,6 @@ namespace UniversalCartHitch.CartCam
                 builder.Vertices[i] = centre + rotation * builder.Vertices[i];
                 builder.Normals[i] = rotation * builder.Normals[i];
             }
-        }
-
-        /// <summary>Made once by CartCamModels, with the shader of the camera's own model, or Standard.</summary>
-        private static Material EnsureMaterial(Transform parent)
-        {
-            if (_material != null)
-            {
-                return _material;
-            }
-            Shader shader = null;
-            foreach (Renderer r in parent.GetComponentsInChildren<Renderer>(true))
-            {
-                if (r != null && r.sharedMaterial != null && r.sharedMaterial.shader != null)
-                {
-                    shader = r.sharedMaterial.shader;
-                    break;
-                }
-            }
-            shader = shader != null ? shader : Shader.Find("Standard");
-            if (shader == null)
-            {
-                return null;
-            }
-            _material = CartCamModels.Create(shader, "UCA BodyCam Tape", TapeColor, 0f, 0.2f);
-            return _material;
         }
     }
 }
