@@ -123,7 +123,6 @@ public class ItemEquippable : MonoBehaviour
         }
     }
 
-    [PunRPC]
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_RequestEquip(int _spot, int _requestingPlayerId)
     {
@@ -136,7 +135,6 @@ public class ItemEquippable : MonoBehaviour
         RPC_UpdateItemState((int)ItemState.Equipping);
     }
 
-    [PunRPC]
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_UpdateItemState(int state)
     {

@@ -278,14 +278,12 @@ public class PhysGrabber : MonoBehaviour
     }
 
     /// <summary>Another game's player took hold of an object: their avatar here holds it too.</summary>
-    [PunRPC]
     public void GrabRPC(int viewId)
     {
         var view = PhotonView.Find(viewId);
         GrabObject(view != null ? view.GetComponent<PhysGrabObject>() : null);
     }
 
-    [PunRPC]
     public void ReleaseRPC()
     {
         ReleaseObject();

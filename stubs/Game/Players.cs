@@ -77,7 +77,6 @@ public class PlayerAvatar : MonoBehaviour
         }
     }
 
-    [PunRPC]
     public void PositionRPC(float x, float y, float z, float yaw)
     {
         transform.SetPositionAndRotation(new Vector3(x, y, z), Quaternion.Euler(0f, yaw, 0f));
@@ -93,7 +92,6 @@ public class PlayerAvatar : MonoBehaviour
         photonView.RPC(nameof(PlayerDeathRPC), RpcTarget.All, enemyIndex);
     }
 
-    [PunRPC]
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PlayerDeathRPC(int enemyIndex)
     {
@@ -119,7 +117,6 @@ public class PlayerAvatar : MonoBehaviour
         photonView.RPC(nameof(ReviveRPC), RpcTarget.All);
     }
 
-    [PunRPC]
     public void ReviveRPC()
     {
         if (!deadSet)

@@ -114,7 +114,6 @@ namespace Photon.Pun
             var room = PhotonNetwork.CurrentRoom.Players.Keys;
             int[] targets = options?.TargetActors ?? (options?.Receivers switch
             {
-                ReceiverGroup.All => room.ToArray(),
                 ReceiverGroup.MasterClient => new[] { PhotonNetwork.CurrentRoom.MasterClientId },
                 _ => room.Where(a => a != PhotonNetwork.LocalPlayer.ActorNumber).ToArray(),
             });
@@ -184,7 +183,7 @@ namespace Photon.Pun
         {
             PhotonNetwork.OfflineMode = false;
             PhotonNetwork.LocalPlayer = new Player(NameOf(actor), actor, true);
-            var room = new Room("Loopback", 1);
+            var room = new Room(1);
             for (int a = 1; a <= actor; a++)
             {
                 room.Players[a] = a == actor ? PhotonNetwork.LocalPlayer : new Player(NameOf(a), a, false);

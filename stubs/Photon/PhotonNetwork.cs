@@ -49,7 +49,7 @@ namespace Photon.Pun
 
         private static Room NewOfflineRoom()
         {
-            var room = new Room("OfflineRoom", LocalPlayer.ActorNumber);
+            var room = new Room(LocalPlayer.ActorNumber);
             room.Players[LocalPlayer.ActorNumber] = LocalPlayer;
             return room;
         }

@@ -14,15 +14,6 @@ namespace Photon.Pun
         All,
         Others,
         MasterClient,
-        AllBuffered,
-        OthersBuffered,
-        AllViaServer,
-        AllBufferedViaServer,
-    }
-
-    [AttributeUsage(AttributeTargets.Method)]
-    public class PunRPC : Attribute
-    {
     }
 
     public class PhotonView : MonoBehaviour
@@ -72,7 +63,7 @@ namespace Photon.Pun
             {
                 Loopback.Rpc(ViewID, methodName, parameters, toMaster);
             }
-            if (toMaster ? PhotonNetwork.IsMasterClient : target != RpcTarget.Others && target != RpcTarget.OthersBuffered)
+            if (toMaster ? PhotonNetwork.IsMasterClient : target != RpcTarget.Others)
             {
                 RunRpc(methodName, parameters);
             }

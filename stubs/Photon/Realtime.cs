@@ -15,21 +15,18 @@ namespace Photon.Realtime
         }
 
         public int ActorNumber { get; }
-        public string NickName { get; set; }
+        public string NickName { get; }
         public bool IsLocal { get; }
-        public bool IsMasterClient => Photon.Pun.PhotonNetwork.MasterClient == this;
     }
 
     public class Room
     {
-        public Room(string name, int masterClientId)
+        public Room(int masterClientId)
         {
-            Name = name;
             MasterClientId = masterClientId;
         }
 
-        public string Name { get; }
-        public int MasterClientId { get; set; }
+        public int MasterClientId { get; }
         public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
 
         public Player GetPlayer(int id) => Players.TryGetValue(id, out var player) ? player : null;
@@ -43,11 +40,10 @@ namespace Photon.Realtime
         internal void Receive(EventData photonEvent) => EventReceived?.Invoke(photonEvent);
     }
 
-    public enum ReceiverGroup : byte
+    public enum ReceiverGroup
     {
-        Others = 0,
-        All = 1,
-        MasterClient = 2,
+        Others,
+        MasterClient,
     }
 
     public class RaiseEventOptions
