@@ -63,7 +63,7 @@ namespace Photon.Voice.Unity
             }
             if (speaker._output == null)
             {
-                speaker._output = new UnityAudioOut(speaker.GetComponent<AudioSource>());
+                speaker._output = new UnityAudioOut { source = speaker.GetComponent<AudioSource>() };
                 speaker._output.Start(frequency, channels, frame.Length / channels);
             }
             speaker._output.Push(frame);
@@ -74,12 +74,7 @@ namespace Photon.Voice.Unity
     /// <summary>Plays a voice stream through an AudioSource on a streaming clip named "UnityAudioOut".</summary>
     public class UnityAudioOut
     {
-        private readonly AudioSource source;
-
-        public UnityAudioOut(AudioSource audioSource)
-        {
-            source = audioSource;
-        }
+        internal AudioSource source;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Start(int _frequency, int _channels, int _frameSamples)

@@ -10,17 +10,14 @@ namespace UnityEngine
 {
     public enum AudioRolloffMode
     {
-        Logarithmic = 0,
-        Linear = 1,
-        Custom = 2,
+        Logarithmic,
+        Linear,
+        Custom,
     }
 
     public enum AudioSourceCurveType
     {
-        CustomRolloff = 0,
-        SpatialBlend = 1,
-        ReverbZoneMix = 2,
-        Spread = 3,
+        CustomRolloff,
     }
 
     public class AudioSource : Behaviour
@@ -71,12 +68,6 @@ namespace UnityEngine
                 _startSample = clip != null ? Mathf.Clamp(value, 0, Mathf.Max(0, clip.samples - 1)) : 0;
                 _startTime = Time.time;
             }
-        }
-
-        public float time
-        {
-            get => clip != null ? (float)timeSamples / clip.frequency : 0f;
-            set => timeSamples = clip != null ? (int)(value * clip.frequency) : 0;
         }
 
         public void Play()
