@@ -15,12 +15,10 @@ namespace UnityEngine.InputSystem
     {
         private readonly List<InputBinding> _bindings = new List<InputBinding>();
 
-        public string name { get; }
         public IReadOnlyList<InputBinding> bindings => _bindings;
 
         public InputAction(string name = null, string binding = null)
         {
-            this.name = name;
             if (!string.IsNullOrEmpty(binding)) _bindings.Add(new InputBinding { path = binding });
         }
     }

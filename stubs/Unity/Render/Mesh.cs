@@ -10,7 +10,6 @@ namespace UnityEngine
 
         public Bounds bounds { get; set; }
         public int vertexCount => _vertices.Length;
-        public bool isDynamic { get; private set; }
 
         public void SetVertices(List<Vector3> inVertices) => _vertices = inVertices.ToArray();
         public void SetNormals(List<Vector3> inNormals) { }
@@ -28,7 +27,7 @@ namespace UnityEngine
             bounds = default;
         }
 
-        public void MarkDynamic() => isDynamic = true;
+        public void MarkDynamic() { }
 
         public void RecalculateBounds()
         {

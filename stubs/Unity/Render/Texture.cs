@@ -34,8 +34,6 @@ namespace UnityEngine
     {
         private readonly Color32[] _pixels;
 
-        public TextureFormat format { get; }
-
         /// <summary>Counts Apply calls, so a test can see the pixels were uploaded.</summary>
         public int appliedCount { get; private set; }
 
@@ -43,7 +41,6 @@ namespace UnityEngine
         {
             base.width = width;
             base.height = height;
-            format = textureFormat;
             _pixels = new Color32[width * height];
         }
 
@@ -64,16 +61,12 @@ namespace UnityEngine
 
     public class RenderTexture : Texture
     {
-        public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
         public int antiAliasing { get; set; } = 1;
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             this.width = width;
             this.height = height;
-            this.depth = depth;
-            this.format = format;
         }
 
         public bool Create() => true;
@@ -82,12 +75,6 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite();
     }
 }
