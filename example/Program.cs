@@ -38,7 +38,8 @@ namespace Example
             Application.persistentDataPath = Path.GetFullPath(Path.Combine(configDir, "..", "persistent"));
             var manager = new GameObject("BepInEx_Manager");
             Object.DontDestroyOnLoad(manager);
-            Console.WriteLine("[Info   :   BepInEx] Loading [Universal Cart Attachments 1.0.0]");
+            var plugin = (BepInEx.BepInPlugin)Attribute.GetCustomAttribute(typeof(UniversalCartHitch.UniversalCartHitch), typeof(BepInEx.BepInPlugin));
+            Console.WriteLine($"[Info   :   BepInEx] Loading [{plugin.Name} {plugin.Version}]");
             manager.AddComponent<UniversalCartHitch.UniversalCartHitch>();
 
             // Two players: the room on this machine is open (host) or entered (join) before the run.

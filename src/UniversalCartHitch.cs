@@ -73,15 +73,15 @@ namespace UniversalCartHitch
 
         internal void Patch()
         {
-            // Reused across Patch and Unpatch cycles. UnpatchAll with our id removes only the
-            // patches made under this plugin's GUID.
+            // Reused across Patch and Unpatch cycles. UnpatchSelf removes only the patches made
+            // under this plugin's GUID.
             Harmony ??= new(Info.Metadata.GUID);
             Harmony.PatchAll();
         }
 
         internal void Unpatch()
         {
-            Harmony?.UnpatchAll(Harmony.Id);
+            Harmony?.UnpatchSelf();
         }
 
         #endregion Load

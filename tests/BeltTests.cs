@@ -15,7 +15,7 @@ namespace UniversalCartHitch.Tests
         private const string Bought = "shop\nbuy Item Belt Connector\nlevel\n";
 
         private static string RunWithShopChance(string commands, int chance) =>
-            ExampleRun.Run(commands, ExampleRun.NewConfigDir($"[Debug]\nVerboseLogging = true\n[Belt Connector]\nShopChance = {chance}"));
+            ExampleRun.Run(commands, ExampleRun.NewConfigDir(ExampleRun.VerboseLogging + $"[Belt Connector]\nShopChance = {chance}"));
 
         [Fact]
         public void OnSaleBoughtAndAnOwnedItemNextLevel()

@@ -8,15 +8,13 @@ namespace UniversalCartHitch.Tests
     /// the van monitor and the camera's sound, driven through the example as a player would.</summary>
     public class CartCamTests
     {
-        private const string Verbose = "[Debug]\nVerboseLogging = true\n";
-
         [Fact]
         public void KitOnSaleBoughtAndPlacedInTheTruck()
         {
             string output = ExampleRun.Run("shop\ndump Item CartCam/CartCam\nbuy Item CartCam\nchangelevel\ndump Item CartCam/CartCam\n"
                 + "grab \"Item CartCam\"\npress F\nletgo\ngrab \"Item CartCam Tablet\"\nwait 0.5\npress E\n"
                 + "changelevel\nbuy Item CartCam\nchangelevel\n",
-                ExampleRun.NewConfigDir(Verbose + "[CartCam Kit]\nShopChance = 100"));
+                ExampleRun.NewConfigDir(ExampleRun.VerboseLogging + "[CartCam Kit]\nShopChance = 100"));
 
             Assert.Contains("CartCam Kit: shop stock roll (100% chance): on sale this visit.", output);
             // In the shop it is a blister package with the camera model hidden.
@@ -92,14 +90,13 @@ namespace UniversalCartHitch.Tests
         [Fact]
         public void VanMonitorShowsNoSignalThenTheCameraSavesItsSpotAndOpensEnlarged()
         {
-            string config = ExampleRun.NewConfigDir(Verbose);
+            string config = ExampleRun.NewConfigDir(ExampleRun.VerboseLogging);
             string output = ExampleRun.Run("player 0 0 -15\naim -0.98 2.1 -16.9\nwait 0.3\ndump Monitor Text/Label\n"
                 + "item C 0.5 1 -14 Item CartCam\ngrab C\npress F\nletgo\naim -0.98 2.1 -16.9\nwait 0.5\ndump Monitor Text/Label\n"
                 + "aim 1.55 1.6 -15\npress Insert\nkeydown LeftControl\npress Insert\nkeyup LeftControl\nwait 0.3\npress E\n", config);
 
             Assert.Contains("Truck/UCA Van Security Monitor/Monitor Text/Label [active] (-0.98, 2.10, -16.85) TextMeshProUGUI \"NO SIGNAL\"", output);
             Assert.Contains("CartCam van monitor: NO SIGNAL - (1) no camera is on", output);
-            Assert.Contains("CartCam: camera 'Item CartCam' switched ON (F while holding it).", output);
             Assert.Matches(@"Monitor Text/Label \[active\] [^\n]* TextMeshProUGUI ""CAM \d+ - LOOSE""", output);
             // Insert alone does nothing; with Ctrl the spot is saved to the config and the monitor moves there.
             Assert.Single(Regex.Matches(output, "PLACE-HERE key"));

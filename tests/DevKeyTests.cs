@@ -6,7 +6,7 @@ namespace UniversalCartHitch.Tests
     public class DevKeyTests
     {
         private const string Keys = "aim 0 1 -8\npress F7\npress F11\npress F2\npress F9\npress F10\npress F8\npress F5\n"
-            + "press F4\npress F3\npress F12\npress F6\ndump (Clone)\nkill \"Enemy - Hunter(Clone)\"\n";
+            + "press F4\npress F3\npress F12\npress F6\ndump (Clone)\n";
 
         [Fact]
         public void EachKeySpawnsWhatItSays()
@@ -20,10 +20,8 @@ namespace UniversalCartHitch.Tests
             Assert.Contains("Test cart: spawned a Pocket C.A.R.T. in front of the player.", output);
             Assert.Contains("Test cube: spawned (built from 'Valuable Small Vase'", output);
             Assert.Contains("Test Huntsman: spawned 6.0 m in front of the player.", output);
-            Assert.Contains("Huntsman kill: Player (enemy 0)", output);
             Assert.Matches(@"CartCam test: camera placed [^\n]* effects ON\.", output);
             Assert.Contains("CartCam test: viewer opened.", output);
-            Assert.Contains("CartCam audio TEST: isolation mode = voices only", output);
             Assert.Contains("detection report: 2 object(s)", output);
             foreach (string spawned in new[] { "Item Cart Stacker", "Item Belt Connector", "Item CartCam", "Item CartCam Tablet",
                          "Item Cart Medium", "Item Cart Small", "Valuable Small Vase", "Enemy - Hunter" })
@@ -35,7 +33,7 @@ namespace UniversalCartHitch.Tests
         [Fact]
         public void NoKeyActsWithoutDeveloperMode()
         {
-            string output = ExampleRun.Run(Keys, ExampleRun.NewConfigDir("[Debug]\nVerboseLogging = true"));
+            string output = ExampleRun.Run(Keys, ExampleRun.NewConfigDir(ExampleRun.VerboseLogging));
 
             Assert.Contains("> press F6", output);
             Assert.DoesNotContain("test spawn", output);

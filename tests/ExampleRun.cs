@@ -13,10 +13,13 @@ namespace UniversalCartHitch.Tests
     /// test gets fresh static state, and returns what it printed.</summary>
     internal static class ExampleRun
     {
-        private const string Verbose = "[Debug]\nVerboseLogging = true\nDeveloperMode = true";
+        /// <summary>The settings header that shows the plug-in's info lines.</summary>
+        internal const string VerboseLogging = "[Debug]\nVerboseLogging = true\n";
+
+        private const string Verbose = VerboseLogging + "DeveloperMode = true";
 
         /// <summary>A fresh config folder; settings, if given, are the start of the plug-in's .cfg
-        /// file (e.g. "[Debug]\nVerboseLogging = true").</summary>
+        /// file (e.g. VerboseLogging).</summary>
         internal static string NewConfigDir(string settings = null)
         {
             // BepInEx/config in a fresh folder, so the game's data folder beside it is this run's own.

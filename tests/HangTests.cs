@@ -25,9 +25,9 @@ namespace UniversalCartHitch.Tests
         public void NoCeilingInReachOrTheFeatureOffIsANormalDeath()
         {
             string noCeiling = ExampleRun.Run(Kills, ExampleRun.NewConfigDir(
-                "[Debug]\nVerboseLogging = true\n[Huntsman Head Hanging]\nMaxCeilingSearchDistance = 1.5"));
+                ExampleRun.VerboseLogging + "[Huntsman Head Hanging]\nMaxCeilingSearchDistance = 1.5"));
             string off = ExampleRun.Run(Kills, ExampleRun.NewConfigDir(
-                "[Debug]\nVerboseLogging = true\n[Huntsman Head Hanging]\nEnableHuntsmanHeadHanging = false"));
+                ExampleRun.VerboseLogging + "[Huntsman Head Hanging]\nEnableHuntsmanHeadHanging = false"));
 
             Assert.Contains("Huntsman kill: Player's head is NOT hung: no solid ceiling within 1.5 m of the floor (outdoors, or a very high room). Normal death.", noCeiling);
             Assert.DoesNotContain("Hanging rope", noCeiling);

@@ -70,22 +70,23 @@ namespace UniversalCartHitch.Tests
             Assert.Contains("are already part of the same chain (duplicate or circular hitch). The first object stays selected.", output);
             Assert.Contains("\"Already in the same chain\"", output);
             Assert.Contains("1 hitch(es) active.", output);
+            Assert.DoesNotContain("2 hitch(es) active", output);
         }
 
         [Fact]
         public void SpacingTakesTheScrollThenTheKeyUnhitches()
         {
             string output = ExampleRun.RunVerbose(TwoCarts + HitchAB
-                + "aim 0 0.29 -4.5\nwait 0.2\nscroll 1\nkeydown LeftAlt\nscroll 1\nscroll 1\nscroll -1\n"
+                + "aim 0 0.29 -4.5\nwait 0.2\nscroll 1\nkeydown LeftAlt\nscroll 1\nscroll -1\n"
                 + "dump Item Info Text\nkeyup LeftAlt\nwait 0.2\npress H\nwait 0.2\n"
                 + "dump Item Cart Medium\ndump UniversalCartHitch Hitch Visual\n");
 
             // Without the modifier the game keeps its scroll; with it the hitch takes it.
             Assert.Contains("scroll: the game reads 1.00, pull/push 1.00", output);
-            Assert.Equal(3, Regex.Matches(output, "scroll: the game reads 0.00, pull/push 0.00").Count);
+            Assert.Equal(2, Regex.Matches(output, "scroll: the game reads 0.00, pull/push 0.00").Count);
             Assert.Contains("set to 0.30 m (was 0.40 m)", output);
-            Assert.Contains("set to 0.20 m (was 0.30 m)", output);
-            Assert.Contains("TextMeshProUGUI \"Hitch spacing: 0.30 m\"", output);
+            Assert.Contains("set to 0.40 m (was 0.30 m)", output);
+            Assert.Contains("TextMeshProUGUI \"Hitch spacing: 0.40 m\"", output);
             Assert.Contains("Hitch DISCONNECTED: LargeCart 'Item Cart Medium' [Front] <-> LargeCart 'Item Cart Medium' [Rear] | reason: hitch key, aimed at this hitch | 0 hitch(es) active.", output);
             Assert.DoesNotContain("ConfigurableJoint", output.Substring(output.IndexOf("Hitch DISCONNECTED")));
             Assert.DoesNotContain("UniversalCartHitch Hitch Visual [", output.Substring(output.IndexOf("Hitch DISCONNECTED")));

@@ -33,8 +33,8 @@ namespace UniversalCartHitch.Tests
         public void OnSaleWithShopChanceBoughtAndPlacedInTheTruckNextLevel()
         {
             const string Trip = "shop\nbuy Item Cart Stacker\nlevel\n";
-            string output = ExampleRun.Run(Trip, ExampleRun.NewConfigDir("[Debug]\nVerboseLogging = true\n[Cart Stacker]\nShopChance = 100"));
-            string never = ExampleRun.Run(Trip, ExampleRun.NewConfigDir("[Debug]\nVerboseLogging = true\n[Cart Stacker]\nShopChance = 0"));
+            string output = ExampleRun.Run(Trip, ExampleRun.NewConfigDir(ExampleRun.VerboseLogging + "[Cart Stacker]\nShopChance = 100"));
+            string never = ExampleRun.Run(Trip, ExampleRun.NewConfigDir(ExampleRun.VerboseLogging + "[Cart Stacker]\nShopChance = 0"));
 
             Assert.Contains("Cart Stacker: shop item registered with REPOLib as 'Items/Item Cart Stacker'", output);
             Assert.Contains("Cart Stacker: shop stock roll (100% chance): on sale this visit.", output);

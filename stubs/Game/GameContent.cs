@@ -560,12 +560,13 @@ internal static class GameContent
         var botScale = Empty("ANIM BODY BOT SCALE", bot, Vector3.zero);
         var spring = Empty("Player Spring Impulse - Body Bottom", botScale, Vector3.zero);
         Visual("mesh_body_bot", spring, new Vector3(0f, 0.2f, 0f), new Vector3(0.5f, 0.4f, 0.35f), visuals.gameObject.layer);
-        // The upper-body transform sits in the chest (its middle), where the plug-in wears a BodyCam by default.
-        var top = Empty("ANIM BODY TOP", spring, new Vector3(0f, 0.65f, 0f));
+        // As in the game's model, the upper body turns about a point low in the chest, inside its mesh
+        // (the plug-in's BodyCam fit takes the drawn part round that point for the chest).
+        var top = Empty("ANIM BODY TOP", spring, new Vector3(0f, 0.5f, 0f));
         avatarVisuals.bodyTopUpTransform = top;
         var topScale = Empty("ANIM BODY TOP SCALE", top, Vector3.zero);
-        Visual("mesh_body_top", topScale, Vector3.zero, new Vector3(0.5f, 0.5f, 0.35f), visuals.gameObject.layer);
-        var head = Empty("ANIM HEAD TOP", topScale, new Vector3(0f, 0.25f, 0f));
+        Visual("mesh_body_top", topScale, new Vector3(0f, 0.15f, 0f), new Vector3(0.5f, 0.5f, 0.35f), visuals.gameObject.layer);
+        var head = Empty("ANIM HEAD TOP", topScale, new Vector3(0f, 0.4f, 0f));
         Visual("mesh_head_top", head, new Vector3(0f, 0.15f, 0f), new Vector3(0.45f, 0.3f, 0.4f), visuals.gameObject.layer);
         Empty("Tumble", player.transform, new Vector3(0f, 0.9f, 0f)).gameObject.AddComponent<PlayerTumble>();
 

@@ -22,7 +22,6 @@ public static class GameWorld
     {
         GameContent.CreateManagers();
         StatsManager.instance.LoadItemsFromFolder();
-        RunManager.instance.levelsCompleted = 0;
         GameContent.Load(RunManager.LevelName);
     }
 

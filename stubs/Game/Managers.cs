@@ -239,7 +239,6 @@ public class RunManager : MonoBehaviour
     public static RunManager instance;
 
     public string levelCurrent = MenuName;
-    public int levelsCompleted;
     public List<PlayerVoiceChat> voiceChats = new List<PlayerVoiceChat>();
 
     /// <summary>Set by GameWorld to pick the next level instead of the usual order.</summary>
@@ -254,10 +253,6 @@ public class RunManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ChangeLevel(bool _completedLevel, bool _levelFailed)
     {
-        if (_completedLevel && levelCurrent == LevelName)
-        {
-            levelsCompleted++;
-        }
         string next = levelNext ?? (levelCurrent == LevelName && _completedLevel ? ShopName : LevelName);
         levelNext = null;
         GameContent.Load(next);

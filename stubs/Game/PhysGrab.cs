@@ -24,7 +24,6 @@ public class PhysGrabObject : MonoBehaviour
     private bool kinematicOverridden;
     private float deactivateTimer;
     private bool deactivated;
-    private float indestructibleTimer;
     private float materialTimer;
     private readonly Dictionary<Collider, PhysicsMaterial> materialOriginal = new Dictionary<Collider, PhysicsMaterial>();
 
@@ -87,7 +86,6 @@ public class PhysGrabObject : MonoBehaviour
         massTimer -= dt;
         kinematicTimer -= dt;
         deactivateTimer -= dt;
-        indestructibleTimer -= dt;
         materialTimer -= dt;
     }
 
@@ -135,7 +133,6 @@ public class PhysGrabObject : MonoBehaviour
 
     public void OverrideIndestructible(float time)
     {
-        indestructibleTimer = time;
     }
 
     public void OverrideMaterial(PhysicsMaterial material, float time)

@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Cube, Quad }
 
     public sealed class GameObject : Object
     {
@@ -136,17 +136,11 @@ namespace UnityEngine
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
-            var mesh = type == PrimitiveType.Quad || type == PrimitiveType.Plane ? BuiltinResources.Quad : BuiltinResources.Cube;
+            var mesh = type == PrimitiveType.Quad ? BuiltinResources.Quad : BuiltinResources.Cube;
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
             go.AddComponent<MeshRenderer>().sharedMaterial = BuiltinResources.DefaultMaterial;
-            switch (type)
-            {
-                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
-                case PrimitiveType.Capsule:
-                case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
-                case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
-                default: go.AddComponent<MeshCollider>().sharedMesh = mesh; break;
-            }
+            if (type == PrimitiveType.Cube) go.AddComponent<BoxCollider>();
+            else go.AddComponent<MeshCollider>().sharedMesh = mesh;
             return go;
         }
     }

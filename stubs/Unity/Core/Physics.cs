@@ -68,12 +68,8 @@ namespace UnityEngine
 
         public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            var hits = Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction);
+            var hits = Cast(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
             var n = Math.Min(hits.Length, results.Length);
             Array.Copy(hits, results, n);
             return n;

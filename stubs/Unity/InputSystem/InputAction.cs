@@ -6,9 +6,8 @@ namespace UnityEngine.InputSystem
     public struct InputBinding
     {
         public string path;
-        public string overridePath;
 
-        public string effectivePath => string.IsNullOrEmpty(overridePath) ? path : overridePath;
+        public string effectivePath => path;
     }
 
     public sealed class InputAction

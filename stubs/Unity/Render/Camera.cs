@@ -29,9 +29,6 @@ namespace UnityEngine
         public bool useOcclusionCulling = true;
         public int cullingMask = -1;
 
-        /// <summary>How many times Render() was called (it draws nothing).</summary>
-        public int renderCount { get; private set; }
-
         /// <summary>The first enabled camera, on an active object, tagged "MainCamera".</summary>
         public static Camera main
         {
@@ -63,7 +60,7 @@ namespace UnityEngine
             ? (float)targetTexture.width / targetTexture.height
             : (float)Screen.width / Screen.height;
 
-        public void Render() => renderCount++;
+        public void Render() { }
 
         /// <summary>Whether a world box touches this camera's view cone between its clip planes.</summary>
         internal bool Sees(Bounds box)

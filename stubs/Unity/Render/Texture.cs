@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's Texture, Texture2D (real pixel data), RenderTexture and Sprite.
+// Stand-in for UnityEngine's Texture, Texture2D, RenderTexture and Sprite.
 namespace UnityEngine
 {
     public enum TextureFormat
@@ -32,16 +32,10 @@ namespace UnityEngine
 
     public sealed class Texture2D : Texture
     {
-        private readonly Color32[] _pixels;
-
-        /// <summary>Counts Apply calls, so a test can see the pixels were uploaded.</summary>
-        public int appliedCount { get; private set; }
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             base.width = width;
             base.height = height;
-            _pixels = new Color32[width * height];
         }
 
         public override int width { get => base.width; set { } }
@@ -49,14 +43,13 @@ namespace UnityEngine
 
         public void SetPixels32(Color32[] colors)
         {
-            if (colors == null || colors.Length != _pixels.Length)
+            if (colors == null || colors.Length != width * height)
             {
                 throw new System.ArgumentException("Texture2D.SetPixels32: the array size does not match the texture.");
             }
-            colors.CopyTo(_pixels, 0);
         }
 
-        public void Apply(bool updateMipmaps = true) => appliedCount++;
+        public void Apply(bool updateMipmaps = true) { }
     }
 
     public class RenderTexture : Texture

@@ -10,20 +10,18 @@ namespace UnityEngine.UI
 {
     public enum HorizontalWrapMode
     {
-        Wrap = 0,
-        Overflow = 1,
+        Overflow,
     }
 
     public enum VerticalWrapMode
     {
-        Truncate = 0,
-        Overflow = 1,
+        Overflow,
     }
 
     public abstract class Graphic : EventSystems.UIBehaviour
     {
         public virtual Color color { get; set; } = Color.white;
-        public bool raycastTarget = true;
+        public bool raycastTarget;
 
         public RectTransform rectTransform => transform as RectTransform;
     }
@@ -46,10 +44,10 @@ namespace UnityEngine.UI
         }
 
         public Sprite sprite;
-        public Type type = Type.Simple;
-        public FillMethod fillMethod = FillMethod.Radial360;
+        public Type type;
+        public FillMethod fillMethod;
         public int fillOrigin;
-        public bool fillClockwise = true;
+        public bool fillClockwise;
         public bool preserveAspect;
         private float _fillAmount = 1f;
 
@@ -65,22 +63,21 @@ namespace UnityEngine.UI
     {
         public string text = "";
         public Font font;
-        public int fontSize = 14;
-        public TextAnchor alignment = TextAnchor.UpperLeft;
-        public HorizontalWrapMode horizontalOverflow = HorizontalWrapMode.Wrap;
-        public VerticalWrapMode verticalOverflow = VerticalWrapMode.Truncate;
+        public int fontSize;
+        public TextAnchor alignment;
+        public HorizontalWrapMode horizontalOverflow;
+        public VerticalWrapMode verticalOverflow;
     }
 
     public class CanvasScaler : EventSystems.UIBehaviour
     {
         public enum ScaleMode
         {
-            ConstantPixelSize,
             ScaleWithScreenSize,
         }
 
-        public ScaleMode uiScaleMode = ScaleMode.ConstantPixelSize;
-        public Vector2 referenceResolution = new Vector2(800f, 600f);
+        public ScaleMode uiScaleMode;
+        public Vector2 referenceResolution;
         public float matchWidthOrHeight;
     }
 
