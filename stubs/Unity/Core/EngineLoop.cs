@@ -38,6 +38,7 @@ namespace UnityEngine
         private static readonly List<Component> Ticking = new List<Component>();
         internal static readonly List<Collider> Colliders = new List<Collider>();
         internal static readonly List<Rigidbody> Bodies = new List<Rigidbody>();
+        private static readonly List<ConfigurableJoint> Joints = new List<ConfigurableJoint>();
         private static readonly List<Coroutine> Routines = new List<Coroutine>();
         private static readonly List<(Object obj, double due)> Doomed = new List<(Object, double)>();
 
@@ -88,6 +89,7 @@ namespace UnityEngine
         {
             if (c is Collider col) Colliders.Add(col);
             if (c is Rigidbody rb) Bodies.Add(rb);
+            if (c is ConfigurableJoint j) Joints.Add(j);
             if (For(c.GetType()).Ticks) Ticking.Add(c);
         }
 
@@ -168,6 +170,7 @@ namespace UnityEngine
             c.m_Destroyed = true;
             if (c is Collider col) Colliders.Remove(col);
             if (c is Rigidbody rb) Bodies.Remove(rb);
+            if (c is ConfigurableJoint j) Joints.Remove(j);
             Ticking.Remove(c);
         }
 
@@ -260,7 +263,7 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Runs one frame: fixed steps that fall due, Start, Update, coroutines, LateUpdate, the audio,
+        /// <summary>Runs one frame: fixed steps that fall due (scripts, bodies, joints), Start, Update, coroutines, LateUpdate, the audio,
         /// Application.onBeforeRender and the destroys that are due.</summary>
         public static void Frame()
         {
@@ -278,6 +281,10 @@ namespace UnityEngine
                 {
                     Tick(m => m.FixedUpdate);
                     foreach (var rb in Bodies.ToArray()) rb.Integrate(Time.fixedDeltaTime);
+                    for (var i = 0; i < 4; i++)
+                    {
+                        foreach (var j in Joints.ToArray()) j.Solve(Time.fixedDeltaTime, i == 0);
+                    }
                 }
                 finally
                 {
