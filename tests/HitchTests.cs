@@ -38,8 +38,8 @@ namespace UniversalCartHitch.Tests
             Assert.Contains("UniversalCartHitch Hitch Preview [active]", output);
             Assert.Matches(@"UniversalCartHitch Selection Marker \[active\] \(0\.00, [\d.]+, -6\.\d\d\)", output);
             Assert.Contains("Hitch CONNECTED: LargeCart 'Item Cart Medium' [Front] <-> LargeCart 'Item Cart Medium' [Rear]", output);
-            // The host body (the first selection, at z = -6) carries the joint.
-            Assert.Matches(@"\nItem Cart Medium \[active\] \(0\.00, 0\.45, -6\.00\)[^\n]* ConfigurableJoint", output);
+            // The host body (the first selection, from z = -6, reeling in) carries the joint.
+            Assert.Matches(@"\nItem Cart Medium \[active\] \(0\.00, 0\.45, -5\.\d\d\)[^\n]* ConfigurableJoint", output);
             Assert.Contains("UniversalCartHitch Hitch Visual/Bar [active]", output);
             Assert.Equal(2, Regex.Matches(output, @"UniversalCartHitch Hitch Visual/Hook \[active\]").Count);
         }
@@ -47,7 +47,7 @@ namespace UniversalCartHitch.Tests
         [Fact]
         public void ChainsThreeObjectsThroughAScout()
         {
-            string output = ExampleRun.RunVerbose("spawn scout S 0 0 -0.3\n" + TwoCarts + HitchAB
+            string output = ExampleRun.RunVerbose("spawn scout S 0 0 -0.6\n" + TwoCarts + HitchAB
                 + "player 2.5 0 -1.5\naim B\nwait 0.2\npress H\naim S\nwait 0.2\npress H\nwait 0.2\n");
 
             Assert.Contains("Hitch CONNECTED: LargeCart 'Item Cart Medium' [Front] <-> Scout 'Item Semiscooter Small' [Rear]", output);

@@ -27,9 +27,13 @@ namespace UniversalCartHitch.Tests
         public void PullingOneEndTowsTheOtherUntilBreakDistanceLetsGo()
         {
             string output = RunHitched("cart A 0 0 -6", "cart B 0 0 -3", "2.5 0 -4.5",
-                "grab A\nwait 0.3\npush B 2 0 0\nwait 0.5\npress F6\nmove A 0 0 -15\nwait 0.2\npress F6\n");
+                "aim A\ngrab A\nplayer 2.5 0 -8.5\nwait 1\npush B 2 0 0\nwait 0.5\npress F6\nmove A 0 0 -15\nwait 0.2\npress F6\n");
 
             Assert.Contains(Connected, output);
+            // A, led 4 m back by the hand, pulled B after it: 1.7 m of cart and the 0.4 m spacing apart.
+            float a = Num(Report(output, 1, @"position: \(\S+ \S+ (-?[\d.]+)\)")[0]);
+            Assert.True(a < -9f);
+            Assert.InRange(Num(Report(output, 2, @"position: \(\S+ \S+ (-?[\d.]+)\)")[0]) - a, 2f, 2.2f);
             // Towed: drag overrides on B and its sideways slide gripped away; after the release, its own drag.
             Assert.Equal(new[] { "0.50 | angularDrag=0.50", "0.00 | angularDrag=0.05" }, Report(output, 2, @"drag=(\S+ \| angularDrag=\S+)"));
             Assert.True(Math.Abs(Num(Report(output, 2, @"velocity=\((-?[\d.]+),")[0])) < 0.2f);
@@ -50,14 +54,15 @@ namespace UniversalCartHitch.Tests
         public void TowedUngrabbedScoutSkipsItsOwnFixedUpdateAndSlowsDown()
         {
             string output = RunHitched("scout A 0 0 -5.3", "cart B 0 0 -3", "2.5 0 -4.5",
-                "drive A 4\nwait 0.1\ngrab B\ndrive A 0\nwait 0.3\npress F6\nletgo\npress F6\n");
+                "drive A 4\nwait 0.1\ngrab B\ndrive A 0\nwait 0.3\npress F6\nmove B 0 0 5\npress F6\n");
 
             Assert.Contains(Connected, output);
-            string[] speeds = Report(output, 1, @"\(speed ([\d.]+) m/s\)");
-            // Towed: its own FixedUpdate (which would slow the body with its speed) does not run.
-            Assert.Equal("4.00", speeds[0]);
-            // Its speed fell at twice its deceleration meanwhile (its own would leave about 2.2 m/s).
-            Assert.InRange(Num(speeds[1]), 0.1f, 1.5f);
+            // Towed: its own FixedUpdate (which would drive it on against the held cart, the pivots about
+            // 0.8 m apart) does not run.
+            Assert.InRange(Num(Regex.Match(output, @"horizontal ([\d.]+) m\)").Groups[1].Value), 0f, 0.3f);
+            // Let go by the teleport, it drives itself again: its speed fell at twice its deceleration meanwhile
+            // (its own would leave about 2.1 m/s).
+            Assert.InRange(Num(Report(output, 1, @"\(speed ([\d.]+) m/s\)")[1]), 0.1f, 1.5f);
         }
 
         [Fact]
