@@ -263,8 +263,8 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Runs one frame: fixed steps that fall due (scripts, bodies, joints), Start, Update, coroutines, LateUpdate, the audio,
-        /// Application.onBeforeRender and the destroys that are due.</summary>
+        /// <summary>Runs one frame: fixed steps that fall due (scripts, bodies, joints), Start, Update, coroutines, LateUpdate,
+        /// the audio, Application.onBeforeRender and the destroys that are due.</summary>
         public static void Frame()
         {
             Input.BeginFrame();
