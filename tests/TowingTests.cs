@@ -10,10 +10,10 @@ namespace UniversalCartHitch.Tests
     {
         private const string Connected = "Hitch CONNECTED";
 
-        /// <summary>Spawns A (behind) and B, hitches them with H, then runs the rest; F6 reports on.</summary>
-        private static string RunHitched(string a, string b, string player, string rest)
+        /// <summary>Spawns A (behind) and B, runs before, hitches them with H, then runs the rest; F6 reports on.</summary>
+        private static string RunHitched(string a, string b, string player, string rest, string before = "")
         {
-            return ExampleRun.RunVerbose($"spawn {a}\nspawn {b}\nwait 0.3\nplayer {player}\naim A\nwait 0.2\npress H\n" +
+            return ExampleRun.RunVerbose($"spawn {a}\nspawn {b}\nwait 0.3\nplayer {player}\n{before}aim A\nwait 0.2\npress H\n" +
                 $"wait 0.2\naim B\nwait 0.2\npress H\nwait 0.5\n{rest}");
         }
 
@@ -27,16 +27,19 @@ namespace UniversalCartHitch.Tests
         public void PullingOneEndTowsTheOtherUntilBreakDistanceLetsGo()
         {
             string output = RunHitched("cart A 0 0 -6", "cart B 0 0 -3", "2.5 0 -4.5",
-                "aim A\ngrab A\nplayer 2.5 0 -8.5\nwait 1\npush B 2 0 0\nwait 0.5\npress F6\nmove A 0 0 -15\nwait 0.2\npress F6\n");
+                "aim A\ngrab A\nplayer 2.5 0 -8.5\nwait 1\npush B 2 0 0\nwait 0.5\npress F6\nmove A 0 0 -15\nwait 0.2\npress F6\n", "press F6\n");
 
             Assert.Contains(Connected, output);
             // A, led 4 m back by the hand, pulled B after it: 1.7 m of cart and the 0.4 m spacing apart.
-            float a = Num(Report(output, 1, @"position: \(\S+ \S+ (-?[\d.]+)\)")[0]);
+            float a = Num(Report(output, 1, @"position: \(\S+ \S+ (-?[\d.]+)\)")[1]);
             Assert.True(a < -9f);
-            Assert.InRange(Num(Report(output, 2, @"position: \(\S+ \S+ (-?[\d.]+)\)")[0]) - a, 2f, 2.2f);
-            // Towed: drag overrides on B and its sideways slide gripped away; after the release, its own drag.
-            Assert.Equal(new[] { "0.50 | angularDrag=0.50", "0.00 | angularDrag=0.05" }, Report(output, 2, @"drag=(\S+ \| angularDrag=\S+)"));
-            Assert.True(Math.Abs(Num(Report(output, 2, @"velocity=\((-?[\d.]+),")[0])) < 0.2f);
+            Assert.InRange(Num(Report(output, 2, @"position: \(\S+ \S+ (-?[\d.]+)\)")[1]) - a, 2f, 2.2f);
+            // Towed: the plug-in's drag overrides on B and its sideways slide gripped away; after the release, its own drag again.
+            string[] drag = Report(output, 2, @"drag=(\S+ \| angularDrag=\S+)");
+            Assert.Equal("0.50 | angularDrag=0.50", drag[1]);
+            Assert.Equal(drag[0], drag[2]);
+            Assert.NotEqual(drag[0], drag[1]);
+            Assert.True(Math.Abs(Num(Report(output, 2, @"velocity=\((-?[\d.]+),")[1])) < 0.2f);
             Assert.Matches(@"\[Warning:Universal Cart Attachments\] Hitch DISCONNECTED: .* reason: safety release, hitch pivots were \d+\.\d\d m apart \(limit 4\.00 m\)", output);
         }
 
