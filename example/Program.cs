@@ -191,6 +191,7 @@ namespace Example
                     if (c is PhysGrabCart cart) sb.Append($" (cargo: {cart.itemsInCartCount}{string.Concat(cart.itemsInCart.Where(o => o != null).Select(o => ", " + o.name))})");
                     if (c is PhysGrabObjectImpactDetector d && d.currentCart != null) sb.Append($" (cart: {d.currentCart.name})");
                     if (c is AudioSource s && s.isPlaying) sb.Append($" (playing, level {Level(s):F3})");
+                    if (c is InventorySpot spot && spot.CurrentItem != null) sb.Append($" (holds: {spot.CurrentItem.name})");
                     if (c is HurtCollider h) sb.Append($" (ignores: {string.Join(", ", h.ignoreObjects.Where(o => o != null).Select(o => o.name))})");
                 }
                 Console.WriteLine(sb.ToString());

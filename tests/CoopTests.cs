@@ -60,13 +60,15 @@ namespace UniversalCartHitch.Tests
         }
 
         [Fact]
-        public void JoinerWearsAndHooksABeltThroughTheHost()
+        public void JoinerWearsHooksAndTakesOffABeltThroughTheHostIntoItsOwnInventory()
         {
             const string start = "spawn cart C 0 0 -6\nitem B 1.5 0 -4.5 Item Belt Connector\nwait 0.3\n" + Meet;
             string[] run = ExampleRun.RunTogether(new[]
             {
-                start + HostAnswers("wear"),
-                start + "player 2.5 0 -4.5\ngrab B\naim C\nwait 0.3\npress E\nwait 0.2\n" + JoinerHears("wear"),
+                start + HostAnswers("wear") + HostAnswers("unhook") + HostAnswers("off") + HostAnswers("stored") + "dump Inventory Spot\n",
+                start + "player 2.5 0 -4.5\ngrab B\naim C\nwait 0.3\npress E\nwait 0.2\n" + JoinerHears("wear")
+                    + "aim 0 0.29 -5.2\nwait 0.1\npress E\n" + JoinerHears("unhook") + "aim 2 0 -1\nwait 0.2\nhold E 1.2\n" + JoinerHears("off")
+                    + "wait 0.3\n" + JoinerHears("stored") + "dump Inventory Spot\ndump Item Belt Connector\n",
             });
 
             Assert.Contains("Belt request 1 sent to the host: put on the belt (item view", run[1]);
@@ -76,6 +78,13 @@ namespace UniversalCartHitch.Tests
             Assert.Contains("Belt request 1: the host accepted: Belt worn and rope hooked.", run[1]);
             Assert.Contains("Belt rope (from the host): Player 2 -> LargeCart 'Item Cart Medium' [Front]", run[1]);
             Assert.Contains("Belt sync: applied the host's list, revision 1 (1 belt(s) worn).", run[1]);
+            // The host's hiding and release reached the joiner's hand, so it takes the belt off without letting go;
+            // the host stores it in the joiner's own inventory.
+            Assert.Contains("Belt request 3 sent to the host: take the belt off.", run[1]);
+            Assert.Contains("Belt request 3: belt taken off; asked to store it in inventory slot 1.", run[1]);
+            Assert.Contains("Inventory Spot 1 [active] (0.00, 0.00, 0.00) InventorySpot (holds: Item Belt Connector)", run[1]);
+            Assert.Contains("\nItem Belt Connector [inactive]", run[1]);
+            Assert.DoesNotContain("(holds:", run[0]);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 // Stand-in for the game's item data and item components: Item, Value, PrefabRef, ItemAttributes, ItemEquippable (+ ItemState), ItemToggle, ItemHealthPack, NotValuableObject, ValuableObject, SemiIconMaker.
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using Photon.Pun;
 using UnityEngine;
@@ -100,6 +101,8 @@ public class ItemEquippable : MonoBehaviour
     public bool isUnequipping;
     public ItemState currentState = ItemState.Idle;
     private PhotonView photonView;
+    private int spot = -1;
+    private int ownerId = -1;
 
     private void Awake()
     {
@@ -123,20 +126,33 @@ public class ItemEquippable : MonoBehaviour
         }
     }
 
+    /// <summary>The master checks the requesting player's spot (-1: its own player's) against the items stored in the room; the state goes to every game.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_RequestEquip(int _spot, int _requestingPlayerId)
     {
+        if (_requestingPlayerId == -1 && PlayerAvatar.instance != null)
+        {
+            _requestingPlayerId = PlayerAvatar.instance.photonView.ViewID;
+        }
         var inventory = Inventory.instance;
-        if (inventory == null || _spot < 0 || _spot >= inventory.spots.Count || inventory.spots[_spot].CurrentItem != null)
+        if (inventory == null || _spot < 0 || _spot >= inventory.spots.Count
+            || Resources.FindObjectsOfTypeAll<ItemEquippable>().Any(e => e.currentState != ItemState.Idle && e.ownerId == _requestingPlayerId && e.spot == _spot))
         {
             return;
         }
-        inventory.spots[_spot].CurrentItem = this;
-        RPC_UpdateItemState((int)ItemState.Equipping);
+        if (photonView != null)
+        {
+            photonView.RPC(nameof(RPC_UpdateItemState), RpcTarget.All, (int)ItemState.Equipping, _spot, _requestingPlayerId);
+        }
+        else
+        {
+            RPC_UpdateItemState((int)ItemState.Equipping, _spot, _requestingPlayerId);
+        }
     }
 
+    /// <summary>Equipping names the spot and the player (avatar view id); that player's game holds the item in its own spot.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RPC_UpdateItemState(int state)
+    public void RPC_UpdateItemState(int state, int _spot = -1, int _playerId = -1)
     {
         currentState = (ItemState)state;
         isEquipping = currentState == ItemState.Equipping;
@@ -144,6 +160,13 @@ public class ItemEquippable : MonoBehaviour
         isEquipped = currentState == ItemState.Equipped;
         if (currentState == ItemState.Equipping)
         {
+            spot = _spot;
+            ownerId = _playerId;
+            var local = PlayerAvatar.instance;
+            if (local != null && local.photonView.ViewID == ownerId && Inventory.instance != null)
+            {
+                Inventory.instance.spots[spot].CurrentItem = this;
+            }
             // Let go of every hand on it; it is stored on the next frame.
             var grab = GetComponent<PhysGrabObject>();
             if (grab != null)

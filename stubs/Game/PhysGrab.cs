@@ -155,7 +155,7 @@ public class PhysGrabObject : MonoBehaviour
         }
     }
 
-    /// <summary>Hides the object (colliders and renderers off, body pinned) for a while.</summary>
+    /// <summary>Hides the object (colliders and renderers off, body pinned) for a while; the master's hiding and showing reach every game.</summary>
     public void OverrideDeactivate(float time)
     {
         deactivateTimer = time;
@@ -174,8 +174,19 @@ public class PhysGrabObject : MonoBehaviour
         }
     }
 
+    /// <summary>The master's game hid or showed the object: this game follows until the master says otherwise.</summary>
+    public void OverrideDeactivateRPC(bool off)
+    {
+        deactivateTimer = off ? float.PositiveInfinity : 0f;
+        SetDeactivated(off);
+    }
+
     private void SetDeactivated(bool off)
     {
+        if (SemiFunc.IsMasterClient() && photonView != null)
+        {
+            photonView.RPC(nameof(OverrideDeactivateRPC), RpcTarget.Others, off);
+        }
         deactivated = off;
         foreach (var collider in GetComponentsInChildren<Collider>(true))
         {
@@ -319,8 +330,18 @@ public class PhysGrabber : MonoBehaviour
         GrabObject(target);
     }
 
-    /// <summary>Lets go of the object with this view id (-1: whatever is held).</summary>
+    /// <summary>Lets go of the object with this view id (-1: whatever is held); another player's hand lets go on their game too.</summary>
     public void OverrideGrabRelease(int photonViewId, float time)
+    {
+        if (!Local && SemiFunc.IsMultiplayer())
+        {
+            photonView.RPC(nameof(OverrideGrabReleaseRPC), RpcTarget.Others, photonViewId, time);
+        }
+        OverrideGrabReleaseRPC(photonViewId, time);
+    }
+
+    /// <summary>Lets go here; the hand's own game then tells the others (ReleaseObject).</summary>
+    public void OverrideGrabReleaseRPC(int photonViewId, float time)
     {
         if (grabbedPhysGrabObject == null)
         {
