@@ -27,6 +27,9 @@ public class PhysGrabObject : MonoBehaviour
     private float indestructibleTimer;
     private float materialTimer;
     private readonly Dictionary<Collider, PhysicsMaterial> materialOriginal = new Dictionary<Collider, PhysicsMaterial>();
+    private Vector3 sentPosition, sentVelocity;
+    private Quaternion sentRotation;
+    private int sentPlayers;
 
     private void Awake()
     {
@@ -89,6 +92,32 @@ public class PhysGrabObject : MonoBehaviour
         deactivateTimer -= dt;
         indestructibleTimer -= dt;
         materialTimer -= dt;
+    }
+
+    /// <summary>In a room the master's game sends where the object is when that changes, and again when a player enters.</summary>
+    private void LateUpdate()
+    {
+        if (!SemiFunc.IsMasterClient() || photonView == null)
+        {
+            return;
+        }
+        var velocity = rb != null ? rb.linearVelocity : Vector3.zero;
+        int players = PhotonNetwork.CurrentRoom.Players.Count;
+        if (transform.position != sentPosition || transform.rotation != sentRotation || velocity != sentVelocity || players != sentPlayers)
+        {
+            (sentPosition, sentRotation, sentVelocity, sentPlayers) = (transform.position, transform.rotation, velocity, players);
+            photonView.RPC(nameof(PhysicsRPC), RpcTarget.Others, sentPosition.x, sentPosition.y, sentPosition.z,
+                sentRotation.x, sentRotation.y, sentRotation.z, sentRotation.w, velocity.x, velocity.y, velocity.z);
+        }
+    }
+
+    public void PhysicsRPC(float x, float y, float z, float qx, float qy, float qz, float qw, float vx, float vy, float vz)
+    {
+        Teleport(new Vector3(x, y, z), new Quaternion(qx, qy, qz, qw));
+        if (rb != null)
+        {
+            rb.linearVelocity = new Vector3(vx, vy, vz);
+        }
     }
 
     public void Teleport(Vector3 position, Quaternion rotation)
@@ -204,6 +233,8 @@ public class PhysGrabber : MonoBehaviour
     public float grabStrength = 1f;
     public float grabDistance = 1.5f;
 
+    private Vector3 grabPoint, sentGrabPoint;
+
     private void Awake()
     {
         playerAvatar = GetComponent<PlayerAvatar>();
@@ -242,15 +273,37 @@ public class PhysGrabber : MonoBehaviour
     private void FixedUpdate()
     {
         var held = grabbedPhysGrabObject;
-        if (!Local || !grabbed || held == null || held.rb == null || held.rb.isKinematic)
+        if (!grabbed || held == null || held.rb == null)
         {
             return;
         }
-        var view = Camera.main != null ? Camera.main.transform : transform;
-        var target = view.position + view.forward * grabDistance;
-        var pull = (target - held.rb.position) * 10f;
+        if (Local)
+        {
+            var view = Camera.main != null ? Camera.main.transform : transform;
+            grabPoint = view.position + view.forward * grabDistance;
+        }
+        // In a room the master's game moves what every hand holds; another game's hand tells it where it pulls to.
+        if (SemiFunc.IsNotMasterClient())
+        {
+            if (Local && grabPoint != sentGrabPoint)
+            {
+                sentGrabPoint = grabPoint;
+                photonView.RPC(nameof(GrabPointRPC), RpcTarget.MasterClient, grabPoint.x, grabPoint.y, grabPoint.z);
+            }
+            return;
+        }
+        if (held.rb.isKinematic)
+        {
+            return;
+        }
+        var pull = (grabPoint - held.rb.position) * 10f;
         held.rb.linearVelocity = Vector3.ClampMagnitude(pull, 8f * grabStrength);
         held.rb.angularVelocity = Vector3.zero;
+    }
+
+    public void GrabPointRPC(float x, float y, float z)
+    {
+        grabPoint = new Vector3(x, y, z);
     }
 
     /// <summary>Takes hold of an object at its present distance from the view.</summary>
@@ -265,6 +318,7 @@ public class PhysGrabber : MonoBehaviour
         grabDistance = Mathf.Clamp(Vector3.Distance(view.position, target.transform.position), 0.8f, 4f);
         grabbedPhysGrabObject = target;
         grabbed = true;
+        grabPoint = sentGrabPoint = target.transform.position;
         if (!target.playerGrabbing.Contains(this))
         {
             target.playerGrabbing.Add(this);

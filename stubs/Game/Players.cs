@@ -25,6 +25,7 @@ public class PlayerAvatar : MonoBehaviour
 
     private Vector3 sentPosition;
     private float sentYaw;
+    private int sentPlayers;
 
     private void Awake()
     {
@@ -65,14 +66,16 @@ public class PlayerAvatar : MonoBehaviour
         rbVelocityRaw = body != null ? body.linearVelocity : Vector3.zero;
     }
 
-    /// <summary>In a room the local player's game sends where it stands when that changes.</summary>
+    /// <summary>In a room the local player's game sends where it stands when that changes, and again when a player enters.</summary>
     private void LateUpdate()
     {
         float yaw = transform.eulerAngles.y;
-        if (isLocal && SemiFunc.IsMultiplayer() && (transform.position != sentPosition || yaw != sentYaw))
+        int players = PhotonNetwork.CurrentRoom.Players.Count;
+        if (isLocal && SemiFunc.IsMultiplayer() && (transform.position != sentPosition || yaw != sentYaw || players != sentPlayers))
         {
             sentPosition = transform.position;
             sentYaw = yaw;
+            sentPlayers = players;
             photonView.RPC(nameof(PositionRPC), RpcTarget.Others, sentPosition.x, sentPosition.y, sentPosition.z, yaw);
         }
     }
