@@ -17,7 +17,7 @@ namespace UniversalCartHitch.Tests
 
         private static string JoinerHears(string step) => $"sync {step}\nsync {step}-answered\nwait 0.2\n";
 
-        private const string ThreeCarts = "spawn cart A 0 0 -6\nspawn cart B 0 0 -3\nspawn cart F 0 0 0\nwait 0.3\n" + Meet;
+        private const string ThreeCarts = "spawn cart A 0 0 -6\nspawn cart B 0 0 -3\nspawn cart F 0 0 6\nwait 0.3\n" + Meet;
 
         private const string HitchAB = "player 2.5 0 -4.5\naim A\nwait 0.2\npress H\naim B\nwait 0.2\npress H\nwait 0.2\n";
 
@@ -26,9 +26,9 @@ namespace UniversalCartHitch.Tests
         {
             string[] run = ExampleRun.RunTogether(new[]
             {
-                // In the host's game F has rolled away.
-                ThreeCarts + "move F 0 0.45 6\n" + HostAnswers("hitch") + HostAnswers("far"),
-                ThreeCarts + HitchAB + JoinerHears("hitch") + "player 2.5 0 -1.5\naim B\nwait 0.2\npress H\naim F\nwait 0.2\npress H\nwait 0.2\n"
+                ThreeCarts + HostAnswers("hitch") + HostAnswers("far"),
+                // The joiner's game alone puts F beside B, so only the host finds it far.
+                ThreeCarts + HitchAB + JoinerHears("hitch") + "move F 0 0.45 0\nplayer 2.5 0 -1.5\naim B\nwait 0.2\npress H\naim F\nwait 0.2\npress H\nwait 0.2\n"
                     + JoinerHears("far") + "dump Item Info Text\n",
             });
 
@@ -42,14 +42,15 @@ namespace UniversalCartHitch.Tests
             Assert.Contains("1 hitch(es) active.", run[1].Substring(run[1].LastIndexOf("Hitch CONNECTED")));
         }
 
+        /// <summary>The host's game keeps the carts in step: the cart it stacks sits on top in both games.</summary>
         [Fact]
-        public void JoinerInstallsAStackerThroughTheHost()
+        public void JoinerInstallsAStackerThroughTheHostAndBothSeeTheStack()
         {
-            const string start = "spawn cart C 0 0 -6\nitem S 1.5 0 -4.5 Item Cart Stacker\nwait 0.3\n" + Meet;
+            const string start = "spawn cart C 0 0 -6\nspawn cart D -1.6 0 -6\nitem S 1.5 0 -4.5 Item Cart Stacker\nwait 0.3\n" + Meet;
             string[] run = ExampleRun.RunTogether(new[]
             {
-                start + HostAnswers("install"),
-                start + "player 2.5 0 -4.5\ngrab S\naim C\nwait 0.3\npress E\nwait 0.2\n" + JoinerHears("install"),
+                start + HostAnswers("install") + "player 2.5 0 -6\naim D\ngrab D\nwait 0.3\nletgo\nwait 2\nsync stacked\ndump Item Cart Medium\n",
+                start + "player 2.5 0 -4.5\ngrab S\naim C\nwait 0.3\npress E\nwait 0.2\n" + JoinerHears("install") + "sync stacked\nwait 0.2\ndump Item Cart Medium\n",
             });
 
             Assert.Contains("Stacker sync: player 2 ('Player 2') has Universal Cart Attachments with a matching stacker protocol (2).", run[0]);
@@ -57,6 +58,11 @@ namespace UniversalCartHitch.Tests
             Assert.Contains("Stacker request from player 2: RequestInstall.", run[0]);
             Assert.Contains("Stacker INSTALLED on LargeCart 'Item Cart Medium' (right side) | 1 stacker(s) installed.", run[0]);
             Assert.Contains("Stacker sync: received the host's list (1 stacker(s), 0 object(s) not on this game yet).", run[1]);
+            Assert.Contains("Stack LOCKED: LargeCart 'Item Cart Medium' on LargeCart 'Item Cart Medium'", run[0]);
+            foreach (string game in run)
+            {
+                Assert.Matches(@"\nItem Cart Medium \[active\] \(0\.00, 0\.45, -6\.00\)[\s\S]*\nItem Cart Medium \[active\] \(-?0\.00, 1\.\d\d, -6\.00\)", game);
+            }
         }
 
         [Fact]
@@ -100,13 +106,13 @@ namespace UniversalCartHitch.Tests
         }
 
         [Fact]
-        public void JoinerPowersAndMountsACameraThroughTheHost()
+        public void JoinerPowersAndMountsACameraThroughTheHostAndBothShowItThere()
         {
             const string start = "item CAM 1.5 0 -4.5 Item CartCam\nwait 0.3\n" + Meet;
             string[] run = ExampleRun.RunTogether(new[]
             {
-                start + HostAnswers("mount"),
-                start + "player 2 0 -2\ngrab CAM\nwait 0.3\npress F\nwait 0.3\naim 2 0 -1\nwait 0.3\npress E\nwait 0.3\n" + JoinerHears("mount"),
+                start + HostAnswers("mount") + "dump Item CartCam\n",
+                start + "player 2 0 -2\ngrab CAM\nwait 0.3\npress F\nwait 0.3\naim 2 0 -1\nwait 0.3\npress E\nwait 0.3\n" + JoinerHears("mount") + "dump Item CartCam\n",
             });
 
             Assert.Contains("CartCam diag: client sent Power for camera view 1 (5 values) to the host", run[1]);
@@ -115,21 +121,44 @@ namespace UniversalCartHitch.Tests
             Assert.Contains("CartCam: camera 'Item CartCam' MOUNTED on the floor at (2.00, 0.08, -1.00).", run[0]);
             Assert.Contains("CartCam van monitor: host's selection received - view 1 ('Item CartCam').", run[1]);
             Assert.Contains("registered 1, on 1, van selection 1, host=False", run[1]);
+            // The host's game moved it; the joiner's game shows it there too, though the joiner's hand held it.
+            Assert.All(run, game => Assert.Contains("\nItem CartCam [active] (2.00, 0.08, -1.00)", game));
         }
 
         [Fact]
-        public void LateJoinerReceivesTheHostsHitchList()
+        public void LateJoinerReceivesTheHostsHitchListAndPlace()
         {
             const string start = "spawn cart A 0 0 -6\nspawn cart B 0 0 -3\nwait 0.3\n";
             string[] run = ExampleRun.RunTogether(new[]
             {
                 start + "player 2.5 0 -4.5\naim A\nwait 0.2\npress H\naim B\nwait 0.2\npress H\nwait 0.2\n" + Meet,
-                start + Meet + "wait 0.2\n",
+                start + Meet + "wait 0.2\ndump Player - Player 1\n",
             }, joinAfter: "Hitch CONNECTED");
 
             Assert.Contains("Hitch CONNECTED: LargeCart 'Item Cart Medium' [Front] <-> LargeCart 'Item Cart Medium' [Rear]", run[0]);
             Assert.Contains("Hitch sync: received the host's list (1 hitch(es), 0 waiting for their objects to appear).", run[1]);
             Assert.Contains("Hitch CONNECTED (by host): LargeCart 'Item Cart Medium' [Front] <-> LargeCart 'Item Cart Medium' [Rear]", run[1]);
+            // The host stood still since before the joiner entered.
+            Assert.Contains("\nPlayer - Player 1 [active] (2.50, 0.00, -4.50)", run[1]);
+        }
+
+        /// <summary>The master's game spawns for the room: the kit it bought, in the truck next level, and a dev-key
+        /// spawn appear on the joiner's game with the same view ids; the joiner's dev key spawns nothing.</summary>
+        [Fact]
+        public void HostsPurchaseAndSpawnsAppearInBothGames()
+        {
+            string[] run = ExampleRun.RunTogether(new[]
+            {
+                Meet + "sync shop\nshop\nbuy Item CartCam\nsync shop-filled\nsync level\nlevel\npress F7\nsync filled\nsync power\nwait 0.5\nsync powered\n",
+                Meet + "shop\nsync shop\nsync shop-filled\nwait 0.1\nlevel\nsync level\nsync filled\nwait 0.1\npress F7\n"
+                    + "grab \"Item CartCam\"\nwait 0.2\npress F\nsync power\nsync powered\ndump Item C\n",
+            }, hostSettings: "[CartCam Kit]\nShopChance = 100");
+
+            Assert.Contains("CartCam Kit persistence: PURCHASED a kit. The team now owns 1 camera(s) and 1 tablet(s).", run[0]);
+            Assert.Contains("\nItem CartCam Tablet [active] (-1.10, 0.05, -15.60)", run[1]);
+            Assert.Contains("Cart Stacker test spawn: only the host can spawn items.", run[1]);
+            Assert.Single(Regex.Matches(run[1], @"\nItem Cart Stacker \[active\]"));
+            Assert.Contains("CartCam: camera CAM 1 ('Item CartCam/1') switched ON (Player 2 holding it).", run[0]);
         }
 
         /// <summary>Job 23: the joiner's voice, out of the host's hearing, reaches the camera the host watches
@@ -150,7 +179,7 @@ namespace UniversalCartHitch.Tests
             // Nothing reached the host before it watched the camera.
             int open = run[0].IndexOf("> sync open");
             Assert.DoesNotContain("CartCam voice: linked", run[0].Substring(0, open));
-            Assert.Contains("CartCam voice routing: Player 1 watching 'Item CartCam' 2 m from you - ADDED to your voice targets.", run[1]);
+            Assert.Contains("CartCam voice routing: Player 1 watching 'Item CartCam' 3 m from you - ADDED to your voice targets.", run[1]);
             Assert.Contains("CartCam voice: linked to Player 2's decoded voice stream ('Voice').", run[0].Substring(open));
             Assert.Contains("CartCam voice: Player 2 is talking 2.5 m from the camera (volume 0.75).", run[0]);
             float[] levels = Regex.Matches(run[0], @"UCA CartCam Heard Voice \[active\] .* AudioSource \(playing, level ([\d.]+)\)")

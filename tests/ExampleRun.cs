@@ -41,10 +41,10 @@ namespace UniversalCartHitch.Tests
         }
 
         /// <summary>
-        /// Two or more players on one free port, verbose: the first commands host, the others join
-        /// once the host has printed joinAfter. Returns each one's output, in the same order.
+        /// Two or more players on one free port, verbose: the first commands host (with hostSettings added
+        /// to its config), the others join once the host has printed joinAfter. Returns each one's output, in the same order.
         /// </summary>
-        internal static string[] RunTogether(string[] commands, string joinAfter = "> ")
+        internal static string[] RunTogether(string[] commands, string joinAfter = "> ", string hostSettings = null)
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -57,7 +57,7 @@ namespace UniversalCartHitch.Tests
                 {
                     Thread.Sleep(10);
                 }
-                return Start(c, NewConfigDir(Verbose), outputs[i], i == 0 ? "--host" : "--join", port);
+                return Start(c, NewConfigDir(i == 0 && hostSettings != null ? Verbose + "\n" + hostSettings : Verbose), outputs[i], i == 0 ? "--host" : "--join", port);
             }).ToArray();
             foreach (Process process in processes)
             {

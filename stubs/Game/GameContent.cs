@@ -367,7 +367,11 @@ internal static class GameContent
         if (level == RunManager.ShopName)
         {
             ShopManager.instance.GetAllItemsFromStatsManager();
-            PunManager.instance.ShopPopulateItemVolumes(spawns);
+            // In a room the master's game fills the shelves of every game.
+            if (SemiFunc.IsMasterClientOrSingleplayer())
+            {
+                PunManager.instance.ShopPopulateItemVolumes(spawns);
+            }
             foreach (var spawn in spawns)
             {
                 PunManager.instance.ItemSpawnApply(spawn);

@@ -99,12 +99,12 @@ public static class GameWorld
     public static GameObject SpawnItem(string name, Vector3 position, float yaw = 0f)
     {
         var item = FindItem(name) ?? throw new ArgumentException($"No item called '{name}' in StatsManager.itemDictionary.");
-        var spawned = PunManager.instance.ItemSpawnApply(new PunManager.ItemSpawn
+        var spawned = PunManager.instance.Spawn(new PunManager.ItemSpawn
         {
             prefab = item.prefab,
             position = position,
             rotation = Quaternion.Euler(0f, yaw, 0f),
-        });
+        }, false);
         return spawned ?? throw new InvalidOperationException($"Item '{name}' has no prefab.");
     }
 

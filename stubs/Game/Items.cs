@@ -22,6 +22,11 @@ public class PrefabRef : PrefabRef<GameObject>
         Prefab = prefab;
         PrefabName = prefab != null ? prefab.name : null;
         ResourcePath = resourcePath;
+        // Network instantiation finds the prefab by its path (the game loads it from Resources).
+        if (prefab != null)
+        {
+            PhotonNetwork.Prefabs[resourcePath] = prefab;
+        }
     }
 }
 

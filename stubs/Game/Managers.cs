@@ -1,6 +1,7 @@
 // Stand-in for the game's managers: StatsManager, ShopManager, PunManager, ItemManager, RunManager, LevelGenerator, GameDirector, GameManager, InputManager, MenuManager, MenuPage, AudioManager, Inventory, TruckSafetySpawnPoint, ArenaRace.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using Photon.Pun;
 using UnityEngine;
 using UnityEngine.Audio;
 using UnityEngine.InputSystem;
@@ -153,14 +154,23 @@ public class PunManager : MonoBehaviour
         }
     }
 
-    /// <summary>Creates the spawn's item; an owned item takes the next unused instance name of its kind.</summary>
-    public GameObject ItemSpawnApply(ItemSpawn spawn)
+    /// <summary>Creates the spawn's item (in a room the master's game, on every game); an owned item takes the next unused instance name of its kind.</summary>
+    public GameObject ItemSpawnApply(ItemSpawn spawn) => Spawn(spawn, SemiFunc.IsMultiplayer());
+
+    /// <summary>ItemSpawnApply here alone (network false) or through network instantiation.</summary>
+    internal GameObject Spawn(ItemSpawn spawn, bool network)
     {
         if (spawn?.prefab == null || spawn.prefab.Prefab == null)
         {
             return null;
         }
-        var spawned = Object.Instantiate(spawn.prefab.Prefab, spawn.position, spawn.rotation);
+        var spawned = network
+            ? PhotonNetwork.InstantiateRoomObject(spawn.prefab.ResourcePath, spawn.position, spawn.rotation)
+            : Object.Instantiate(spawn.prefab.Prefab, spawn.position, spawn.rotation);
+        if (spawned == null)
+        {
+            return null;
+        }
         spawned.name = spawn.prefab.Prefab.name;
         var attributes = spawned.GetComponent<ItemAttributes>();
         if (attributes != null && attributes.item != null && !SemiFunc.RunIsShop() && StatsManager.instance != null)
@@ -203,10 +213,14 @@ public class ItemManager : MonoBehaviour
         purchasedItems = new List<Item>();
     }
 
-    /// <summary>Reads what the team owns, has the truck shelves filled, then spawns the list.</summary>
+    /// <summary>Reads what the team owns, has the truck shelves filled, then spawns the list; the master's game alone in a room.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ItemsInitialize(List<PunManager.ItemSpawn> _spawns)
     {
+        if (SemiFunc.IsNotMasterClient())
+        {
+            return;
+        }
         purchasedItems.Clear();
         var stats = StatsManager.instance;
         foreach (var pair in stats.itemsPurchased)

@@ -1,6 +1,7 @@
 // Stand-in for the Photon game server: example processes on this machine meet in one room over TCP on
 // 127.0.0.1. The host (actor 1, master client) listens and relays; each joiner connects and gets the next
-// actor number. Events, RPCs and voice frames are queued as they arrive and handed to the game on its frame.
+// actor number. Events, RPCs, instantiations and voice frames are queued as they arrive and handed to the game
+// on its frame.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -25,6 +26,7 @@ namespace Photon.Pun
             Welcome,
             Entered,
             Voice,
+            Instantiate,
         }
 
         private sealed class Message
@@ -128,6 +130,16 @@ namespace Photon.Pun
             Send(new Message { Kind = Kind.Rpc, Targets = targets, Number = viewId, Name = method, Data = parameters });
         }
 
+        /// <summary>A prefab the master instantiated, made on the other games with the same view ids.</summary>
+        internal static void Instantiate(string prefabName, Vector3 position, Quaternion rotation, int[] viewIds) =>
+            Send(new Message
+            {
+                Kind = Kind.Instantiate,
+                Targets = PhotonNetwork.PlayerListOthers.Select(p => p.ActorNumber).ToArray(),
+                Name = prefabName,
+                Data = new object[] { position.x, position.y, position.z, rotation.x, rotation.y, rotation.z, rotation.w, viewIds.Cast<object>().ToArray() },
+            });
+
         /// <summary>A voice frame from the local recorder to the target actors only.</summary>
         internal static void Voice(int[] targets, int frequency, int channels, float[] frame) =>
             Send(new Message { Kind = Kind.Voice, Targets = targets, Number = frequency, Data = new object[] { channels, frame } });
@@ -161,6 +173,12 @@ namespace Photon.Pun
                 else if (message.Kind == Kind.Rpc)
                 {
                     PhotonView.Find(message.Number)?.RunRpc(message.Name, (object[])message.Data);
+                }
+                else if (message.Kind == Kind.Instantiate)
+                {
+                    var d = (object[])message.Data;
+                    PhotonNetwork.Make(message.Name, new Vector3((float)d[0], (float)d[1], (float)d[2]),
+                        new Quaternion((float)d[3], (float)d[4], (float)d[5], (float)d[6]), ((object[])d[7]).Cast<int>().ToArray());
                 }
                 else if (message.Kind == Kind.Voice)
                 {

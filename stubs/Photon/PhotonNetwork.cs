@@ -3,7 +3,9 @@
 using ExitGames.Client.Photon;
 using Photon.Realtime;
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using UnityEngine;
 
 namespace Photon.Pun
 {
@@ -45,6 +47,57 @@ namespace Photon.Pun
                 Loopback.RaiseEvent(eventCode, eventContent, raiseEventOptions);
             }
             return InRoom;
+        }
+
+        /// <summary>The prefabs network instantiation makes, by resource path (the game's Resources folder and REPOLib's additions).</summary>
+        internal static readonly Dictionary<string, GameObject> Prefabs = new Dictionary<string, GameObject>();
+
+        private static int _lastRoomViewId = 1000;
+
+        /// <summary>
+        /// The master client's game makes the prefab here and on every other game of the room, each copy's views
+        /// with the same ids: room ids from 999 down, clear of those the games give their own objects (from 1 up,
+        /// actor x 1000 + n for players). Null on another game or for an unknown prefab.
+        /// </summary>
+        public static GameObject InstantiateRoomObject(string prefabName, Vector3 position, Quaternion rotation)
+        {
+            if (!IsMasterClient || !Prefabs.TryGetValue(prefabName, out var prefab))
+            {
+                return null;
+            }
+            int[] viewIds = prefab.GetComponentsInChildren<PhotonView>(true).Select(_ => NextRoomViewId()).ToArray();
+            if (InRoom && !OfflineMode)
+            {
+                Loopback.Instantiate(prefabName, position, rotation, viewIds);
+            }
+            return Make(prefabName, position, rotation, viewIds);
+        }
+
+        /// <summary>A copy of the prefab, named as it, whose views take the given ids in turn.</summary>
+        internal static GameObject Make(string prefabName, Vector3 position, Quaternion rotation, int[] viewIds)
+        {
+            if (!Prefabs.TryGetValue(prefabName, out var prefab))
+            {
+                return null;
+            }
+            foreach (int id in viewIds)
+            {
+                PhotonView.Given.Enqueue(id);
+            }
+            var copy = UnityEngine.Object.Instantiate(prefab, position, rotation);
+            PhotonView.Given.Clear();
+            copy.name = prefab.name;
+            return copy;
+        }
+
+        private static int NextRoomViewId()
+        {
+            do
+            {
+                _lastRoomViewId--;
+            }
+            while (PhotonView.Find(_lastRoomViewId) != null);
+            return _lastRoomViewId;
         }
 
         private static Room NewOfflineRoom()

@@ -1,5 +1,5 @@
 // Stand-in for Photon.Pun.PhotonView: unique view ids with a static look-up; a view id of 1000 or more belongs to
-// actor id / 1000, a smaller one (a scene object) to the master client; RPCs run here and/or go out through Loopback.
+// actor id / 1000, a smaller one (a scene or room object) to the master client; RPCs run here and/or go out through Loopback.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,6 +20,9 @@ namespace Photon.Pun
     {
         private static readonly Dictionary<int, PhotonView> Views = new Dictionary<int, PhotonView>();
         private static int _lastId;
+
+        /// <summary>The ids for the views of a copy being network-instantiated, taken in turn instead of new ones.</summary>
+        internal static readonly Queue<int> Given = new Queue<int>();
 
         private int viewIdField;
 
@@ -109,7 +112,11 @@ namespace Photon.Pun
             {
                 return;
             }
-            if (viewIdField == 0 || (known is object && known != null))
+            if (Given.Count > 0)
+            {
+                viewIdField = Given.Dequeue();
+            }
+            else if (viewIdField == 0 || (known is object && known != null))
             {
                 viewIdField = ++_lastId;
                 while (Views.ContainsKey(viewIdField))

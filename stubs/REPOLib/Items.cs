@@ -1,4 +1,4 @@
-// Stand-in for REPOLib.Modules.Items: registers mod items into the game's item dictionary and spawns items (host only).
+// Stand-in for REPOLib.Modules.Items: registers mod items into the game's item dictionary and spawns items (host only; in a room on every game).
 using System.Collections.Generic;
 using BepInEx.Logging;
 using UnityEngine;
@@ -55,7 +55,10 @@ namespace REPOLib.Modules
                 Log.LogError($"Failed to spawn {what} \"{prefab.PrefabName}\": you are not the host.");
                 return null;
             }
-            return Object.Instantiate(prefab.Prefab, position, rotation);
+            // In a room the copy is made on every game (network instantiation).
+            return SemiFunc.IsMultiplayer()
+                ? Photon.Pun.PhotonNetwork.InstantiateRoomObject(prefab.ResourcePath, position, rotation)
+                : Object.Instantiate(prefab.Prefab, position, rotation);
         }
     }
 }
