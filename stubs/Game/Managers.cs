@@ -154,10 +154,10 @@ public class PunManager : MonoBehaviour
         }
     }
 
-    /// <summary>Creates the spawn's item (in a room the master's game, on every game); an owned item takes the next unused instance name of its kind.</summary>
+    /// <summary>Creates the spawn's item (in a room on every game, network-instantiated by the master's); an owned item takes the next unused instance name of its kind.</summary>
     public GameObject ItemSpawnApply(ItemSpawn spawn) => Spawn(spawn, SemiFunc.IsMultiplayer());
 
-    /// <summary>ItemSpawnApply here alone (network false) or through network instantiation.</summary>
+    /// <summary>ItemSpawnApply on this game alone (network false) or on every game of the room.</summary>
     internal GameObject Spawn(ItemSpawn spawn, bool network)
     {
         if (spawn?.prefab == null || spawn.prefab.Prefab == null)
