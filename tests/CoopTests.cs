@@ -28,7 +28,7 @@ namespace UniversalCartHitch.Tests
             {
                 ThreeCarts + HostAnswers("hitch") + HostAnswers("far"),
                 // The joiner's game alone puts F beside B, so only the host finds it far.
-                ThreeCarts + HitchAB + JoinerHears("hitch") + "move F 0 0.45 0\nplayer 2.5 0 -1.5\naim B\nwait 0.2\npress H\naim F\nwait 0.2\npress H\nwait 0.2\n"
+                ThreeCarts + HitchAB + JoinerHears("hitch") + "move F 0 0.45 -0.6\nplayer 2.5 0 -1.5\naim B\nwait 0.2\npress H\naim F\nwait 0.2\npress H\nwait 0.2\n"
                     + JoinerHears("far") + "dump Item Info Text\n",
             });
 
