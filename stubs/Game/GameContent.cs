@@ -457,12 +457,21 @@ internal static class GameContent
         {
             return;
         }
-        // A player who enters the room later stands at the spawn point of the level being played.
+        // A player who enters the room later stands at the spawn point of the level being played, and is
+        // sent where this game's player and (from the master's game) every grab object are now.
         PhotonNetwork.PlayerEntered = other =>
         {
             if (PlayerAvatar.instance != null)
             {
                 SpawnPlayer(SpawnPoint, false, other.NickName, other.ActorNumber);
+                PlayerAvatar.instance.SendPosition();
+            }
+            if (SemiFunc.IsMasterClient())
+            {
+                foreach (var grab in Object.FindObjectsByType<PhysGrabObject>(FindObjectsSortMode.None))
+                {
+                    if (grab.photonView != null) grab.SendPhysics();
+                }
             }
         };
         var managers = new GameObject("Game Managers");

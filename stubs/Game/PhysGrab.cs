@@ -28,7 +28,6 @@ public class PhysGrabObject : MonoBehaviour
     private readonly Dictionary<Collider, PhysicsMaterial> materialOriginal = new Dictionary<Collider, PhysicsMaterial>();
     private Vector3 sentPosition, sentVelocity;
     private Quaternion sentRotation;
-    private int sentPlayers;
 
     private void Awake()
     {
@@ -92,21 +91,22 @@ public class PhysGrabObject : MonoBehaviour
         materialTimer -= dt;
     }
 
-    /// <summary>In a room the master's game sends where the object is when that changes, and again when a player enters.</summary>
+    /// <summary>In a room the master's game sends where the object is when that changes.</summary>
     private void LateUpdate()
     {
-        if (!SemiFunc.IsMasterClient() || photonView == null)
+        if (SemiFunc.IsMasterClient() && photonView != null && (transform.position != sentPosition
+            || transform.rotation != sentRotation || (rb != null ? rb.linearVelocity : Vector3.zero) != sentVelocity))
         {
-            return;
+            SendPhysics();
         }
-        var velocity = rb != null ? rb.linearVelocity : Vector3.zero;
-        int players = PhotonNetwork.CurrentRoom.Players.Count;
-        if (transform.position != sentPosition || transform.rotation != sentRotation || velocity != sentVelocity || players != sentPlayers)
-        {
-            (sentPosition, sentRotation, sentVelocity, sentPlayers) = (transform.position, transform.rotation, velocity, players);
-            photonView.RPC(nameof(PhysicsRPC), RpcTarget.Others, sentPosition.x, sentPosition.y, sentPosition.z,
-                sentRotation.x, sentRotation.y, sentRotation.z, sentRotation.w, velocity.x, velocity.y, velocity.z);
-        }
+    }
+
+    /// <summary>Sends the object's place, rotation and velocity to the others (also when a player enters).</summary>
+    internal void SendPhysics()
+    {
+        (sentPosition, sentRotation, sentVelocity) = (transform.position, transform.rotation, rb != null ? rb.linearVelocity : Vector3.zero);
+        photonView.RPC(nameof(PhysicsRPC), RpcTarget.Others, sentPosition.x, sentPosition.y, sentPosition.z,
+            sentRotation.x, sentRotation.y, sentRotation.z, sentRotation.w, sentVelocity.x, sentVelocity.y, sentVelocity.z);
     }
 
     public void PhysicsRPC(float x, float y, float z, float qx, float qy, float qz, float qw, float vx, float vy, float vz)

@@ -25,7 +25,6 @@ public class PlayerAvatar : MonoBehaviour
 
     private Vector3 sentPosition;
     private float sentYaw;
-    private int sentPlayers;
 
     private void Awake()
     {
@@ -66,18 +65,21 @@ public class PlayerAvatar : MonoBehaviour
         rbVelocityRaw = body != null ? body.linearVelocity : Vector3.zero;
     }
 
-    /// <summary>In a room the local player's game sends where it stands when that changes, and again when a player enters.</summary>
+    /// <summary>In a room the local player's game sends where it stands when that changes.</summary>
     private void LateUpdate()
     {
-        float yaw = transform.eulerAngles.y;
-        int players = PhotonNetwork.CurrentRoom.Players.Count;
-        if (isLocal && SemiFunc.IsMultiplayer() && (transform.position != sentPosition || yaw != sentYaw || players != sentPlayers))
+        if (isLocal && SemiFunc.IsMultiplayer() && (transform.position != sentPosition || transform.eulerAngles.y != sentYaw))
         {
-            sentPosition = transform.position;
-            sentYaw = yaw;
-            sentPlayers = players;
-            photonView.RPC(nameof(PositionRPC), RpcTarget.Others, sentPosition.x, sentPosition.y, sentPosition.z, yaw);
+            SendPosition();
         }
+    }
+
+    /// <summary>Sends where this player stands to the others (also when a player enters).</summary>
+    internal void SendPosition()
+    {
+        sentPosition = transform.position;
+        sentYaw = transform.eulerAngles.y;
+        photonView.RPC(nameof(PositionRPC), RpcTarget.Others, sentPosition.x, sentPosition.y, sentPosition.z, sentYaw);
     }
 
     public void PositionRPC(float x, float y, float z, float yaw)
