@@ -163,7 +163,11 @@ namespace Example
         private static GameObject Find(string name)
         {
             if (Labels.TryGetValue(name, out GameObject go) && go != null) return go;
-            return Resources.FindObjectsOfTypeAll<GameObject>().Where(g => g.name == name).OrderBy(g => !g.activeInHierarchy).FirstOrDefault()
+            // "NAME#2": the second object of that name.
+            Match numbered = Regex.Match(name, @"^(.+)#([1-9]\d*)$");
+            string plain = numbered.Success ? numbered.Groups[1].Value : name;
+            int skip = numbered.Success ? int.Parse(numbered.Groups[2].Value) - 1 : 0;
+            return Resources.FindObjectsOfTypeAll<GameObject>().Where(g => g.name == plain).OrderBy(g => !g.activeInHierarchy).Skip(skip).FirstOrDefault()
                    ?? throw new ArgumentException("no object " + name);
         }
 

@@ -124,12 +124,12 @@ namespace UniversalCartHitch.Tests
                 start + "player 2 0 -2\ngrab CAM\nwait 0.3\npress F\nwait 0.3\naim 2 0 -1\nwait 0.3\npress E\nwait 0.3\n" + JoinerHears("mount") + "dump Item CartCam\n",
             });
 
-            Assert.Contains("CartCam diag: client sent Power for camera view 1 (5 values) to the host", run[1]);
+            Assert.Contains("CartCam diag: client sent Power for camera view 2 (5 values) to the host", run[1]);
             Assert.Contains("CartCam: camera 'Item CartCam' switched ON (Player 2 holding it).", run[0]);
-            Assert.Contains("CartCam diag: client sent Mount for camera view 1 (20 values) to the host", run[1]);
+            Assert.Contains("CartCam diag: client sent Mount for camera view 2 (20 values) to the host", run[1]);
             Assert.Contains("CartCam: camera 'Item CartCam' MOUNTED on the floor at (2.00, 0.08, -1.00).", run[0]);
-            Assert.Contains("CartCam van monitor: host's selection received - view 1 ('Item CartCam').", run[1]);
-            Assert.Contains("registered 1, on 1, van selection 1, host=False", run[1]);
+            Assert.Contains("CartCam van monitor: host's selection received - view 2 ('Item CartCam').", run[1]);
+            Assert.Contains("registered 1, on 1, van selection 2, host=False", run[1]);
             // The host's game moved it; the joiner's game shows it there too, though the joiner's hand held it.
             Assert.All(run, game => Assert.Contains("\nItem CartCam [active] (2.00, 0.08, -1.00)", game));
         }
@@ -151,23 +151,38 @@ namespace UniversalCartHitch.Tests
             Assert.Contains("\nPlayer - Player 1 [active] (2.50, 0.00, -4.50)", run[1]);
         }
 
-        /// <summary>The master's game spawns for the room: the kit it bought, in the truck next level, and a dev-key
-        /// spawn appear on the joiner's game with the same view ids; the joiner's dev key spawns nothing.</summary>
+        /// <summary>The master's game spawns for the room: the kits it bought on two shop visits, in the truck next
+        /// level, and a dev-key spawn appear on the joiner's game with the same view ids and instance names, a bought
+        /// copy leaves the joiner's shelf, and each tablet shows its own kit's camera; the joiner's dev key spawns nothing.</summary>
         [Fact]
         public void HostsPurchaseAndSpawnsAppearInBothGames()
         {
+            const string monitor = "sync viewed\nplayer 0 0 -15\naim -0.98 2.1 -16.9\nwait 0.5\ndump Monitor Text/Label\n";
+            const string viewer = "wait 0.5\npress E\nwait 0.3\ndump Camera Sub\nscroll -1\nwait 0.3\npress E\nletgo\n" + monitor;
             string[] run = ExampleRun.RunTogether(new[]
             {
-                Meet + "sync shop\nshop\nbuy Item CartCam\nsync shop-filled\nsync level\nlevel\npress F7\nsync filled\nsync power\nwait 0.5\nsync powered\n",
-                Meet + "shop\nsync shop\nsync shop-filled\nwait 0.1\nlevel\nsync level\nsync filled\nwait 0.1\npress F7\n"
-                    + "grab \"Item CartCam\"\nwait 0.2\npress F\nsync power\nsync powered\ndump Item C\n",
+                Meet + "sync shop\nshop\nbuy Item CartCam\nsync bought\nsync level\nlevel\nsync shop2\nshop\nbuy Item CartCam\nsync bought2\n"
+                    + "sync level2\nlevel\npress F7\nsync filled\nsync power\ngrab \"Item CartCam#2\"\nwait 0.3\npress F\nletgo\nwait 0.5\nsync powered\n"
+                    + "grab \"Item CartCam Tablet\"\n" + viewer,
+                Meet + "shop\nsync shop\nsync bought\nwait 0.1\ndump Item CartCam\nlevel\nsync level\nshop\nsync shop2\nsync bought2\nwait 0.1\n"
+                    + "dump Item CartCam\nlevel\nsync level2\nsync filled\nwait 0.1\npress F7\ngrab \"Item CartCam\"\nwait 0.2\npress F\nsync power\n"
+                    + "sync powered\ndump Item C\nletgo\nwait 0.3\ngrab \"Item CartCam Tablet#2\"\n" + viewer,
             }, hostSettings: "[CartCam Kit]\nShopChance = 100");
 
-            Assert.Contains("CartCam Kit persistence: PURCHASED a kit. The team now owns 1 camera(s) and 1 tablet(s).", run[0]);
-            Assert.Contains("\nItem CartCam Tablet [active] (-1.10, 0.05, -15.60)", run[1]);
+            Assert.Contains("CartCam Kit persistence: PURCHASED a kit. The team now owns 2 camera(s) and 2 tablet(s).", run[0]);
+            // The bought copies stood on the shop shelves at z 8.50.
+            Assert.DoesNotMatch(@"\nItem CartCam \[active\] \([^)]*, 8\.50\)", run[1]);
+            Assert.Contains("\nItem CartCam Tablet [active] (-1.10, 0.05, -14.90)", run[1]);
             Assert.Contains("Cart Stacker test spawn: only the host can spawn items.", run[1]);
             Assert.Single(Regex.Matches(run[1], @"\nItem Cart Stacker \[active\]"));
             Assert.Contains("CartCam: camera CAM 1 ('Item CartCam/1') switched ON (Player 2 holding it).", run[0]);
+            Assert.Contains("CartCam: tablet viewer OPENED (2 camera(s) on; showing CAM 1 ('Item CartCam/1')).", run[0]);
+            Assert.Contains("Camera Sub [active] (0.00, 0.00, 0.00) Text \"1/2  YOUR KIT\"", run[0]);
+            Assert.Contains("CartCam: viewer switched to CAM 2 ('Item CartCam/2').", run[0]);
+            Assert.Contains("CartCam: tablet viewer OPENED (2 camera(s) on; showing CAM 2 ('Item CartCam/2')).", run[1]);
+            Assert.Contains("Camera Sub [active] (0.00, 0.00, 0.00) Text \"2/2  YOUR KIT\"", run[1]);
+            Assert.Contains("CartCam: viewer switched to CAM 1 ('Item CartCam/1').", run[1]);
+            Assert.All(run, r => Assert.Contains("TextMeshProUGUI \"CAM 1 - LOOSE\"", r));
         }
 
         /// <summary>Job 23: the joiner's voice, out of the host's hearing, reaches the camera the host watches

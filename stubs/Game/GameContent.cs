@@ -476,6 +476,8 @@ internal static class GameContent
         };
         var managers = new GameObject("Game Managers");
         Object.DontDestroyOnLoad(managers);
+        // Each game's first view, so it has the same id on every game of the room.
+        managers.AddComponent<PhotonView>();
         managers.AddComponent<GameManager>();
         managers.AddComponent<GameDirector>();
         managers.AddComponent<RunManager>();

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Photon.Pun;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -202,12 +203,12 @@ public static class GameWorld
         menus.currentMenuPage = open ? new GameObject("Menu Page").AddComponent<MenuPage>() : null;
     }
 
-    /// <summary>Buys an item on a shop shelf (StatsManager.ItemPurchase) and takes it off the shelf; false when none is on sale.</summary>
+    /// <summary>Buys an item on a shop shelf (StatsManager.ItemPurchase) and takes it off every game's shelf; false when none is on sale or on another game than the master's.</summary>
     public static bool Buy(string itemName)
     {
         RequireRun();
         var item = FindItem(itemName);
-        if (item == null || !SemiFunc.RunIsShop())
+        if (item == null || !SemiFunc.RunIsShop() || SemiFunc.IsNotMasterClient())
         {
             return false;
         }
@@ -216,7 +217,7 @@ public static class GameWorld
             if (attributes.item == item)
             {
                 StatsManager.instance.ItemPurchase(item.name);
-                Object.Destroy(attributes.gameObject);
+                PhotonNetwork.Destroy(attributes.gameObject);
                 return true;
             }
         }

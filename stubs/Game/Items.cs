@@ -66,6 +66,12 @@ public class ItemAttributes : MonoBehaviour
     /// <summary>The owned-item key ("Item Name/N") this object stands for; empty for shop stock.</summary>
     public string instanceName;
 
+    /// <summary>The instance name the master's game gave its copy of a network-instantiated item.</summary>
+    public void SetInstanceName(string _instanceName)
+    {
+        instanceName = _instanceName;
+    }
+
     /// <summary>Photographs the item for its inventory icon (the picture itself is blank here).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void IconCapture(SemiIconMaker _iconMaker)

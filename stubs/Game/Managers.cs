@@ -18,10 +18,12 @@ public class StatsManager : MonoBehaviour
     /// <summary>Each owned item by its instance name ("Item Name/N") -> its item name.</summary>
     public Dictionary<string, string> item = new Dictionary<string, string>();
     public Dictionary<string, int> itemStatBattery = new Dictionary<string, int>();
+    private PhotonView photonView;
 
     private void Awake()
     {
         instance = this;
+        photonView = GetComponent<PhotonView>();
     }
 
     /// <summary>Reads the game's item folder into the catalogue (once per run).</summary>
@@ -37,6 +39,11 @@ public class StatsManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ItemPurchase(string itemName)
     {
+        if (SemiFunc.IsMasterClient())
+        {
+            // The other games of the room record the purchase too, each call in the master's order.
+            photonView.RPC(nameof(ItemPurchase), RpcTarget.Others, itemName);
+        }
         itemsPurchased[itemName] = itemsPurchased.TryGetValue(itemName, out var count) ? count + 1 : 1;
         int number = 1;
         while (item.ContainsKey(itemName + "/" + number))
@@ -180,6 +187,10 @@ public class PunManager : MonoBehaviour
                 if (pair.Value == attributes.item.name && usedInstanceNames.Add(pair.Key))
                 {
                     attributes.instanceName = pair.Key;
+                    if (network)
+                    {
+                        spawned.GetComponent<PhotonView>().RPC(nameof(ItemAttributes.SetInstanceName), RpcTarget.Others, pair.Key);
+                    }
                     break;
                 }
             }

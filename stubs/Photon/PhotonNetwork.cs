@@ -90,6 +90,9 @@ namespace Photon.Pun
             return copy;
         }
 
+        /// <summary>Destroys a network object on this game and on every other game of the room.</summary>
+        public static void Destroy(GameObject target) => target.GetComponent<PhotonView>().RPC(nameof(PhotonView.NetworkDestroy), RpcTarget.All);
+
         private static int NextRoomViewId()
         {
             do

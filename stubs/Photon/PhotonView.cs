@@ -93,6 +93,8 @@ namespace Photon.Pun
             }
         }
 
+        internal void NetworkDestroy() => Destroy(gameObject);
+
         private void Awake()
         {
             Register();
