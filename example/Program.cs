@@ -121,7 +121,8 @@ namespace Example
                 case "revive": GameWorld.Revive(); break;
                 case "menu": GameWorld.Menu(a[1] switch { "open" => true, "close" => false, _ => throw new ArgumentException("menu open|close") }); break;
                 case "wait": EngineLoop.Run(Num(a[1])); return;
-                case "sync": Photon.Pun.Loopback.Sync(a[1]); break;
+                case "sync": Photon.Pun.Loopback.Sync(a[1], a.Length > 2 ? int.Parse(a[2], CultureInfo.InvariantCulture) : 1); break;
+                case "master": Photon.Pun.Loopback.SetMaster(int.Parse(a[1], CultureInfo.InvariantCulture)); break;
                 case "say":
                     // The local player's microphone hears a tone for that long.
                     PlayerAvatar.instance.GetComponentInChildren<Photon.Voice.Unity.Recorder>().Speak(Num(a[1]));
@@ -193,6 +194,7 @@ namespace Example
                     sb.Append(' ').Append(c.GetType().Name);
                     if (c is TMPro.TMP_Text t && !string.IsNullOrEmpty(t.text)) sb.Append($" \"{t.text}\"");
                     if (c is UnityEngine.UI.Text u && !string.IsNullOrEmpty(u.text)) sb.Append($" \"{u.text}\"");
+                    if (c is UnityEngine.UI.RawImage r && r.enabled) sb.Append($" (shows {(r.texture != null ? r.texture.name : "white")})");
                     if (c is PhysGrabCart cart) sb.Append($" (cargo: {cart.itemsInCartCount}{string.Concat(cart.itemsInCart.Where(o => o != null).Select(o => ", " + o.name))})");
                     if (c is PhysGrabObjectImpactDetector d && d.currentCart != null) sb.Append($" (cart: {d.currentCart.name})");
                     if (c is AudioSource s && s.isPlaying) sb.Append($" (playing, level {Level(s):F3})");

@@ -99,8 +99,10 @@ namespace UniversalCartHitch.Tests
             const string start = "spawn huntsman K 0 0 5 180\nwait 0.3\n" + Meet;
             string[] run = ExampleRun.RunTogether(new[]
             {
-                start + "player 3 0 -2\nsync killed\nwait 1.5\nsync hung\ngrab PlayerDeathHead\nwait 0.3\nsync grabbed\n",
-                start + "player 0 0 0\nkill K\nsync killed\nsync hung\nwait 0.3\nsync grabbed\nwait 0.3\n",
+                start + "player 3 0 -2\nsync killed\nwait 1.5\nsync hung\ngrab PlayerDeathHead\nwait 0.3\nsync grabbed\n"
+                    + "letgo\nsync again\nwait 1.5\nsync hung2\nsync L\nlevel\nwait 0.5\n",
+                start + "player 0 0 0\nkill K\nsync killed\nsync hung\nwait 0.3\nsync grabbed\nwait 0.3\n"
+                    + "revive\nwait 0.3\nkill K\nsync again\nsync hung2\nlevel\nsync L\n",
             });
 
             // The joiner's death reaches the host's game, whose living player keeps the head hanging.
@@ -112,6 +114,33 @@ namespace UniversalCartHitch.Tests
             Assert.Contains("Hanging head RELEASED (Player 2): a teammate grabbed the head.", run[0]);
             Assert.Contains("Hanging rope 1: the host released it.", run[1]);
             Assert.Contains("Hanging heads: applied the host's list, revision 2 (0 hanging).", run[1]);
+            // Hung again, then the joiner's own level change clears its copy.
+            Assert.Contains("Hanging rope 2: created on this game for Player 2", run[1]);
+            Assert.Contains("Hanging heads: 1 cleared (the level ended).", run[1]);
+        }
+
+        /// <summary>The host hands the room to player 2 while player 3 stays a client: player 3 takes the new
+        /// host's belt, hanging and camera states, though their revisions count from the new host's start.</summary>
+        [Fact]
+        public void AClientFollowsTheNewHostAfterTheHostChanges()
+        {
+            const string start = "spawn cart C 0 0 -6\nitem B 1.5 0 -4.5 Item Belt Connector\nitem CAM 15 1 -3 Item CartCam\n"
+                + "spawn huntsman K 0 0 5 180\nwait 0.3\nwait 2.1\nsync meet 2\nsync met\n";
+            string[] run = ExampleRun.RunTogether(new[]
+            {
+                start + "player 15 0 -1.5\ngrab CAM\npress F\nwait 0.3\npress F\nwait 0.3\npress F\nletgo\nwait 0.3\nplayer 2.5 0 -4.5\ngrab B\naim C\nwait 0.3\npress E\nwait 0.5\n"
+                    + "sync worn\nsync killed\nwait 1.5\nsync hung\nmaster 2\nsync handed\nwait 4\nsync done\n",
+                start + "player 3 0 -2\nsync worn\nsync killed\nsync hung\nsync handed\nwait 3\nplayer 15 0 -1.5\ngrab CAM\npress F\nletgo\nwait 1\nsync done\n",
+                start + "player 30 0 -2\nsync worn\nplayer 0 0 0\nkill K\nsync killed\nsync hung\nsync handed\nwait 4\nsync done\nwait 0.5\n",
+            });
+
+            Assert.Matches(@"Belt sync: applied the host's list, revision [1-9]\d* \(1 belt\(s\) worn\)\.", run[2]);
+            Assert.Contains("Hanging heads: applied the host's list, revision 1 (1 hanging).", run[2]);
+            Assert.Contains("CartCam: camera 'Item CartCam' switched OFF (F while holding it).", run[1]);
+            string handed = run[2].Substring(run[2].IndexOf("> sync handed"));
+            Assert.Contains("Belt sync: applied the host's list, revision 0 (0 belt(s) worn).", handed);
+            Assert.Contains("Hanging heads: applied the host's list, revision 0 (0 hanging).", handed);
+            Assert.Contains("CartCam van monitor: NO SIGNAL - (1) no camera is on", handed);
         }
 
         [Fact]

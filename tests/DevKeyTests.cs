@@ -11,7 +11,7 @@ namespace UniversalCartHitch.Tests
         [Fact]
         public void EachKeySpawnsWhatItSays()
         {
-            string output = ExampleRun.RunVerbose(Keys);
+            string output = ExampleRun.RunVerbose(Keys + "press F4\nwait 0.2\ndump Screen/Picture\n");
 
             Assert.Contains("Cart Stacker test spawn: created 'Item Cart Stacker(Clone)' in front of the player.", output);
             Assert.Contains("Belt Connector test spawn: created one in front of the player.", output);
@@ -22,6 +22,8 @@ namespace UniversalCartHitch.Tests
             Assert.Contains("Test Huntsman: spawned 6.0 m in front of the player.", output);
             Assert.Matches(@"CartCam test: camera placed [^\n]* effects ON\.", output);
             Assert.Contains("CartCam test: viewer opened.", output);
+            // The open viewer shows the camera placed again.
+            Assert.Contains("UCA CartCam Viewer/Tablet/Screen/Picture [active] (0.00, 0.00, 0.00) RawImage (shows UCA CartCam View)", output);
             Assert.Contains("detection report: 2 object(s)", output);
             foreach (string spawned in new[] { "Item Cart Stacker", "Item Belt Connector", "Item CartCam", "Item CartCam Tablet",
                          "Item Cart Medium", "Item Cart Small", "Valuable Small Vase", "Enemy - Hunter" })

@@ -45,7 +45,8 @@ namespace UniversalCartHitch.Tests
 
         /// <summary>
         /// Two or more players on one free port, verbose: the first commands host (with hostSettings added
-        /// to its config), the others join once the host has printed joinAfter. Returns each one's output, in the same order.
+        /// to its config), the others join once the host has printed joinAfter, each after the one before it has
+        /// entered (so the commands' order is the actors' order). Returns each one's output, in the same order.
         /// </summary>
         internal static string[] RunTogether(string[] commands, string joinAfter = "> ", string hostSettings = null)
         {
@@ -56,7 +57,7 @@ namespace UniversalCartHitch.Tests
             var outputs = commands.Select(_ => new StringBuilder()).ToArray();
             var processes = commands.Select((c, i) =>
             {
-                while (i > 0 && !Printed(outputs[0], joinAfter))
+                while (i > 0 && !Printed(outputs[0], joinAfter) || i > 1 && !Printed(outputs[i - 1], "\n> "))
                 {
                     Thread.Sleep(10);
                 }

@@ -71,6 +71,11 @@ namespace UniversalCartHitch.Tests
             Assert.Contains("\"Already in the same chain\"", output);
             Assert.Contains("1 hitch(es) active.", output);
             Assert.DoesNotContain("2 hitch(es) active", output);
+
+            // The first object moved to the other side after the preview was drawn: the key asks again.
+            string moved = ExampleRun.RunVerbose(TwoCarts + "aim A\nwait 0.2\npress H\naim B\nwait 0.2\nmove A 0 0 0\npress H\nwait 0.2\npress H\n");
+            Assert.Contains("the closest ends changed since the preview was drawn. Press the key again to confirm the updated preview.", moved);
+            Assert.Contains("Hitch CONNECTED: LargeCart 'Item Cart Medium' [Rear] <-> LargeCart 'Item Cart Medium' [Front]", moved);
         }
 
         [Fact]

@@ -572,7 +572,7 @@ namespace UniversalCartHitch.Belt
             // different multiplier counts as another slowdown. When two are active, the lower one
             // wins.
             bool otherActive = controller.overrideSpeedTimer > 0f && !Mathf.Approximately(controller.overrideSpeedMultiplier, _lastApplied);
-            if (controller.overrideSpeedTimer > 0f)
+            if (otherActive)
             {
                 factor = Mathf.Min(factor, controller.overrideSpeedMultiplier);
             }

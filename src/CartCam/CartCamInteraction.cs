@@ -969,6 +969,12 @@ internal static class CartCamInteraction
         CartCamVanView.Close("a tablet was opened");
         CartCamPrototype.ReleaseViewer();
 
+        // A viewer already open on another tablet leaves that tablet's screen dark.
+        if (_viewTablet != null && _viewTablet != tablet)
+        {
+            _viewTablet.ShowPicture(null);
+        }
+
         _viewTablet = tablet;
         _owns = true;
         // May be null; the viewer then shows NO SIGNAL.

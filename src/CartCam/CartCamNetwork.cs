@@ -54,6 +54,7 @@ internal static class CartCamNetwork
     private static bool _subscribed;
     private static bool _wasActive;
     private static bool _wasClient;
+    private static int _wasMaster;
     private static bool _wasGenerated;
     private static bool _dirty;
     private static float _askAt = -1f;
@@ -96,15 +97,17 @@ internal static class CartCamNetwork
 
         var active = HitchNetwork.Active;
         var client = active && !PhotonNetwork.IsMasterClient;
-        if (active != _wasActive || client != _wasClient)
+        var master = PhotonNetwork.MasterClient?.ActorNumber ?? 0;
+        if (active != _wasActive || client != _wasClient || master != _wasMaster)
         {
-            // Clearing the applied revision lets the first state after a role change through. A
-            // client then asks for the state 2 s later.
+            // Clearing the applied revision lets the first state after a role or host change
+            // through. A client then asks for the state 2 s later.
             _appliedRevision = -1;
             _dirty = active && !client; // a (re)joining host describes the world to its guests
             _askAt = client ? Time.unscaledTime + 2f : -1f;
             _wasActive = active;
             _wasClient = client;
+            _wasMaster = master;
         }
 
         if (!active)
@@ -271,8 +274,8 @@ internal static class CartCamNetwork
         }
 
         // A state older than the last one applied is dropped. An equal revision still applies,
-        // since the host re-sends the same revision to a client that asks. The role-change reset
-        // to -1 lets a new host's first state through.
+        // since the host re-sends the same revision to a client that asks. The reset to -1 on a
+        // role or host change lets a new host's first state through.
         if (revision < _appliedRevision)
         {
             return;

@@ -123,7 +123,8 @@ internal static class CartCamPrototype
         }
 
         // Passing null clears the old rig without logging, without resetting the label and without
-        // flashing NO SIGNAL, because a new rig is built straight after.
+        // flashing NO SIGNAL, because a new rig is built straight after and handed to an open
+        // viewer below.
         Remove(null);
 
         Vector3 eye = cam.transform.position;
@@ -193,6 +194,7 @@ internal static class CartCamPrototype
 
         // The marker is a child of the rig, so destroying the rig takes the marker with it.
         _marker = BuildMarker(t);
+        if (_ownsViewer && CartCamViewer.IsOpen) CartCamViewer.Show(_rig.Texture, "● CAM TEST");
 
         UniversalCartHitch.Logger.LogInfo(
             $"CartCam test: camera placed {_mountedTo} | {_rig.Texture?.width}x{_rig.Texture?.height} | " +
@@ -203,9 +205,11 @@ internal static class CartCamPrototype
 
     private static void Remove(string? why)
     {
+        // The marker's materials go with it; destroying the rig removes the marker itself.
+        if (_marker != null)
+            foreach (MeshRenderer part in _marker.GetComponentsInChildren<MeshRenderer>()) Object.Destroy(part.sharedMaterial);
         if (_rig != null) Object.Destroy(_rig.gameObject);
         _rig = null;
-        // Destroying the rig already removed the marker; only the reference is cleared.
         _marker = null;
         if (why != null)
         {

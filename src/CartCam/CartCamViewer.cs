@@ -352,6 +352,7 @@ namespace UniversalCartHitch.CartCam
             viewer._static.texture = viewer._noise;
 
             viewer._picture = Child<RawImage>(face, "Picture", handed, bars);
+            viewer._picture.enabled = false;
             viewer._flash = Child<Image>(face, "Flash", handed, bars);
             viewer._flash.color = new Color(1, 1, 1, 0);
             viewer._flash.enabled = false;

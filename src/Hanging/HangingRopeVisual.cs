@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using UniversalCartHitch.Configuration;
 using UniversalCartHitch.Detection;
@@ -370,6 +371,7 @@ namespace UniversalCartHitch.Hanging
             _debugCentre = Marker(parent, Color.red);
             _debugKnot = Marker(parent, Color.yellow);
             _debugAnchor = Marker(parent, Color.blue);
+            _debugMaterials = new[] { _debugCentre, _debugKnot, _debugAnchor }.Select(m => m.GetComponent<MeshRenderer>().sharedMaterial).ToArray();
         }
 
         private void UpdateDebugMarkers(HangRecord record)
@@ -400,13 +402,16 @@ namespace UniversalCartHitch.Hanging
         }
 
         /// <summary>
-        /// Only the mesh belongs to this rope. The static materials and cube mesh are shared by
-        /// every rope and stay.
+        /// Only the mesh and the debug markers' materials belong to this rope. The static materials
+        /// and cube mesh are shared by every rope and stay.
         /// </summary>
         private void OnDestroy()
         {
             if (_mesh != null)
                 Destroy(_mesh);
+            if (_debugMaterials != null)
+                foreach (var material in _debugMaterials)
+                    Destroy(material);
             if (_record != null)
                 UniversalCartHitch.Logger.LogInfo($"Hanging rope {_record.Id}: removed from this game.");
         }
@@ -414,6 +419,7 @@ namespace UniversalCartHitch.Hanging
         private Transform _debugCentre;
         private Transform _debugKnot;
         private Transform _debugAnchor;
+        private Material[] _debugMaterials;
 
         /// <summary>
         /// Created once and shared by every rope, with the shader found at the first creation.

@@ -116,11 +116,11 @@ namespace UniversalCartHitch.Hanging
                 value.Encapsulate(renderer.bounds);
                 joined = value;
             }
-            // The centre is moved into the head's space, but the radius comes from world extents
-            // clamped to 0.12..0.30. With no renderer, the loop sits on the root at radius 0.25.
+            // The centre is moved into the head's space, and so is the radius, which comes from world
+            // extents clamped to 0.12..0.30. With no renderer, the loop sits on the root at radius 0.25.
             var local = joined.HasValue ? root.InverseTransformPoint(joined.Value.center) : Vector3.zero;
             var fallback = joined.HasValue
-                ? Mathf.Clamp(Mathf.Min(joined.Value.extents.x, joined.Value.extents.z), 0.12f, 0.30f) + RopeRadius
+                ? (Mathf.Clamp(Mathf.Min(joined.Value.extents.x, joined.Value.extents.z), 0.12f, 0.30f) + RopeRadius) / Mathf.Max(0.01f, root.lossyScale.x)
                 : 0.25f;
             if (log)
             {

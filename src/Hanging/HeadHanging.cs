@@ -529,6 +529,7 @@ namespace UniversalCartHitch.Hanging
         internal static int ApplyRemoteState(List<(int Id, int HeadView, Vector3 Knot, float Length)> states)
         {
             var unresolved = 0;
+            var changed = false;
             var seen = new HashSet<int>();
             foreach (var (id, headView, knot, length) in states)
             {
@@ -540,6 +541,7 @@ namespace UniversalCartHitch.Hanging
                     // states do not change them.
                     record = new HangRecord { Id = id, HeadView = headView, Anchor = knot, Length = length, Since = Time.time, FromHost = true };
                     Records.Add(record);
+                    changed = true;
                     UniversalCartHitch.Logger.LogInfo($"Hanging rope {id}: state received from the host (head view {headView}, ceiling knot {knot}, rope {length:F2} m).");
                 }
                 // This lookup repeats on every call until the head is found, including after a
@@ -576,7 +578,10 @@ namespace UniversalCartHitch.Hanging
                 if (Records[i].Visual != null)
                     UnityEngine.Object.Destroy(Records[i].Visual.gameObject);
                 Records.RemoveAt(i);
+                changed = true;
             }
+            if (changed)
+                RaiseChanged();
             return unresolved;
         }
     }

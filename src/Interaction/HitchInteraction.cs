@@ -78,7 +78,14 @@ namespace UniversalCartHitch.Interaction
             // vehicle from an up-to-100ms-old scan.
             if (keyPressed || global::UnityEngine.Time.unscaledTime >= _nextScan)
             {
+                // The key press keeps the plan the preview was drawn from, for Confirm to check
+                // the ends against.
+                var displayedPlan = _plan;
                 Scan();
+                if (keyPressed)
+                {
+                    _plan = displayedPlan;
+                }
             }
 
             if (keyPressed)

@@ -58,6 +58,7 @@ namespace UniversalCartHitch.Networking
         private static bool _subscribed;
         private static bool _wasActive;
         private static bool _wasClient;
+        private static int _wasMaster;
         private static bool _dirty;
         private static int _revision;
         /// <summary>
@@ -148,11 +149,12 @@ namespace UniversalCartHitch.Networking
             }
 
             bool active = Active;
-            // The master client is the host. If the master changes, the role flips and the block
-            // below resets this side.
+            // The master client is the host. If the master changes, the block below resets this
+            // side, whether its own role flips or not.
             bool client = active && !PhotonNetwork.IsMasterClient;
+            int master = PhotonNetwork.MasterClient?.ActorNumber ?? 0;
 
-            if (active != _wasActive || client != _wasClient)
+            if (active != _wasActive || client != _wasClient || master != _wasMaster)
             {
                 // Entering or leaving co-op: this side starts clean.
                 if (_wasClient)
@@ -177,6 +179,7 @@ namespace UniversalCartHitch.Networking
 
                 _wasActive = active;
                 _wasClient = client;
+                _wasMaster = master;
             }
 
             if (!active)

@@ -38,6 +38,7 @@ internal static class HangNetwork {
     private static bool _subscribed;
     private static bool _wasActive;
     private static bool _wasClient;
+    private static int _wasMaster;
     private static bool _wasGenerated;
     private static bool _dirty;
     private static int _revision;
@@ -72,9 +73,10 @@ internal static class HangNetwork {
 
         bool active = HitchNetwork.Active;
         bool isClient = active && !PhotonNetwork.IsMasterClient;
+        int master = PhotonNetwork.MasterClient?.ActorNumber ?? 0;
         // Joining, leaving or a host change: the old host's counter means nothing now, so any
         // revision from the new one is accepted.
-        if (active != _wasActive || isClient != _wasClient) {
+        if (active != _wasActive || isClient != _wasClient || master != _wasMaster) {
             // Only a client drops its list here; a host keeps its own.
             if (_wasClient) HeadHanging.Clear("left the multiplayer game"); // the host's list, gone
             _appliedRevision = -1;
@@ -82,6 +84,7 @@ internal static class HangNetwork {
             _askAt = isClient ? Time.unscaledTime + 2f : -1f;
             _wasActive = active;
             _wasClient = isClient;
+            _wasMaster = master;
         }
         if (!active) return;
 

@@ -28,13 +28,13 @@ internal static class StackerPersistencePatches
     [HarmonyPatch(typeof(RunManager), nameof(RunManager.ChangeLevel))]
     private static void ChangeLevel_Prefix()
     {
-        // As a prefix, this runs while the ending level's objects still exist. Only the master
-        // re-seats uppers and ends the belt.
+        // As a prefix, this runs while the ending level's objects still exist. Head hanging is
+        // cleared on every level change and every game, just as it is at run start.
+        HeadHanging.Clear("the level ended");
+        // Only the master re-seats uppers and ends the belt.
         if (!SemiFunc.IsMasterClientOrSingleplayer()) { return; }
         StackerManager.OnLevelEnding();
         BeltManager.OnLevelEnding();
-        // Head hanging is cleared on every level change, just as it is at run start.
-        HeadHanging.Clear("the level ended");
     }
 
     /// <summary>

@@ -1,5 +1,5 @@
 // Stand-in for the Photon game server: example processes on this machine meet in one room over TCP on
-// 127.0.0.1. The host (actor 1, master client) listens and relays; each joiner connects and gets the next
+// 127.0.0.1. The host (actor 1, master client until it hands that on) listens and relays; each joiner connects and gets the next
 // actor number. Events, RPCs, instantiations and voice frames are queued as they arrive and handed to the game
 // on its frame.
 using System;
@@ -27,6 +27,7 @@ namespace Photon.Pun
             Entered,
             Voice,
             Instantiate,
+            Master,
         }
 
         private sealed class Message
@@ -84,10 +85,10 @@ namespace Photon.Pun
         }
 
         /// <summary>
-        /// Tells the others this player reached the name, then waits until at least one other player
+        /// Tells the others this player reached the name, then waits until at least that many other players
         /// and every other player in the room reached it too. What they sent before is then queued.
         /// </summary>
-        public static void Sync(string name)
+        public static void Sync(string name, int players = 1)
         {
             var told = new HashSet<int>();
             while (true)
@@ -97,7 +98,7 @@ namespace Photon.Pun
                 {
                     var reached = Reached.TryGetValue(name, out var set) ? set : new HashSet<int>();
                     others = PhotonNetwork.PlayerListOthers.Select(p => p.ActorNumber).Union(reached).ToArray();
-                    if (reached.Count > 0 && others.All(reached.Contains) && others.All(told.Contains))
+                    if (reached.Count >= players && others.All(reached.Contains) && others.All(told.Contains))
                     {
                         return;
                     }
@@ -109,6 +110,12 @@ namespace Photon.Pun
                 }
                 Thread.Sleep(5);
             }
+        }
+
+        /// <summary>Hands the master client's part to another actor of the room (PhotonNetwork.SetMasterClient), on every game.</summary>
+        public static void SetMaster(int actor)
+        {
+            Send(new Message { Kind = Kind.Master, Targets = PhotonNetwork.CurrentRoom.Players.Keys.ToArray(), Number = actor });
         }
 
         internal static void RaiseEvent(byte eventCode, object content, RaiseEventOptions options)
@@ -190,6 +197,10 @@ namespace Photon.Pun
                     var player = new Player(NameOf(message.Number), message.Number, false);
                     PhotonNetwork.CurrentRoom.Players[message.Number] = player;
                     PhotonNetwork.PlayerEntered?.Invoke(player);
+                }
+                else if (message.Kind == Kind.Master)
+                {
+                    PhotonNetwork.CurrentRoom.MasterClientId = message.Number;
                 }
             }
         }

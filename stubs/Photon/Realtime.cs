@@ -26,7 +26,7 @@ namespace Photon.Realtime
             MasterClientId = masterClientId;
         }
 
-        public int MasterClientId { get; }
+        public int MasterClientId { get; internal set; }
         public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
 
         public Player GetPlayer(int id) => Players.TryGetValue(id, out var player) ? player : null;
