@@ -152,7 +152,7 @@ namespace UniversalCartHitch
 
         #endregion Keys
 
-        #region Games
+        #region Systems
 
         private void TickSystems()
         {
@@ -222,6 +222,6 @@ namespace UniversalCartHitch
             HeadHanging.FixedTick();
         }
 
-        #endregion Games
+        #endregion Systems
     }
 }
