@@ -67,12 +67,12 @@ internal static class DetectionDebugLogger
                 (belt.PendingTargetView != 0 ? $" | waiting for rope object view {belt.PendingTargetView} to appear" : string.Empty));
         }
         // PlayerController.instance can be null outside a level; the speed line is then left out.
-        var report_player = PlayerController.instance;
-        if (report_player != null)
+        var player = PlayerController.instance;
+        if (player != null)
         {
             report.AppendLine(
                 $"walking speed: rope factor x{Belt.BeltRope.CurrentSpeedFactor:F2} | " +
-                $"game speed override {(report_player.overrideSpeedTimer > 0f ? $"x{report_player.overrideSpeedMultiplier:F2} for {report_player.overrideSpeedTimer:F2} s" : "none")}");
+                $"game speed override {(player.overrideSpeedTimer > 0f ? $"x{player.overrideSpeedMultiplier:F2} for {player.overrideSpeedTimer:F2} s" : "none")}");
         }
         CartCam.CartCamPrototype.Report(report);
         CartCam.CartCamInteraction.Report(report);
