@@ -256,7 +256,7 @@ internal static class TestCube
         MeshFilter filter = cube.AddComponent<MeshFilter>();
         filter.sharedMesh = _mesh;
 
-        MeshRenderer renderer2 = cube.AddComponent<MeshRenderer>();
-        renderer2.sharedMaterial = _material;
+        MeshRenderer cubeRenderer = cube.AddComponent<MeshRenderer>();
+        cubeRenderer.sharedMaterial = _material;
     }
 }
