@@ -97,12 +97,12 @@ internal static class DetectionDebugLogger
             else
             {
                 Hanging.HeadGeometry g = visual.Geometry;
-                // Jaw can be destroyed while the record remains. The radius is scaled by the jaw's
+                // Shell can be destroyed while the record remains. The radius is scaled by the shell's
                 // x scale only, giving world metres: LoopRadius 0.1 at scale 1.5 prints 0.150 m.
-                string shell = g.Jaw != null
-                    ? $"centre {g.Jaw.TransformPoint(g.LoopCentre)} | loop up {g.Jaw.up} | radius {g.LoopRadius * g.Jaw.lossyScale.x:F3} m | knot {g.KnotWorld}"
+                string shell = g.Shell != null
+                    ? $"centre {g.Shell.TransformPoint(g.LoopCentre)} | loop up {g.Shell.up} | radius {g.LoopRadius * g.Shell.lossyScale.x:F3} m | knot {g.KnotWorld}"
                     : "shell gone";
-                report.AppendLine($"    loop on {g.Source} (transform '{(g.Jaw != null ? g.Jaw.name : "?")}') | {shell}");
+                report.AppendLine($"    loop on {g.Source} (transform '{(g.Shell != null ? g.Shell.name : "?")}') | {shell}");
                 report.AppendLine(
                     $"    rope drawing: {visual.VertexCount} vertices | renderer {(visual.RendererOn ? "on" : "OFF")} | " +
                     $"material {visual.MaterialInfo}");

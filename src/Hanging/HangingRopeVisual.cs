@@ -131,7 +131,7 @@ namespace UniversalCartHitch.Hanging
             var head = record?.Head;
             // A missing head or a destroyed shell transform empties the mesh rather than drawing
             // to a stale point.
-            if (record == null || head == null || _geometry.Jaw == null || _mesh == null)
+            if (record == null || head == null || _geometry.Shell == null || _mesh == null)
             {
                 if (_mesh != null)
                     _mesh.Clear();
@@ -379,8 +379,8 @@ namespace UniversalCartHitch.Hanging
             // Markers exist only when debug visuals were on at creation.
             if (_debugCentre == null)
                 return;
-            _debugCentre.position = _geometry.Jaw.TransformPoint(_geometry.LoopCentre);
-            _debugCentre.rotation = _geometry.Jaw.rotation;
+            _debugCentre.position = _geometry.Shell.TransformPoint(_geometry.LoopCentre);
+            _debugCentre.rotation = _geometry.Shell.rotation;
             if (_debugKnot != null)
                 _debugKnot.position = _geometry.KnotWorld;
             if (_debugAnchor != null)

@@ -17,7 +17,7 @@ namespace UniversalCartHitch.Hanging
         /// The loop is placed in this transform: the shell's own, or the head's root when the
         /// outline is used.
         /// </summary>
-        internal readonly Transform Jaw;
+        internal readonly Transform Shell;
         internal readonly Vector3 LoopCentre;
         internal readonly float LoopRadius;
         internal readonly Vector3 RingStart;
@@ -29,7 +29,7 @@ namespace UniversalCartHitch.Hanging
         /// the turn around the shell meet there, so both have to start at this
         /// same point.
         /// </summary>
-        internal Vector3 KnotWorld => Jaw.TransformPoint(Knot);
+        internal Vector3 KnotWorld => Shell.TransformPoint(Knot);
 
         internal Vector3 AttachWorld => _root.TransformPoint(_attach);
 
@@ -40,15 +40,15 @@ namespace UniversalCartHitch.Hanging
         internal Vector3 RingPointWorld(float angle)
         {
             var local = LoopCentre + new Vector3(Mathf.Sin(angle), 0f, -Mathf.Cos(angle)) * LoopRadius;
-            return Jaw.TransformPoint(local);
+            return Shell.TransformPoint(local);
         }
 
         private readonly Transform _root;
         private readonly Vector3 _attach;
 
-        private HeadGeometry(Transform jaw, Vector3 centre, float radius, Transform root, Vector3 attach, string source)
+        private HeadGeometry(Transform shell, Vector3 centre, float radius, Transform root, Vector3 attach, string source)
         {
-            Jaw = jaw;
+            Shell = shell;
             LoopCentre = centre;
             LoopRadius = radius;
             RingStart = centre + Vector3.back * radius;
