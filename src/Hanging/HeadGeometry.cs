@@ -83,12 +83,12 @@ namespace UniversalCartHitch.Hanging
                 // Measures this shell against a half-width of 0.253. Loop height and wall radius
                 // scale with it, but rope radius and gap do not. At 0.253 the centre sits 0.064
                 // above the bottom, and the radius is 0.256 + 0.013 + 0.002 = 0.271.
-                var kind = bounds.extents.x / 0.253f;
+                var scale = bounds.extents.x / 0.253f;
                 var centre = new Vector3(
                     bounds.center.x,
-                    bounds.min.y + LoopAboveBottom * kind,
+                    bounds.min.y + LoopAboveBottom * scale,
                     bounds.center.z);
-                var radius = WallRadius * kind + RopeRadius + Gap;
+                var radius = WallRadius * scale + RopeRadius + Gap;
                 var geometry = new HeadGeometry(mesh, centre, radius, root, attach,
                     $"shell mesh '{shell.sharedMesh.name}' on '{shell.name}'");
                 if (log)
@@ -176,13 +176,13 @@ namespace UniversalCartHitch.Hanging
                 var name = filter.sharedMesh != null ? filter.sharedMesh.name : "(none)";
                 var renderer = filter.GetComponent<Renderer>();
                 var active = filter.gameObject.activeInHierarchy;
-                var looksAtYou = active && renderer != null && renderer.enabled;
-                all?.Append($"\n    '{filter.name}' mesh '{name}' {(looksAtYou ? "shown" : active ? "active, renderer off" : "inactive")}");
+                var visible = active && renderer != null && renderer.enabled;
+                all?.Append($"\n    '{filter.name}' mesh '{name}' {(visible ? "shown" : active ? "active, renderer off" : "inactive")}");
 
                 // The top half of the head's shell; a shown one is preferred.
                 if (name.ToLowerInvariant() != "player_head_top")
                     continue;
-                if (looksAtYou && shown == null)
+                if (visible && shown == null)
                     shown = filter;
                 fallback ??= filter;
             }
