@@ -79,7 +79,7 @@ namespace UniversalCartHitch.Hanging
             if (shell != null && shell.sharedMesh != null)
             {
                 var bounds = shell.sharedMesh.bounds;
-                var mesh = shell.transform;
+                var shellTransform = shell.transform;
                 // Measures this shell against a half-width of 0.253. Loop height and wall radius
                 // scale with it, but rope radius and gap do not. At 0.253 the centre sits 0.064
                 // above the bottom, and the radius is 0.256 + 0.013 + 0.002 = 0.271.
@@ -89,7 +89,7 @@ namespace UniversalCartHitch.Hanging
                     bounds.min.y + LoopAboveBottom * scale,
                     bounds.center.z);
                 var radius = WallRadius * scale + RopeRadius + Gap;
-                var geometry = new HeadGeometry(mesh, centre, radius, root, attach,
+                var geometry = new HeadGeometry(shellTransform, centre, radius, root, attach,
                     $"shell mesh '{shell.sharedMesh.name}' on '{shell.name}'");
                 if (log)
                 {
