@@ -313,18 +313,18 @@ namespace UniversalCartHitch.Hanging
             }
 
             // The head hangs at the configured height above the floor; the knot sits just below the ceiling.
-            var knotY = floorY + Mathf.Clamp(PluginConfig.HangHeadHeight.Value, 0.6f, 2.2f);
+            var headY = floorY + Mathf.Clamp(PluginConfig.HangHeadHeight.Value, 0.6f, 2.2f);
             // A ceiling too low for a rope of the minimum length is rejected.
             var ceilingY = center.point.y - 0.02f;
             // Example: floor at 0, ceiling hit at 1.8 and head height 1.5. That gives 1.78 - 1.5 =
             // 0.28 m, which is below 0.35, so the hang is rejected.
-            if (ceilingY - knotY < MinRope)
+            if (ceilingY - headY < MinRope)
             {
                 why = $"the ceiling is too low ({center.point.y - floorY:F2} m)";
                 return false;
             }
             anchor = new Vector3(center.point.x, ceilingY, center.point.z);
-            hangPoint = new Vector3(anchor.x, knotY, anchor.z);
+            hangPoint = new Vector3(anchor.x, headY, anchor.z);
             // A 0.22 m sphere at the hang point must touch no non-trigger collider on the level
             // mask.
             if (Physics.CheckSphere(hangPoint, 0.22f, _levelMask, QueryTriggerInteraction.Ignore))
