@@ -14,7 +14,7 @@ namespace UniversalCartHitch.Hanging
         internal PlayerDeathHead Head;
         internal int HeadView;
 
-        /// <summary>World point on the cart's roof the rope comes down from.</summary>
+        /// <summary>World point just below the ceiling the rope comes down from.</summary>
         internal Vector3 Anchor;
 
         internal float Length;

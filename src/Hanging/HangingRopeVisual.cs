@@ -7,10 +7,10 @@ using UniversalCartHitch.Detection;
 namespace UniversalCartHitch.Hanging
 {
     /// <summary>
-    /// A rope hanging a dead player's head from the cart, drawn as an ordinary
+    /// A rope hanging a dead player's head from the ceiling, drawn as an ordinary
     /// renderer on this client only.
     ///
-    /// The rope is a simulated chain from a plate on the cart's roof down to a
+    /// The rope is a simulated chain from a plate on the ceiling down to a
     /// knot above the head. From the knot it turns once around a loop that is
     /// sized from the head's own shell mesh.
     /// </summary>
