@@ -195,8 +195,8 @@ internal sealed class HitchLink
 
         // Start the limit wide enough to cover the current separation, so the joint
         // does not snap the objects together; Tick reels it in from there.
-        var withVehicle = a.IsVehicle && b.IsVehicle;
-        var separation = withVehicle ? link.Separation : link.HorizontalSeparation;
+        var bothVehicles = a.IsVehicle && b.IsVehicle;
+        var separation = bothVehicles ? link.Separation : link.HorizontalSeparation;
         // For example, ends 1.4 m apart with 0.1 slack start at a 1.42 limit, which Tick then
         // reels down to 0.1.
         link._currentLimit = Mathf.Max(PluginConfig.JointSlack.Value, separation + 0.02f);
@@ -223,7 +223,7 @@ internal sealed class HitchLink
 
         // The limit holds the attach points together along Y and Z, and along X too
         // when both objects are vehicles; rotation stays free.
-        joint.xMotion = withVehicle ? ConfigurableJointMotion.Limited : ConfigurableJointMotion.Free;
+        joint.xMotion = bothVehicles ? ConfigurableJointMotion.Limited : ConfigurableJointMotion.Free;
         joint.yMotion = ConfigurableJointMotion.Limited;
         joint.zMotion = ConfigurableJointMotion.Limited;
 
