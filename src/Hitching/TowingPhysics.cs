@@ -200,8 +200,8 @@ namespace UniversalCartHitch.Hitching
 
             if (cart != null)
             {
-                physGrab.OverrideDrag(0.5f, 0.1f);
-                physGrab.OverrideAngularDrag(0.5f, 0.1f);
+                physGrab.OverrideDrag(TowedDrag, 0.1f);
+                physGrab.OverrideAngularDrag(TowedDrag, 0.1f);
                 SetGroundMaterial(cart, cart.physMaterialSlippery);
             }
             else if (vehicle != null)
