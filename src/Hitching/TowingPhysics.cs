@@ -250,13 +250,13 @@ namespace UniversalCartHitch.Hitching
 
             // Hitch ends differ per object, so always compare the two directions
             // that actually face away from the hitched ends.
-            Vector3 outward = HitchGeometry.OutwardDirection(link.A, link.EndA);
-            Vector3 ahead = HitchGeometry.OutwardDirection(link.B, link.EndB);
+            Vector3 outwardA = HitchGeometry.OutwardDirection(link.A, link.EndA);
+            Vector3 outwardB = HitchGeometry.OutwardDirection(link.B, link.EndB);
 
             // This is zero when the two outward directions point straight at each other. For
             // example, a 30° offset is 0.524 rad, and strength 4 gives −2.09 rad/s² before
             // damping.
-            float headingDelta = Vector3.SignedAngle(outward, -ahead, Vector3.up) * Mathf.Deg2Rad;
+            float headingDelta = Vector3.SignedAngle(outwardA, -outwardB, Vector3.up) * Mathf.Deg2Rad;
             float relativeTurn = rbB.angularVelocity.y - rbA.angularVelocity.y;
             // The damping term opposes the difference in yaw rates so the pair settles instead of
             // oscillating. The result is clamped to ±20 rad/s².
