@@ -7,10 +7,10 @@ using UniversalCartHitch.Detection;
 namespace UniversalCartHitch.Hanging
 {
     /// <summary>
-    /// A rope hanging a dead player's head from the cart, drawn as an ordinary
+    /// A rope hanging a dead player's head from the ceiling, drawn as an ordinary
     /// renderer on this client only.
     ///
-    /// The rope is a simulated chain from a plate on the cart's roof down to a
+    /// The rope is a simulated chain from a plate on the ceiling down to a
     /// knot above the head. From the knot it turns once around a loop that is
     /// sized from the head's own shell mesh.
     /// </summary>
@@ -131,7 +131,7 @@ namespace UniversalCartHitch.Hanging
             var head = record?.Head;
             // A missing head or a destroyed shell transform empties the mesh rather than drawing
             // to a stale point.
-            if (record == null || head == null || _geometry.Jaw == null || _mesh == null)
+            if (record == null || head == null || _geometry.Shell == null || _mesh == null)
             {
                 if (_mesh != null)
                     _mesh.Clear();
@@ -379,8 +379,8 @@ namespace UniversalCartHitch.Hanging
             // Markers exist only when debug visuals were on at creation.
             if (_debugCentre == null)
                 return;
-            _debugCentre.position = _geometry.Jaw.TransformPoint(_geometry.LoopCentre);
-            _debugCentre.rotation = _geometry.Jaw.rotation;
+            _debugCentre.position = _geometry.Shell.TransformPoint(_geometry.LoopCentre);
+            _debugCentre.rotation = _geometry.Shell.rotation;
             if (_debugKnot != null)
                 _debugKnot.position = _geometry.KnotWorld;
             if (_debugAnchor != null)

@@ -17,7 +17,7 @@ namespace UniversalCartHitch.Hanging
         /// The loop is placed in this transform: the shell's own, or the head's root when the
         /// outline is used.
         /// </summary>
-        internal readonly Transform Jaw;
+        internal readonly Transform Shell;
         internal readonly Vector3 LoopCentre;
         internal readonly float LoopRadius;
         internal readonly Vector3 RingStart;
@@ -29,7 +29,7 @@ namespace UniversalCartHitch.Hanging
         /// the turn around the shell meet there, so both have to start at this
         /// same point.
         /// </summary>
-        internal Vector3 KnotWorld => Jaw.TransformPoint(Knot);
+        internal Vector3 KnotWorld => Shell.TransformPoint(Knot);
 
         internal Vector3 AttachWorld => _root.TransformPoint(_attach);
 
@@ -40,15 +40,15 @@ namespace UniversalCartHitch.Hanging
         internal Vector3 RingPointWorld(float angle)
         {
             var local = LoopCentre + new Vector3(Mathf.Sin(angle), 0f, -Mathf.Cos(angle)) * LoopRadius;
-            return Jaw.TransformPoint(local);
+            return Shell.TransformPoint(local);
         }
 
         private readonly Transform _root;
         private readonly Vector3 _attach;
 
-        private HeadGeometry(Transform jaw, Vector3 centre, float radius, Transform root, Vector3 attach, string source)
+        private HeadGeometry(Transform shell, Vector3 centre, float radius, Transform root, Vector3 attach, string source)
         {
-            Jaw = jaw;
+            Shell = shell;
             LoopCentre = centre;
             LoopRadius = radius;
             RingStart = centre + Vector3.back * radius;
@@ -79,17 +79,17 @@ namespace UniversalCartHitch.Hanging
             if (shell != null && shell.sharedMesh != null)
             {
                 var bounds = shell.sharedMesh.bounds;
-                var mesh = shell.transform;
+                var shellTransform = shell.transform;
                 // Measures this shell against a half-width of 0.253. Loop height and wall radius
                 // scale with it, but rope radius and gap do not. At 0.253 the centre sits 0.064
                 // above the bottom, and the radius is 0.256 + 0.013 + 0.002 = 0.271.
-                var kind = bounds.extents.x / 0.253f;
+                var scale = bounds.extents.x / 0.253f;
                 var centre = new Vector3(
                     bounds.center.x,
-                    bounds.min.y + LoopAboveBottom * kind,
+                    bounds.min.y + LoopAboveBottom * scale,
                     bounds.center.z);
-                var radius = WallRadius * kind + RopeRadius + Gap;
-                var geometry = new HeadGeometry(mesh, centre, radius, root, attach,
+                var radius = WallRadius * scale + RopeRadius + Gap;
+                var geometry = new HeadGeometry(shellTransform, centre, radius, root, attach,
                     $"shell mesh '{shell.sharedMesh.name}' on '{shell.name}'");
                 if (log)
                 {
@@ -176,13 +176,13 @@ namespace UniversalCartHitch.Hanging
                 var name = filter.sharedMesh != null ? filter.sharedMesh.name : "(none)";
                 var renderer = filter.GetComponent<Renderer>();
                 var active = filter.gameObject.activeInHierarchy;
-                var looksAtYou = active && renderer != null && renderer.enabled;
-                all?.Append($"\n    '{filter.name}' mesh '{name}' {(looksAtYou ? "shown" : active ? "active, renderer off" : "inactive")}");
+                var visible = active && renderer != null && renderer.enabled;
+                all?.Append($"\n    '{filter.name}' mesh '{name}' {(visible ? "shown" : active ? "active, renderer off" : "inactive")}");
 
                 // The top half of the head's shell; a shown one is preferred.
                 if (name.ToLowerInvariant() != "player_head_top")
                     continue;
-                if (looksAtYou && shown == null)
+                if (visible && shown == null)
                     shown = filter;
                 fallback ??= filter;
             }
