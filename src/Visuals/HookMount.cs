@@ -151,7 +151,7 @@ namespace UniversalCartHitch.Visuals
             float maxDistance = Mathf.Min(0.8f, e.Length * 0.45f);
 
             // From beyond the end face, horizontally back toward the body.
-            var down = root.TransformDirection(new Vector3(0f, 0f, -sign));
+            var inward = root.TransformDirection(new Vector3(0f, 0f, -sign));
 
             // Every collider on the cart.
             var colliders = root.GetComponentsInChildren<Collider>();
@@ -160,8 +160,8 @@ namespace UniversalCartHitch.Visuals
             var found = new Vector3(e.CenterX, height, endZ);
             foreach (float drop in HeightSearch)
             {
-                var above = new Vector3(e.CenterX, height + drop, endZ + sign * StartOutside);
-                var ray = new Ray(root.TransformPoint(above), down);
+                var origin = new Vector3(e.CenterX, height + drop, endZ + sign * StartOutside);
+                var ray = new Ray(root.TransformPoint(origin), inward);
 
                 float best = float.MaxValue;
                 Vector3 hitPoint = Vector3.zero;
