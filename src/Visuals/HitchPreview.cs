@@ -260,8 +260,8 @@ namespace UniversalCartHitch.Visuals
 
             // Parts shrink when the mounts are closer than the natural length and never grow. With
             // 0.33: 0.165 apart gives 0.5, 0.033 gives 0.1, clamped to 0.2, and 1.0 gives 1.
-            float extra = Vector3.Distance(worldA, worldB) / _naturalLength;
-            float size = Mathf.Clamp(extra, MinimumSize, 1f);
+            float ratio = Vector3.Distance(worldA, worldB) / _naturalLength;
+            float size = Mathf.Clamp(ratio, MinimumSize, 1f);
             Vector3 scale = Vector3.one * size;
 
             // Hooks are scaled and posed before the attach points are read below, so the bar uses
