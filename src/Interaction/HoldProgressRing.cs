@@ -89,8 +89,8 @@ namespace UniversalCartHitch.Interaction
                 // No bundled art: the game's own round bar image when it has
                 // one, otherwise a plain soft ring.
                 Sprite ringSprite = null;
-                var hitchRed = InteractionPrompt.UnhitchColor;
-                var ringColor = new Color(hitchRed.r, hitchRed.g, hitchRed.b, 0.95f);
+                var unhitchColor = InteractionPrompt.UnhitchColor;
+                var ringColor = new Color(unhitchColor.r, unhitchColor.g, unhitchColor.b, 0.95f);
                 var barUi = Object.FindAnyObjectByType<OverchargeRoundBarUI>(FindObjectsInactive.Include);
                 if (barUi != null && barUi.roundBar != null && barUi.roundBar.sprite != null)
                 {
