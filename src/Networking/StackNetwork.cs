@@ -314,7 +314,7 @@ namespace UniversalCartHitch.Networking
 
                 // Requests are handled only by the master. The master ignores announcements,
                 // including any it might receive.
-                if ((byte)op < 10)
+                if (op < Op.State)
                 {
                     if (PhotonNetwork.IsMasterClient)
                     {
