@@ -764,8 +764,7 @@ namespace UniversalCartHitch.Networking
             }
 
             object[] content = new object[] { Signature, (byte)Op.RopeWarning, connectionId, message };
-            RaiseEventOptions mine = new RaiseEventOptions { TargetActors = new int[] { actor } };
-            Raise(content, mine);
+            Raise(content, new RaiseEventOptions { TargetActors = new int[] { actor } });
         }
 
         private static void HandleTakeOff(int sender, int requestId, PlayerAvatar player)
