@@ -643,7 +643,7 @@ namespace UniversalCartHitch.Networking
             EndA = ReadEnd(data[offset + 2]),
             ViewB = ReadInt(data[offset + 3]),
             EndB = ReadEnd(data[offset + 4]),
-            Spacing = data[offset + 5] is float spacing ? spacing : 0.03f,
+            Spacing = data[offset + 5] is float spacing ? spacing : HitchLink.MinSpacing,
         };
 
         /// <summary>
