@@ -307,11 +307,11 @@ namespace UniversalCartHitch.Belt
 
             WornBelt belt = BeltManager.GetWornBy(PlayerAvatar.instance);
             // If hooking fails after a successful wear, the belt stays worn and unhooked.
-            if (belt != null && !BeltRope.Hook(belt, target, out string refusal2))
+            if (belt != null && !BeltRope.Hook(belt, target, out string hookRefusal))
             {
-                UniversalCartHitch.Logger.LogInfo($"Belt rope: not hooked: {refusal2}.");
+                UniversalCartHitch.Logger.LogInfo($"Belt rope: not hooked: {hookRefusal}.");
                 InteractionPrompt.Notify(
-                    $"Belt worn, but the rope could not be hooked: {refusal2}", 2.5f);
+                    $"Belt worn, but the rope could not be hooked: {hookRefusal}", 2.5f);
                 return;
             }
 
