@@ -854,11 +854,10 @@ namespace UniversalCartHitch.Belt
             // Shares the bone's layer so the same cameras render it.
             host.layer = lowerBody.gameObject.layer;
 
-            var belt_model = BeltModel.BuildHarness(
+            belt.DRing = BeltModel.BuildHarness(
                 host.transform,
                 FittedWaistRadius * PluginConfig.BeltHarnessRadius.Value,
                 shader);
-            belt.DRing = belt_model;
             belt.Harness = host;
         }
 
