@@ -35,12 +35,12 @@ namespace UniversalCartHitch.Belt
                 Item template = Stacking.StackerItemRegistration.Find(items, "Item Health Pack Small");
                 // All three must exist. Without a prefab there is nothing to copy the belt from.
                 if (template == null || template.prefab == null
-                    || ((PrefabRef<GameObject>)template.prefab).Prefab == null)
+                    || template.prefab.Prefab == null)
                 {
                     UniversalCartHitch.Logger.LogError("Belt Connector: the game item 'Item Health Pack Small' it is built from was not found. The Belt Connector will not be available.");
                     return;
                 }
-                GameObject templatePrefab = ((PrefabRef<GameObject>)template.prefab).Prefab;
+                GameObject templatePrefab = template.prefab.Prefab;
 
                 // An inactive holder keeps the copied prefab out of the scene.
                 _holder = new GameObject("UniversalCartHitch Belt Template");
@@ -113,7 +113,7 @@ namespace UniversalCartHitch.Belt
                 _item = item;
                 Registered = true;
 
-                UniversalCartHitch.Logger.LogInfo($"Belt Connector: shop item registered with REPOLib as '{((PrefabRef<GameObject>)registered).ResourcePath}'.");
+                UniversalCartHitch.Logger.LogInfo($"Belt Connector: shop item registered with REPOLib as '{registered.ResourcePath}'.");
             }
             catch (Exception e)
             {
