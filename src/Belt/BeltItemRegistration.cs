@@ -98,7 +98,7 @@ namespace UniversalCartHitch.Belt
                 spawnValue.name = "Value - Belt Connector";
                 spawnValue.valueMin = Stacking.StackerItemRegistration.PriceToValueMin(priceMin);
                 // The upper value is price × 1000 / 4, so a price of 20 gives 5000.
-                spawnValue.valueMax = priceMax * 1000.0f / 4.0f;
+                spawnValue.valueMax = priceMax * 1000.0f / Stacking.StackerItemRegistration.ShopValueMultiplier;
                 item.value = spawnValue;
 
                 attributes.item = item;
