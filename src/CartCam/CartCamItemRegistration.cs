@@ -108,7 +108,7 @@ namespace UniversalCartHitch.CartCam
             }
             catch (Exception ex)
             {
-                UniversalCartHitch.Logger.LogError(string.Format("CartCam Kit: could not create the items: {0}", (object)ex));
+                UniversalCartHitch.Logger.LogError(string.Format("CartCam Kit: could not create the items: {0}", ex));
             }
         }
 
@@ -409,7 +409,7 @@ namespace UniversalCartHitch.CartCam
             }
             catch (Exception ex)
             {
-                UniversalCartHitch.Logger.LogError(string.Format("CartCam Kit persistence: error while checking the truck: {0}", (object)ex));
+                UniversalCartHitch.Logger.LogError(string.Format("CartCam Kit persistence: error while checking the truck: {0}", ex));
             }
         }
 
@@ -521,7 +521,7 @@ namespace UniversalCartHitch.CartCam
             }
             catch (Exception ex)
             {
-                UniversalCartHitch.Logger.LogError(string.Format("CartCam Kit test spawn failed: {0}", (object)ex));
+                UniversalCartHitch.Logger.LogError(string.Format("CartCam Kit test spawn failed: {0}", ex));
             }
         }
     }
