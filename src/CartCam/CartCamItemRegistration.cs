@@ -425,7 +425,7 @@ namespace UniversalCartHitch.CartCam
             var owned = 0;
             // Ownership is counted from ItemManager.purchasedItems by Item reference, not from the
             // StatsManager counts.
-            foreach (var promoted in items.purchasedItems) { if (promoted == item) { owned++; } }
+            foreach (var purchased in items.purchasedItems) { if (purchased == item) { owned++; } }
 
             var placed = 0;
             if (spawns != null)
@@ -511,11 +511,11 @@ namespace UniversalCartHitch.CartCam
                 var flat = Vector3.ProjectOnPlane(camera.transform.forward, Vector3.up);
                 var position = camera.transform.position + camera.transform.forward * 1.3f;
                 var offset = camera.transform.right * 0.3f;
-                var go1 = Items.SpawnItem(_camera, position - offset, Quaternion.LookRotation(flat));
-                var go2 = Items.SpawnItem(_tablet, position + offset, Quaternion.identity);
+                var spawnedCamera = Items.SpawnItem(_camera, position - offset, Quaternion.LookRotation(flat));
+                var spawnedTablet = Items.SpawnItem(_tablet, position + offset, Quaternion.identity);
                 UniversalCartHitch.Logger.LogInfo(string.Format(
                     "CartCam Kit test spawn: camera {0}, tablet {1}. Team now owns {2} kit(s).",
-                    go1 != null ? "created" : "NOT created", go2 != null ? "created" : "NOT created",
+                    spawnedCamera != null ? "created" : "NOT created", spawnedTablet != null ? "created" : "NOT created",
                     Owned(CameraPrefabName)));
                 InteractionPrompt.Notify("Test CartCam Kit spawned (now owned like a bought one)", 2.5f);
             }
