@@ -274,7 +274,7 @@ internal static class CartCamAudioMonitor
     }
 
     // Reused buffers, sorted in place.
-    private static readonly List<System.ValueTuple<AudioSource, float>> Candidates = new();
+    private static readonly List<(AudioSource, float)> Candidates = new();
     private static readonly Stack<Mirror> Pool = new();
 
     private sealed class Mirror
