@@ -739,7 +739,7 @@ namespace UniversalCartHitch.CartCam
             // Every output starts as the current pose, so a false return leaves callers with
             // unchanged values rather than zeros.
             position = transform.position;
-            itemRotation = base.transform.rotation;
+            itemRotation = transform.rotation;
             body = _bodyWorldRotation;
             normal = MountNormal;
             PlayerAvatar avatar = Wearer;
