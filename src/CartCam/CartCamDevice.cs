@@ -810,8 +810,8 @@ namespace UniversalCartHitch.CartCam
                 float lean = _fit.PlatePitch * Mathf.Deg2Rad;             // lying-on-the-chest tilt
                 Vector3 pitchedFwd = chestRight * Mathf.Cos(lean) + chestUp * Mathf.Sin(lean);
                 Vector3 pitchedUp = chestUp * Mathf.Cos(lean) - chestRight * Mathf.Sin(lean);
-                Vector3 dern = chestPos + chestUp * _fit.MountU + chestRight * (_fit.Front + PluginConfig.BodyCamContact.Value);
-                position = dern + pitchedFwd * 0.073f;
+                Vector3 plate = chestPos + chestUp * _fit.MountU + chestRight * (_fit.Front + PluginConfig.BodyCamContact.Value);
+                position = plate + pitchedFwd * 0.073f;
                 itemRotation = Quaternion.LookRotation(pitchedUp, pitchedFwd);
                 body = Quaternion.LookRotation(chestRight, chestUp) * Quaternion.Euler(PluginConfig.BodyCamTilt.Value, 0f, 0f);
                 Vector3 nrm = chestRight;
