@@ -208,7 +208,7 @@ namespace UniversalCartHitch.CartCam
             // The package is scaled about local y = sit, so that plane stays where it was. For
             // example, with s = 1.5 the offset is -0.073 × (1 - 1.5) = 0.0365. A point at y =
             // -0.073 then lands at -0.1095 + 0.0365 = -0.073, unchanged.
-            float sit = -0.073f;
+            float sit = CartCamPackage.Bottom;
             _package.transform.localScale = Vector3.one * s;
             _package.transform.localPosition = new Vector3(0f, sit * (1f - s), 0f);
 
@@ -785,7 +785,7 @@ namespace UniversalCartHitch.CartCam
                     position = top.position + host.up *
                         (_fit == null ? PluginConfig.BodyCamHeight.Value : _fit.MountU) + host.forward * standOff
                         -
-                        host.forward * -0.073f;
+                        host.forward * CartCamModels.BaseBottom;
                     // The item's forward follows the torso's up, and its up follows the torso's
                     // forward.
                     itemRotation = Quaternion.LookRotation(host.up, host.forward);
