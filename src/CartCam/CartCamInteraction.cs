@@ -792,9 +792,9 @@ internal static class CartCamInteraction
             return false;
         }
 
-        string key2 = SemiFunc.InputDisplayReplaceTags("[interact]", "<u><b>", "</b></u>");
+        string eKey = SemiFunc.InputDisplayReplaceTags("[interact]", "<u><b>", "</b></u>");
 
-        InteractionPrompt.ShowText($"[{key2}] Inspect security monitor", InteractionPrompt.Style.Hint);
+        InteractionPrompt.ShowText($"[{eKey}] Inspect security monitor", InteractionPrompt.Style.Hint);
 
         if (SemiFunc.InputDown(InputKey.Interact) && Time.unscaledTime >= _actionCooldownUntil)
         {
