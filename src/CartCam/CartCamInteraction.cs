@@ -612,13 +612,13 @@ internal static class CartCamInteraction
 
         // Progress as a fraction of HoldSeconds, e.g. 0.5 s held gives 0.5. The ring only shows
         // from 0.15, so a short tap never flashes it.
-        float keyed = (Time.unscaledTime - _holdStart) / HoldSeconds;
+        float progress = (Time.unscaledTime - _holdStart) / HoldSeconds;
 
-        if (keyed < 1f)
+        if (progress < 1f)
         {
-            if (keyed >= 0.15f)
+            if (progress >= 0.15f)
             {
-                HoldProgressRing.Show(BodyCamRingOwner, keyed,
+                HoldProgressRing.Show(BodyCamRingOwner, progress,
                     _holdAction == HoldAction.Wear ? "ATTACHING" : "DETACHING");
             }
 
