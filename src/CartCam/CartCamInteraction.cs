@@ -438,27 +438,27 @@ internal static class CartCamInteraction
         CartCamDevice? camera = HeldCamera();
         // A held, unmounted camera takes precedence over the worn one. Holding a mounted camera
         // falls back to the worn BodyCam.
-        CartCamDevice? worn = camera != null && !camera.Mounted ? camera : MyBodyCam();
+        CartCamDevice? target = camera != null && !camera.Mounted ? camera : MyBodyCam();
 
-        if (worn == null)
+        if (target == null)
         {
             return;
         }
 
         _powerCooldownUntil = Time.unscaledTime + 0.3f;
 
-        bool on = !worn.Powered;
+        bool on = !target.Powered;
 
         if (CartCamNetwork.IsClient)
         {
-            CartCamNetwork.RequestPower(worn, on);
+            CartCamNetwork.RequestPower(target, on);
         }
         else
         {
-            worn.SetPower(on, worn.Worn ? $"{PowerKeyName()} on the worn BodyCam" : $"{PowerKeyName()} while holding it");
+            target.SetPower(on, target.Worn ? $"{PowerKeyName()} on the worn BodyCam" : $"{PowerKeyName()} while holding it");
         }
 
-        InteractionPrompt.Notify($"{(worn.Worn ? "BodyCam" : "CartCam")} {(on ? "ON" : "OFF")}", 1.2f);
+        InteractionPrompt.Notify($"{(target.Worn ? "BodyCam" : "CartCam")} {(on ? "ON" : "OFF")}", 1.2f);
     }
 
     /// <summary>True when any game key binding uses <paramref name="key"/>
