@@ -208,7 +208,7 @@ namespace UniversalCartHitch.CartCam
             // The package is scaled about local y = sit, so that plane stays where it was. For
             // example, with s = 1.5 the offset is -0.073 × (1 - 1.5) = 0.0365. A point at y =
             // -0.073 then lands at -0.1095 + 0.0365 = -0.073, unchanged.
-            float sit = -0.073f;
+            float sit = CartCamPackage.Bottom;
             _package.transform.localScale = Vector3.one * s;
             _package.transform.localPosition = new Vector3(0f, sit * (1f - s), 0f);
 
@@ -739,7 +739,7 @@ namespace UniversalCartHitch.CartCam
             // Every output starts as the current pose, so a false return leaves callers with
             // unchanged values rather than zeros.
             position = transform.position;
-            itemRotation = base.transform.rotation;
+            itemRotation = transform.rotation;
             body = _bodyWorldRotation;
             normal = MountNormal;
             PlayerAvatar avatar = Wearer;
@@ -785,7 +785,7 @@ namespace UniversalCartHitch.CartCam
                     position = top.position + host.up *
                         (_fit == null ? PluginConfig.BodyCamHeight.Value : _fit.MountU) + host.forward * standOff
                         -
-                        host.forward * -0.073f;
+                        host.forward * CartCamModels.BaseBottom;
                     // The item's forward follows the torso's up, and its up follows the torso's
                     // forward.
                     itemRotation = Quaternion.LookRotation(host.up, host.forward);
@@ -810,8 +810,8 @@ namespace UniversalCartHitch.CartCam
                 float lean = _fit.PlatePitch * Mathf.Deg2Rad;             // lying-on-the-chest tilt
                 Vector3 pitchedFwd = chestRight * Mathf.Cos(lean) + chestUp * Mathf.Sin(lean);
                 Vector3 pitchedUp = chestUp * Mathf.Cos(lean) - chestRight * Mathf.Sin(lean);
-                Vector3 dern = chestPos + chestUp * _fit.MountU + chestRight * (_fit.Front + PluginConfig.BodyCamContact.Value);
-                position = dern + pitchedFwd * 0.073f;
+                Vector3 plate = chestPos + chestUp * _fit.MountU + chestRight * (_fit.Front + PluginConfig.BodyCamContact.Value);
+                position = plate + pitchedFwd * 0.073f;
                 itemRotation = Quaternion.LookRotation(pitchedUp, pitchedFwd);
                 body = Quaternion.LookRotation(chestRight, chestUp) * Quaternion.Euler(PluginConfig.BodyCamTilt.Value, 0f, 0f);
                 Vector3 nrm = chestRight;

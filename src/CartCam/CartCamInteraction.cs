@@ -438,27 +438,27 @@ internal static class CartCamInteraction
         CartCamDevice? camera = HeldCamera();
         // A held, unmounted camera takes precedence over the worn one. Holding a mounted camera
         // falls back to the worn BodyCam.
-        CartCamDevice? worn = camera != null && !camera.Mounted ? camera : MyBodyCam();
+        CartCamDevice? target = camera != null && !camera.Mounted ? camera : MyBodyCam();
 
-        if (worn == null)
+        if (target == null)
         {
             return;
         }
 
         _powerCooldownUntil = Time.unscaledTime + 0.3f;
 
-        bool on = !worn.Powered;
+        bool on = !target.Powered;
 
         if (CartCamNetwork.IsClient)
         {
-            CartCamNetwork.RequestPower(worn, on);
+            CartCamNetwork.RequestPower(target, on);
         }
         else
         {
-            worn.SetPower(on, worn.Worn ? $"{PowerKeyName()} on the worn BodyCam" : $"{PowerKeyName()} while holding it");
+            target.SetPower(on, target.Worn ? $"{PowerKeyName()} on the worn BodyCam" : $"{PowerKeyName()} while holding it");
         }
 
-        InteractionPrompt.Notify($"{(worn.Worn ? "BodyCam" : "CartCam")} {(on ? "ON" : "OFF")}", 1.2f);
+        InteractionPrompt.Notify($"{(target.Worn ? "BodyCam" : "CartCam")} {(on ? "ON" : "OFF")}", 1.2f);
     }
 
     /// <summary>True when any game key binding uses <paramref name="key"/>
@@ -612,13 +612,13 @@ internal static class CartCamInteraction
 
         // Progress as a fraction of HoldSeconds, e.g. 0.5 s held gives 0.5. The ring only shows
         // from 0.15, so a short tap never flashes it.
-        float keyed = (Time.unscaledTime - _holdStart) / HoldSeconds;
+        float progress = (Time.unscaledTime - _holdStart) / HoldSeconds;
 
-        if (keyed < 1f)
+        if (progress < 1f)
         {
-            if (keyed >= 0.15f)
+            if (progress >= 0.15f)
             {
-                HoldProgressRing.Show(BodyCamRingOwner, keyed,
+                HoldProgressRing.Show(BodyCamRingOwner, progress,
                     _holdAction == HoldAction.Wear ? "ATTACHING" : "DETACHING");
             }
 
@@ -792,9 +792,9 @@ internal static class CartCamInteraction
             return false;
         }
 
-        string key2 = SemiFunc.InputDisplayReplaceTags("[interact]", "<u><b>", "</b></u>");
+        string eKey = SemiFunc.InputDisplayReplaceTags("[interact]", "<u><b>", "</b></u>");
 
-        InteractionPrompt.ShowText($"[{key2}] Inspect security monitor", InteractionPrompt.Style.Hint);
+        InteractionPrompt.ShowText($"[{eKey}] Inspect security monitor", InteractionPrompt.Style.Hint);
 
         if (SemiFunc.InputDown(InputKey.Interact) && Time.unscaledTime >= _actionCooldownUntil)
         {
