@@ -98,7 +98,7 @@ namespace UniversalCartHitch.Stacking
         {
             internal HitchableObject Lower;
             internal HitchableObject Upper;
-            internal List<ValueTuple<Collider, Collider>> Pairs;
+            internal List<(Collider, Collider)> Pairs;
             internal float Since;
         }
 
@@ -1752,7 +1752,7 @@ namespace UniversalCartHitch.Stacking
                     {
                         Lower = mount.Cart,
                         Upper = upper,
-                        Pairs = new List<ValueTuple<Collider, Collider>>(mount.IgnoredPairs),
+                        Pairs = new List<(Collider, Collider)>(mount.IgnoredPairs),
                         Since = Time.time
                     });
                 }
@@ -1953,7 +1953,7 @@ namespace UniversalCartHitch.Stacking
             }
         }
 
-        private static void SetIgnored(List<ValueTuple<Collider, Collider>> pairs, bool ignore)
+        private static void SetIgnored(List<(Collider, Collider)> pairs, bool ignore)
         {
             foreach ((Collider ca, Collider cb) in pairs)
             {
