@@ -1563,8 +1563,8 @@ namespace UniversalCartHitch.Stacking
                 // neither outruns the other.
                 lowerBody.linearVelocity = Vector3.ClampMagnitude(lowerBody.linearVelocity, MaxStackSpeed);
                 upperBody.linearVelocity = Vector3.ClampMagnitude(upperBody.linearVelocity, MaxStackSpeed);
-                lowerBody.angularVelocity = Vector3.ClampMagnitude(lowerBody.angularVelocity, MaxStackSpeed);
-                upperBody.angularVelocity = Vector3.ClampMagnitude(upperBody.angularVelocity, MaxStackSpeed);
+                lowerBody.angularVelocity = Vector3.ClampMagnitude(lowerBody.angularVelocity, MaxStackSpin);
+                upperBody.angularVelocity = Vector3.ClampMagnitude(upperBody.angularVelocity, MaxStackSpin);
             }
 
             if (clamp || jointForce > StrainLogForce)
