@@ -1308,18 +1308,17 @@ namespace UniversalCartHitch.Stacking
                 return;
             }
 
-            Quaternion h = HitchGeometry.RootOf(mount.Cart).rotation;
+            Quaternion rotation = HitchGeometry.RootOf(mount.Cart).rotation;
             // Reversed is nullable. Only an explicit true applies the half turn; false and null
             // both keep the lower cart's rotation.
             if (mount.Reversed == true)
             {
-                // TurnSpeed is 180, which is used here as the half-turn angle.
-                h *= Quaternion.Euler(0f, TurnSpeed, 0f);
+                rotation *= Quaternion.Euler(0f, 180f, 0f);
             }
 
             Rigidbody body = upper.Rigidbody;
             body.angularVelocity = Vector3.zero;
-            SetRotation(body, h);
+            SetRotation(body, rotation);
         }
 
         /// <summary>
