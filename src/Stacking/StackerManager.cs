@@ -1646,13 +1646,13 @@ namespace UniversalCartHitch.Stacking
         private static bool Drive(StackerMount mount, Rigidbody body, Vector3 target, Quaternion targetRotation, bool checkAngle)
         {
             Rigidbody carrier = mount.Cart.Rigidbody;
-            Vector3 c = carrier != null ? carrier.linearVelocity : Vector3.zero;
+            Vector3 carrierVelocity = carrier != null ? carrier.linearVelocity : Vector3.zero;
             Vector3 wanted = target - body.position;
             // Speed is eight times the remaining distance, capped at TransitSpeed. At 0.1 m away
             // that is 0.8 m/s; from about 0.275 m on it is the 2.2 m/s cap. It is added to the
             // lower cart's velocity, so a moving stack carries the cart along.
             Vector3 desired = Vector3.ClampMagnitude(wanted * 8f, TransitSpeed);
-            body.linearVelocity = c + desired;
+            body.linearVelocity = carrierVelocity + desired;
             body.angularVelocity = Vector3.zero;
 
             // Arrival needs the cart within 0.04 m of the target. The angle is only checked when
