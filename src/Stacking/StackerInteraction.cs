@@ -75,8 +75,7 @@ internal static class StackerInteraction
 
             if (StackerManager.Mounts.Count == 0) { ResetHold(); return false; }
 
-            var consumed = HandleInstalled();
-            return consumed;
+            return HandleInstalled();
         }
         catch (System.Exception e)
         {
