@@ -131,9 +131,9 @@ namespace UniversalCartHitch.Stacking
                             Models[mount.Id] = created;
                         }
                     }
-                    if (Models.TryGetValue(mount.Id, out GameObject model2) && model2 != null)
+                    if (Models.TryGetValue(mount.Id, out GameObject model) && model != null)
                     {
-                        StackerLatchAnimator animator = model2.GetComponent<StackerLatchAnimator>();
+                        StackerLatchAnimator animator = model.GetComponent<StackerLatchAnimator>();
                         if (animator != null)
                         {
                             // Sent on every refresh, not only when the phase changes.
