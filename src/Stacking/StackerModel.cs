@@ -76,12 +76,12 @@ namespace UniversalCartHitch.Stacking
             reach = Mathf.Max(reach, 0.12f * scale);
 
             // Plate, sleeve barrel, pivot and mounting bolts.
-            MeshBuilder static_ = new MeshBuilder();
-            static_.Box(S(0.005f, 0.010f, 0f, scale), S(0.010f, 0.150f, 0.100f, scale));
-            static_.Box(S(0.022f, -0.015f, 0.032f, scale), S(0.034f, 0.045f, 0.006f, scale));
-            static_.Box(S(0.022f, -0.015f, -0.032f, scale), S(0.034f, 0.045f, 0.006f, scale));
+            MeshBuilder plate = new MeshBuilder();
+            plate.Box(S(0.005f, 0.010f, 0f, scale), S(0.010f, 0.150f, 0.100f, scale));
+            plate.Box(S(0.022f, -0.015f, 0.032f, scale), S(0.034f, 0.045f, 0.006f, scale));
+            plate.Box(S(0.022f, -0.015f, -0.032f, scale), S(0.034f, 0.045f, 0.006f, scale));
             // This pin sits at the same point as PivotLocal, so the lever swings about it.
-            static_.Box(S(0.026f, -0.015f, 0f, scale), S(0.012f, 0.012f, 0.074f, scale));
+            plate.Box(S(0.026f, -0.015f, 0f, scale), S(0.012f, 0.012f, 0.074f, scale));
 
             MeshBuilder dark = new MeshBuilder();
             dark.Box(S(0.013f, 0.070f, 0.036f, scale), S(0.008f, 0.016f, 0.016f, scale));
@@ -90,7 +90,7 @@ namespace UniversalCartHitch.Stacking
             dark.Box(S(0.013f, -0.050f, -0.036f, scale), S(0.008f, 0.016f, 0.016f, scale));
 
             Transform fixedPart = Child(parent, FixedName, Vector3.zero);
-            AddPart(fixedPart, "Plate", static_.ToMesh("UCH Latch Plate"), _steel);
+            AddPart(fixedPart, "Plate", plate.ToMesh("UCH Latch Plate"), _steel);
             AddPart(fixedPart, "Bolts", dark.ToMesh("UCH Latch Bolts"), _dark);
 
             // Lever: the strip and the red release sleeve, hinged at the pivot.
