@@ -203,8 +203,8 @@ internal static class StackerItemRegistration
     internal static float PriceToValueMin(float lowestPrice)
     {
         // A price of 0 or less is treated as 1: (0 × 1000 + 1) / 4 = 0.25.
-        var roundedPrice = Mathf.Max(1f, lowestPrice);
-        return ((roundedPrice - 1f) * 1000f + 1f) / ShopValueMultiplier;
+        var price = Mathf.Max(1f, lowestPrice);
+        return ((price - 1f) * 1000f + 1f) / ShopValueMultiplier;
     }
 
     // Called after the shop has placed its items; reports whether the
