@@ -305,17 +305,17 @@ internal static class StackerItemRegistration
                 }
             }
 
-            int removed;
+            int placed;
             if (spawns != null)
             {
-                removed = 0;
+                placed = 0;
                 foreach (var spawn in spawns)
                 {
                     // Compared by reference, so only spawns using this exact prefab asset are
                     // counted.
                     if (ReferenceEquals(spawn.prefab, _item.prefab))
                     {
-                        removed++;
+                        placed++;
                     }
                 }
             }
@@ -323,15 +323,15 @@ internal static class StackerItemRegistration
             {
                 // Without a spawn list, every stacker already present in the scene counts as
                 // placed.
-                removed = Object.FindObjectsByType<CartStackerItem>(FindObjectsSortMode.None).Length;
+                placed = Object.FindObjectsByType<CartStackerItem>(FindObjectsSortMode.None).Length;
             }
 
             UniversalCartHitch.Logger.LogInfo(
-                $"Cart Stacker persistence: LEVEL START. Team owns {owned}; {alreadyQueued} due in the truck; the game placed {removed}.");
+                $"Cart Stacker persistence: LEVEL START. Team owns {owned}; {alreadyQueued} due in the truck; the game placed {placed}.");
 
             // Example: 3 due and 1 placed gives 2 to add. When the game placed as many as were
             // due, or more, nothing is added.
-            var toAdd = alreadyQueued - removed;
+            var toAdd = alreadyQueued - placed;
             if (toAdd <= 0)
             {
                 return;
