@@ -301,16 +301,16 @@ internal static class StackerGeometry
         // The rotation is filled in before the check, so it holds the upper cart's current
         // rotation even when this returns false.
         rotation = HitchGeometry.RootOf(upper).rotation;
-        if (!TryGetFull(lower, out var loweredFull) || !TryGetFull(upper, out var upperFull)) { return false; }
+        if (!TryGetFull(lower, out var lowerFull) || !TryGetFull(upper, out var upperFull)) { return false; }
 
         var lowerRoot = HitchGeometry.RootOf(lower);
         // The carts sit side by side with a 0.3 clearance between them. Half-widths of 0.6 and 0.5
         // give 1.4 between centres.
-        var across = loweredFull.extents.x + upperFull.extents.x + UnloadGap;
+        var across = lowerFull.extents.x + upperFull.extents.x + UnloadGap;
         // The upper cart's bottom is aligned with the lower cart's bottom, then raised 0.05.
-        var local = new Vector3(loweredFull.center.x + side * across,
-                                loweredFull.min.y - upperFull.min.y + 0.05f,
-                                loweredFull.center.z);
+        var local = new Vector3(lowerFull.center.x + side * across,
+                                lowerFull.min.y - upperFull.min.y + 0.05f,
+                                lowerFull.center.z);
         position = lowerRoot.TransformPoint(local);
         return true;
     }
@@ -321,21 +321,21 @@ internal static class StackerGeometry
     /// </summary>
     internal static bool InLoadingZone(HitchableObject lower, HitchableObject candidate, float snapRange)
     {
-        if (!TryGetFull(lower, out var loweredFull) || !TryGetFull(candidate, out var candidateFull)) { return false; }
-        var lowerCenter = HitchGeometry.RootOf(lower).TransformPoint(loweredFull.center);
+        if (!TryGetFull(lower, out var lowerFull) || !TryGetFull(candidate, out var candidateFull)) { return false; }
+        var lowerCenter = HitchGeometry.RootOf(lower).TransformPoint(lowerFull.center);
         var candidateCenter = HitchGeometry.RootOf(candidate).TransformPoint(candidateFull.center);
 
         var offset = candidateCenter - lowerCenter;
         var height = offset.y;
         offset.y = 0f;
-        var maxHorizontal = loweredFull.extents.x + candidateFull.extents.x + snapRange;
+        var maxHorizontal = lowerFull.extents.x + candidateFull.extents.x + snapRange;
         // Horizontal distance is limited by the two half-widths on x plus the snap range, whatever
         // direction the candidate is in.
         if (offset.magnitude > maxHorizontal) { return false; }
 
         // The candidate's centre may be from 1 below the lower cart's centre up to 1 above both
         // carts' heights combined.
-        return height > -1f && height < loweredFull.size.y + candidateFull.size.y + 1f;
+        return height > -1f && height < lowerFull.size.y + candidateFull.size.y + 1f;
     }
 
     /// <summary>Where one of a cart's body bounds sits, as a world oriented box - for overlap tests against other carts.</summary>
