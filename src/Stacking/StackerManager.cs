@@ -98,7 +98,7 @@ namespace UniversalCartHitch.Stacking
         {
             internal HitchableObject Lower;
             internal HitchableObject Upper;
-            internal List<ValueTuple<Collider, Collider>> Pairs;
+            internal List<(Collider, Collider)> Pairs;
             internal float Since;
         }
 
@@ -1308,18 +1308,17 @@ namespace UniversalCartHitch.Stacking
                 return;
             }
 
-            Quaternion h = HitchGeometry.RootOf(mount.Cart).rotation;
+            Quaternion rotation = HitchGeometry.RootOf(mount.Cart).rotation;
             // Reversed is nullable. Only an explicit true applies the half turn; false and null
             // both keep the lower cart's rotation.
             if (mount.Reversed == true)
             {
-                // TurnSpeed is 180, which is used here as the half-turn angle.
-                h *= Quaternion.Euler(0f, TurnSpeed, 0f);
+                rotation *= Quaternion.Euler(0f, 180f, 0f);
             }
 
             Rigidbody body = upper.Rigidbody;
             body.angularVelocity = Vector3.zero;
-            SetRotation(body, h);
+            SetRotation(body, rotation);
         }
 
         /// <summary>
@@ -1563,8 +1562,8 @@ namespace UniversalCartHitch.Stacking
                 // neither outruns the other.
                 lowerBody.linearVelocity = Vector3.ClampMagnitude(lowerBody.linearVelocity, MaxStackSpeed);
                 upperBody.linearVelocity = Vector3.ClampMagnitude(upperBody.linearVelocity, MaxStackSpeed);
-                lowerBody.angularVelocity = Vector3.ClampMagnitude(lowerBody.angularVelocity, MaxStackSpeed);
-                upperBody.angularVelocity = Vector3.ClampMagnitude(upperBody.angularVelocity, MaxStackSpeed);
+                lowerBody.angularVelocity = Vector3.ClampMagnitude(lowerBody.angularVelocity, MaxStackSpin);
+                upperBody.angularVelocity = Vector3.ClampMagnitude(upperBody.angularVelocity, MaxStackSpin);
             }
 
             if (clamp || jointForce > StrainLogForce)
@@ -1647,13 +1646,13 @@ namespace UniversalCartHitch.Stacking
         private static bool Drive(StackerMount mount, Rigidbody body, Vector3 target, Quaternion targetRotation, bool checkAngle)
         {
             Rigidbody carrier = mount.Cart.Rigidbody;
-            Vector3 c = carrier != null ? carrier.linearVelocity : Vector3.zero;
+            Vector3 carrierVelocity = carrier != null ? carrier.linearVelocity : Vector3.zero;
             Vector3 wanted = target - body.position;
             // Speed is eight times the remaining distance, capped at TransitSpeed. At 0.1 m away
             // that is 0.8 m/s; from about 0.275 m on it is the 2.2 m/s cap. It is added to the
             // lower cart's velocity, so a moving stack carries the cart along.
             Vector3 desired = Vector3.ClampMagnitude(wanted * 8f, TransitSpeed);
-            body.linearVelocity = c + desired;
+            body.linearVelocity = carrierVelocity + desired;
             body.angularVelocity = Vector3.zero;
 
             // Arrival needs the cart within 0.04 m of the target. The angle is only checked when
@@ -1752,7 +1751,7 @@ namespace UniversalCartHitch.Stacking
                     {
                         Lower = mount.Cart,
                         Upper = upper,
-                        Pairs = new List<ValueTuple<Collider, Collider>>(mount.IgnoredPairs),
+                        Pairs = new List<(Collider, Collider)>(mount.IgnoredPairs),
                         Since = Time.time
                     });
                 }
@@ -1953,7 +1952,7 @@ namespace UniversalCartHitch.Stacking
             }
         }
 
-        private static void SetIgnored(List<ValueTuple<Collider, Collider>> pairs, bool ignore)
+        private static void SetIgnored(List<(Collider, Collider)> pairs, bool ignore)
         {
             foreach ((Collider ca, Collider cb) in pairs)
             {
