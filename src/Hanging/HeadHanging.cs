@@ -49,8 +49,8 @@ namespace UniversalCartHitch.Hanging
         // --- Finding the ceiling ---
         private const float ProbeOffset = 0.35f;   // around the point above the head
         /// <summary>
-        /// This one value does two jobs: the height tolerance between ceiling probes, and how far
-        /// above the floor the probes start.
+        /// This one value does three jobs: the height tolerance between ceiling probes, how far
+        /// above the floor the probes start, and the lowest head height allowed.
         /// </summary>
         private const float CeilingAgreement = 0.6f;
 
@@ -313,7 +313,7 @@ namespace UniversalCartHitch.Hanging
             }
 
             // The head hangs at the configured height above the floor; the knot sits just below the ceiling.
-            var headY = floorY + Mathf.Clamp(PluginConfig.HangHeadHeight.Value, 0.6f, 2.2f);
+            var headY = floorY + Mathf.Clamp(PluginConfig.HangHeadHeight.Value, CeilingAgreement, 2.2f);
             // A ceiling too low for a rope of the minimum length is rejected.
             var ceilingY = center.point.y - 0.02f;
             // Example: floor at 0, ceiling hit at 1.8 and head height 1.5. That gives 1.78 - 1.5 =
