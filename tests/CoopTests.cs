@@ -192,10 +192,10 @@ namespace UniversalCartHitch.Tests
             {
                 Meet + "sync shop\nshop\nbuy Item CartCam\nsync bought\nsync level\nlevel\nsync shop2\nshop\nbuy Item CartCam\nsync bought2\n"
                     + "sync level2\nlevel\npress F7\nsync filled\nsync power\ngrab \"Item CartCam#2\"\nwait 0.3\npress F\nletgo\nwait 0.5\nsync powered\n"
-                    + "grab \"Item CartCam Tablet\"\n" + viewer,
+                    + "sync dumped\ngrab \"Item CartCam Tablet\"\n" + viewer,
                 Meet + "shop\nsync shop\nsync bought\nwait 0.1\ndump Item CartCam\nlevel\nsync level\nshop\nsync shop2\nsync bought2\nwait 0.1\n"
                     + "dump Item CartCam\nlevel\nsync level2\nsync filled\nwait 0.1\npress F7\ngrab \"Item CartCam\"\nwait 0.2\npress F\nsync power\n"
-                    + "sync powered\ndump Item C\nletgo\nwait 0.3\ngrab \"Item CartCam Tablet#2\"\n" + viewer,
+                    + "sync powered\ndump Item C\nsync dumped\nletgo\nwait 0.3\ngrab \"Item CartCam Tablet#2\"\n" + viewer,
             }, hostSettings: "[CartCam Kit]\nShopChance = 100");
 
             Assert.Contains("CartCam Kit persistence: PURCHASED a kit. The team now owns 2 camera(s) and 2 tablet(s).", run[0]);
