@@ -434,8 +434,7 @@ namespace UniversalCartHitch.CartCam
             monitor.BuildModel(FindShader(screen));
             Instance = monitor;
 
-            bool flush = fellBack;
-            string verdict = log.Append("=> mounted on " + where + (flush ? " [FALLBACK - no upright wall panel passed]" : "")
+            string verdict = log.Append("=> mounted on " + where + (fellBack ? " [FALLBACK - no upright wall panel passed]" : "")
                 + ": wall point " + wallPoint.ToString("F2") + ", "
                 + "facing " + wallNormal.ToString("F2") + ", monitor centre " + monitorPos.ToString("F2") + ", rotation " + go.transform.rotation.eulerAngles.ToString("F0") + ", scale " + scale.ToString("F2") + " "
                 + "(housing " + (HousingW * scale * 100f).ToString("F0") + " x " + (HousingH * scale * 100f).ToString("F0") + " cm, screen "
