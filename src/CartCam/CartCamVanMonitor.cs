@@ -833,7 +833,7 @@ namespace UniversalCartHitch.CartCam
             rt.sizeDelta = new Vector2(460f, 380f);              // = the housing's 46 x 38 cm outline at 1000 px per metre
             rt.localScale = Vector3.one * 0.001f;
             // 2.7 mm in front of the screen quad, so the text draws over the picture.
-            rt.localPosition = new Vector3(0f, 0f, -0.043700002f);
+            rt.localPosition = new Vector3(0f, 0f, -0.0437f);
             rt.localRotation = Quaternion.identity;
 
             TMP_FontAsset font = GameFont();

@@ -131,7 +131,7 @@ namespace UniversalCartHitch.CartCam
                     // Example: centre 0 and half-width 0.40 put the corners at x = ±0.325.
                     Vector3 desired = new Vector3(centerX + sign * (sideX - CornerInset), y, depthEnd);
                     // The centre is pushed about 0.075 further out along the end normal.
-                    candidates.Add((desired + normal * 0.074999996f, axle, body, normal));
+                    candidates.Add((desired + normal * 0.075f, axle, body, normal));
                 }
             }
             else
@@ -149,7 +149,7 @@ namespace UniversalCartHitch.CartCam
                     // The ray starts 0.4 above the top and reaches 0.2 below the bottom; with no
                     // hit the camera sits on the top of the bounds.
                     surface = SurfaceBelow(obj, root, new Vector3(x, b.max.y + 0.4f, depthEnd), b.max.y + 0.6f - b.min.y) ?? b.max.y;
-                    candidates.Add((new Vector3(x, surface, depthEnd) + normal * 0.074999996f, axle, body, normal));
+                    candidates.Add((new Vector3(x, surface, depthEnd) + normal * 0.075f, axle, body, normal));
                 }
             }
 
