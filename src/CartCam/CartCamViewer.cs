@@ -339,11 +339,11 @@ namespace UniversalCartHitch.CartCam
             // The picture layers are sized 4:3 from the screen height: 0.112 × 2450 = 274.4 tall
             // and 365.9 wide. That is just inside the 366.3-wide screen, and the RectMask2D clips
             // anything beyond it.
-            float bars = ScreenH * Scale;
-            float handed = bars * 4f / 3f;
+            float pictureHeight = ScreenH * Scale;
+            float pictureWidth = pictureHeight * 4f / 3f;
 
             // The snow on CAM --: a small texture scaled up point-sampled.
-            viewer._static = Child<RawImage>(face, "Static", handed, bars);
+            viewer._static = Child<RawImage>(face, "Static", pictureWidth, pictureHeight);
             // 136 × 102 is 4:3 like the picture area, and Point filtering keeps each noise pixel a
             // hard block when stretched. _noisePixels must stay the same length as the texture for
             // SetPixels32.
@@ -351,9 +351,9 @@ namespace UniversalCartHitch.CartCam
             viewer._noisePixels = new Color32[136 * 102];
             viewer._static.texture = viewer._noise;
 
-            viewer._picture = Child<RawImage>(face, "Picture", handed, bars);
+            viewer._picture = Child<RawImage>(face, "Picture", pictureWidth, pictureHeight);
             viewer._picture.enabled = false;
-            viewer._flash = Child<Image>(face, "Flash", handed, bars);
+            viewer._flash = Child<Image>(face, "Flash", pictureWidth, pictureHeight);
             viewer._flash.color = new Color(1, 1, 1, 0);
             viewer._flash.enabled = false;
 
