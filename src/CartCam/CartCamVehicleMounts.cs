@@ -189,16 +189,16 @@ namespace UniversalCartHitch.CartCam
             // Blocked when either the housing or the knuckle comes within the distance.
             bool Near(Vector3 point, float distance) { return Vector3.Distance(housing, point) < distance || Vector3.Distance(knuckle, point) < distance; }
             // Hooks at both ends are checked, not only the chosen one.
-            foreach (var end2 in new[] { HitchEnd.Front, HitchEnd.Rear })
+            foreach (var hookEnd in new[] { HitchEnd.Front, HitchEnd.Rear })
             {
-                var hook = HookMountFinder.Find(obj, end2, false);
+                var hook = HookMountFinder.Find(obj, hookEnd, false);
                 if (hook.Space != null && Near(root.InverseTransformPoint(hook.Space.TransformPoint(hook.Local)), HookClearance))
                     return "too close to the hitch hook";
                 // Cover detached/renderer-hidden hooks and Scout/Hauler mechanisms too.
                 HitchExtents ext;
                 if (HitchGeometry.TryGetExtents(obj, out ext))
                 {
-                    Vector3 candidate = HitchGeometry.EndLocal(ext, end2);
+                    Vector3 candidate = HitchGeometry.EndLocal(ext, hookEnd);
                     // The end point is raised to hitch height before the distance check.
                     candidate.y = HitchGeometry.HitchHeight(obj);
                     if (Near(candidate, HookClearance)) return "too close to the hitch";
