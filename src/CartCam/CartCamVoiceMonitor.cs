@@ -356,13 +356,13 @@ namespace UniversalCartHitch.CartCam
         // ---- diagnostics ----
         internal static void LogPatchStatus()
         {
-            string a = "CartCam voice: patches - routing " + PatchState(AccessTools.Method(typeof(PlayerVoiceChat), "VoiceTargetPlayersResolve"))
+            string status = "CartCam voice: patches - routing " + PatchState(AccessTools.Method(typeof(PlayerVoiceChat), "VoiceTargetPlayersResolve"))
                 + ", speaker start " + PatchState(AccessTools.Method(typeof(UnityAudioOut), "Start"))
                 + ", decoded frames " + PatchState(AccessTools.Method(typeof(UnityAudioOut), "Push"))
                 + $"; voice monitoring {(PluginConfig.CamVoice.Value ? "ON" : "OFF")} (MonitorVoices).";
             // Any missing method or unowned patch turns the whole status line into a warning.
-            if (a.Contains("missing") || a.Contains("NOT patched")) UniversalCartHitch.Logger.LogWarning(a);
-            else UniversalCartHitch.Logger.LogInfo(a);
+            if (status.Contains("missing") || status.Contains("NOT patched")) UniversalCartHitch.Logger.LogWarning(status);
+            else UniversalCartHitch.Logger.LogInfo(status);
         }
         /// <summary>
         /// Last logged status per actor, used so the routing log only records changes.
