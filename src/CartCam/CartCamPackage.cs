@@ -107,14 +107,14 @@ namespace UniversalCartHitch.CartCam
             }
             // This is the card's centre height: Bottom plus half of CardH (0.085). The card spans
             // -0.073 to 0.097, so its lower edge sits exactly on Bottom.
-            float band = Bottom + 0.085f;
+            float cardY = Bottom + 0.085f;
 
             // The card, with a hang tab above it.
             var card = new MeshBuilder();
-            card.Box(new Vector3(0f, band, CardZ), new Vector3(CardW, CardH, CardT));
+            card.Box(new Vector3(0f, cardY, CardZ), new Vector3(CardW, CardH, CardT));
             // The tab's centre is half its own height (0.011) above the card top, so it rests on
             // the edge without overlapping the card.
-            card.Box(new Vector3(0f, band + CardH * 0.5f + 0.011f, CardZ), new Vector3(0.07f, 0.022f, CardT));
+            card.Box(new Vector3(0f, cardY + CardH * 0.5f + 0.011f, CardZ), new Vector3(0.07f, 0.022f, CardT));
             _cardMesh = card.ToMesh("UCA Kit Card");
 
             // Centre height of the title band and of the CARTCAM lettering.
