@@ -31,8 +31,7 @@ internal static class CartCamModels
     /// </summary>
     internal static readonly Vector3 HousingOffset = new(0f, 0.05f, 0.05f);
     /// <summary>
-    /// Same size as the first housing box in EnsureCameraMeshes, which repeats these numbers as
-    /// literals.
+    /// EnsureCameraMeshes builds the first housing box at this size.
     /// </summary>
     internal static readonly Vector3 HousingSize = new(0.1f, 0.085f, 0.15f);
     // Collider boxes for the camera and the tablet.
@@ -127,7 +126,7 @@ internal static class CartCamModels
         var o = HousingOffset;
         // Shell.
         var housing = new Visual.MeshBuilder();
-        housing.Box(o, new Vector3(0.10f, 0.085f, 0.15f));
+        housing.Box(o, HousingSize);
         // Top lip: shifted 0.02 forward with depth 0.19, it overhangs the front face by 0.04, and
         // its underside at 0.0425 rests on the housing top.
         housing.Box(o + new Vector3(0f, 0.047f, 0.02f), new Vector3(0.108f, 0.009f, 0.19f));
