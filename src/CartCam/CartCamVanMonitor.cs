@@ -434,8 +434,7 @@ namespace UniversalCartHitch.CartCam
             monitor.BuildModel(FindShader(screen));
             Instance = monitor;
 
-            bool flush = fellBack;
-            string verdict = log.Append("=> mounted on " + where + (flush ? " [FALLBACK - no upright wall panel passed]" : "")
+            string verdict = log.Append("=> mounted on " + where + (fellBack ? " [FALLBACK - no upright wall panel passed]" : "")
                 + ": wall point " + wallPoint.ToString("F2") + ", "
                 + "facing " + wallNormal.ToString("F2") + ", monitor centre " + monitorPos.ToString("F2") + ", rotation " + go.transform.rotation.eulerAngles.ToString("F0") + ", scale " + scale.ToString("F2") + " "
                 + "(housing " + (HousingW * scale * 100f).ToString("F0") + " x " + (HousingH * scale * 100f).ToString("F0") + " cm, screen "
@@ -834,7 +833,7 @@ namespace UniversalCartHitch.CartCam
             rt.sizeDelta = new Vector2(460f, 380f);              // = the housing's 46 x 38 cm outline at 1000 px per metre
             rt.localScale = Vector3.one * 0.001f;
             // 2.7 mm in front of the screen quad, so the text draws over the picture.
-            rt.localPosition = new Vector3(0f, 0f, -0.043700002f);
+            rt.localPosition = new Vector3(0f, 0f, -0.0437f);
             rt.localRotation = Quaternion.identity;
 
             TMP_FontAsset font = GameFont();
