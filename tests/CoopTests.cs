@@ -129,9 +129,9 @@ namespace UniversalCartHitch.Tests
             string[] run = ExampleRun.RunTogether(new[]
             {
                 start + "player 15 0 -1.5\ngrab CAM\npress F\nwait 0.3\npress F\nwait 0.3\npress F\nletgo\nwait 0.3\nplayer 2.5 0 -4.5\ngrab B\naim C\nwait 0.3\npress E\nwait 0.5\n"
-                    + "sync worn\nsync killed\nwait 1.5\nsync hung\nmaster 2\nsync handed\nwait 4\nsync done\n",
-                start + "player 3 0 -2\nsync worn\nsync killed\nsync hung\nsync handed\nwait 3\nplayer 15 0 -1.5\ngrab CAM\npress F\nletgo\nwait 1\nsync done\n",
-                start + "player 30 0 -2\nsync worn\nplayer 0 0 0\nkill K\nsync killed\nsync hung\nsync handed\nwait 4\nsync done\nwait 0.5\n",
+                    + "sync worn\nsync killed\nwait 1.5\nsync hung\nmaster 2\nsync handed\nsync new-host\nsync asked\nwait 4\nsync done\n",
+                start + "player 3 0 -2\nsync worn\nsync killed\nsync hung\nsync handed\nwait 3\nsync new-host\nplayer 15 0 -1.5\ngrab CAM\npress F\nletgo\nsync asked\nwait 1\nsync done\n",
+                start + "player 30 0 -2\nsync worn\nplayer 0 0 0\nkill K\nsync killed\nsync hung\nsync handed\nsync new-host\nwait 4\nsync asked\nsync done\nwait 0.5\n",
             });
 
             Assert.Matches(@"Belt sync: applied the host's list, revision [1-9]\d* \(1 belt\(s\) worn\)\.", run[2]);
